@@ -1,0 +1,9 @@
+namespace MSSQLTool.Analysis
+{
+    internal enum AnalysisSeverity
+    {
+        Info,
+        Warning,
+        Error
+    }
+}

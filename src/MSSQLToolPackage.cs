@@ -1,0 +1,88 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading;
+using EnvDTE;
+using EnvDTE80;
+using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
+using NLog;
+using NLog.Config;
+using NLog.Targets;
+using Task = System.Threading.Tasks.Task;
+
+namespace MSSQLTool
+{
+    /// <summary>
+    /// The package that SSMS loads. It loads in the background when the shell starts, so the
+    /// services that follow the query windows run from the start, not from a first command.
+    /// </summary>
+    [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
+    [Guid(PackageGuidString)]
+    [ProvideMenuResource("Menus.ctmenu", 1)]
+    [ProvideAutoLoad(VSConstants.UICONTEXT.ShellInitialized_string, PackageAutoLoadFlags.BackgroundLoad)]
+    public sealed class MSSQLToolPackage : AsyncPackage
+    {
+        public const string PackageGuidString = "8f3d6a52-1c4e-4b7a-9d2f-5e6b7c8a9d01";
+
+        internal static ModuleLogger _logger;
+
+        protected override async Task InitializeAsync(CancellationToken cancellationToken, IProgress<ServiceProgressData> progress)
+        {
+            ConfigureLogging();
+            ModuleLogSettings.Apply(SettingsManager.GetLoggingSettings());
+            _logger?.Info("MSSQLTool package loading.");
+
+            await JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
+            HistoryDatabaseMigration.EnsureMigrated();
+            ShellLocalization.Apply();
+            var dte = await GetServiceAsync(typeof(DTE)) as DTE2;
+            var proffer = await GetServiceAsync(typeof(SVsProfferCommands)) as IVsProfferCommands3;
+            EditorContextMenuInstaller.Install(dte, proffer);
+            RecoveredTempFileService.Schedule();
+        }
+
+        /// <summary>
+        /// One file target under AppPaths.Root\logs; the message and exception go through the
+        /// project's redacting renderers, which are registered before the layout is parsed.
+        /// </summary>
+        internal static void ConfigureLogging()
+        {
+            try
+            {
+                LogManager.Setup().SetupExtensions(extensions =>
+                {
+                    extensions.RegisterLayoutRenderer<RedactedMessageRenderer>("redactedMessage");
+                    extensions.RegisterLayoutRenderer<RedactedExceptionRenderer>("redactedException");
+                });
+                var configuration = new LoggingConfiguration();
+                var file = new FileTarget("file")
+                {
+                    FileName = Path.Combine(AppPaths.Root, "logs", "MSSQLTool.log"),
+                    Layout = "${longdate} ${level:uppercase=true} ${logger} ${redactedMessage}${redactedException}",
+                    ArchiveAboveSize = 5 * 1024 * 1024,
+                    MaxArchiveFiles = 3
+                };
+                configuration.AddRule(LogLevel.Debug, LogLevel.Fatal, file);
+                LogManager.Configuration = configuration;
+                _logger = LogManager.GetLogger("MSSQLTool");
+            }
+            catch (Exception)
+            {
+                // Logging is optional; the package starts without it.
+                _logger = null;
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                LogManager.Shutdown();
+            }
+
+            base.Dispose(disposing);
+        }
+    }
+}
