@@ -173,7 +173,7 @@ namespace MSSQLTool
         /// </summary>
         private async void RefreshAsync()
         {
-            ThreadHelper.ThrowIfNotOnUIThread();
+            await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
             // Cancelling the previous source makes any capture still in flight bail out at the
             // cancellation check below, so an older snapshot can never overwrite a newer one. The
             // old source is not disposed here.
@@ -207,7 +207,7 @@ namespace MSSQLTool
                 // The report is not rendered directly. Publishing it sends it back through the
                 // store to every subscriber, including this window, so manual and followed
                 // snapshots share one render path.
-                CompletionDebugStore.Publish(report, forceCapture: true);
+                CompletionDebugStore.Publish(report, force: true);
             }
             catch (OperationCanceledException)
             {

@@ -2,7 +2,7 @@
 using MSSQLTool.Editor;
 using MSSQLTool.Model;
 using Microsoft.Data.SqlClient;
-using ScriptFactoryAccess;
+using static MSSQLTool.ScriptFactoryAccess;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -3,13 +3,11 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Windows.Threading;
-using ICSharpCode.AvalonEdit.Rendering;
 using Microsoft.VisualStudio.PlatformUI;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Classification;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Text.Formatting;
-using SQLEditorClassifiers;
 
 namespace MSSQLTool.Editor.Vs2022
 {

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel.Composition;
 using System.Windows;
-using MSSQLTool.UI;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Classification;
 using Microsoft.VisualStudio.Text.Editor;
