@@ -58,12 +58,11 @@ namespace MSSQLTool.Analysis
 
         /// <summary>
         /// Builds a string that changes whenever any setting below changes. Keys are sorted so
-        /// dictionary order does not matter. For example, "1;1;0;R1=off". showHover is not
-        /// included.
+        /// dictionary order does not matter. For example, "1;1;0;1;R1=off".
         /// </summary>
         public string Signature()
         {
-            var values = new List<string>() { enabled ? "1" : "0", showSquiggles ? "1" : "0", showInfoSquiggles ? "1" : "0" };
+            var values = new List<string>() { enabled ? "1" : "0", showSquiggles ? "1" : "0", showInfoSquiggles ? "1" : "0", showHover ? "1" : "0" };
             if (ruleSeverity != null)
             {
                 foreach (KeyValuePair<string, string> pair in ruleSeverity.OrderBy(p => p.Key, StringComparer.OrdinalIgnoreCase))

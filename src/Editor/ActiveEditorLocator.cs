@@ -10,9 +10,13 @@ namespace MSSQLTool.Editor
     /// <summary>Locates the active TextManager view and creates an editor host for it.</summary>
     internal static class ActiveEditorLocator
     {
+        /// <summary>
+        /// The last active view counts even without focus, so a button of a tool window (which
+        /// then has the focus) still reaches the editor.
+        /// </summary>
         public static IEditorHost CreateHost()
         {
-            var view = GetActiveView();
+            var view = GetActiveView(false);
             if (view == null) return null;
             // Host creation failures give null, the same result as having no active view.
             try { return EditorHostFactory.Create(view); } catch (Exception) { return null; }
@@ -20,7 +24,7 @@ namespace MSSQLTool.Editor
 
         public static bool ExpandAsterisk()
         {
-            var view = GetActiveView();
+            var view = GetActiveView(false);
             // False both when no view is active and when the expansion did nothing.
             return view != null && AsteriskExpansionService.TryExpand(view);
         }

@@ -17,7 +17,7 @@ namespace MSSQLTool.Modules
         {
             // The control is created lazily on first display, so every load and save below must
             // allow it to still be null.
-            get { return control ?? (control = new AnalysisRulesControl(embedded: true)); }
+            get { return control ?? (control = new AnalysisRulesControl(showEditorOptions: true)); }
         }
 
         public override void LoadSettingsFromStorage()

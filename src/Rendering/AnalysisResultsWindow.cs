@@ -17,7 +17,15 @@ namespace MSSQLTool.Rendering
         public AnalysisResultsWindow() : base(null)
         {
             Caption = LocalizationManager.T("Code Analysis");
-            Content = new AnalysisResultsControl();
+            control = new AnalysisResultsControl();
         }
+
+        private readonly AnalysisResultsControl control;
+
+        /// <summary>
+        /// The results control is WinForms; the shell hosts a pane's WinForms content through
+        /// Window, while Content is only shown for WPF.
+        /// </summary>
+        public override System.Windows.Forms.IWin32Window Window => control;
     }
 }

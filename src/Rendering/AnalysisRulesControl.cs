@@ -130,11 +130,14 @@ namespace MSSQLTool.Rendering
                 // An unrecognised severity text is treated as Default.
                 if (index < 0) index = 0;
                 // An unticked row or the "Off" choice both save as "off". A ticked rule left at
-                // Default gets no entry and falls back to its catalog behaviour.
+                // Default gets no entry and falls back to its catalog behaviour, except a rule that
+                // is off by default: it saves its default severity, which is what turns it on.
                 if (!active || index == 4)
                 {
                     result.ruleSeverity[rule.Id] = "off";
                 }
+                else if (index == 0 && !rule.EnabledByDefault)
+                    result.ruleSeverity[rule.Id] = rule.DefaultSeverity.ToString().ToLowerInvariant();
                 else if (index == 1)
                     result.ruleSeverity[rule.Id] = "error";
                 else if (index == 2)

@@ -22,7 +22,7 @@ namespace MSSQLTool.Rendering
             ClientSize = new Size(780, 540);
             MinimumSize = new Size(580, 380);
             Font = SystemFonts.MessageBoxFont;
-            control = new AnalysisRulesControl(embedded: true);
+            control = new AnalysisRulesControl(showEditorOptions: true);
             Panel footer = new Panel { Dock = DockStyle.Bottom, Height = 46, Padding = new Padding(10, 8, 10, 8) };
             Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Width = 88, Dock = DockStyle.Right };
             Button cancel = new Button { Text = LocalizationManager.T("Cancel"), DialogResult = DialogResult.Cancel, Width = 88, Dock = DockStyle.Right, Margin = new Padding(8, 0, 0, 0) };
