@@ -7,6 +7,7 @@ using EnvDTE80;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
+using MSSQLTool.Modules;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
@@ -22,6 +23,7 @@ namespace MSSQLTool
     [Guid(PackageGuidString)]
     [ProvideMenuResource("Menus.ctmenu", 1)]
     [ProvideAutoLoad(VSConstants.UICONTEXT.ShellInitialized_string, PackageAutoLoadFlags.BackgroundLoad)]
+    [ProvideOptionPage(typeof(AnalysisOptionsPage), "MSSQLTool", "Code Analysis", 0, 0, true)]
     public sealed class MSSQLToolPackage : AsyncPackage
     {
         public const string PackageGuidString = "8f3d6a52-1c4e-4b7a-9d2f-5e6b7c8a9d01";
