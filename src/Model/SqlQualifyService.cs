@@ -58,8 +58,8 @@ namespace MSSQLTool.Model
                     var next = NextSignificant(tokens, j);
                     bool qualified = next != null && next.Text == ".";
                     // A name followed by "(" is a function call such as a table-valued function
-                    // and is left alone.
-                    if (next != null && next.Text == "(") break;
+                    // and is left alone; after INTO the "(" opens the INSERT column list.
+                    if (next != null && next.Text == "(" && !token.Is("INTO")) break;
 
                     if (!qualified && !SkipsQualification(objectName, cteNames))
                         plan.Changes.Add(new SqlTextChange(name.Start, 0, cleanedSchema + "."));
