@@ -670,7 +670,9 @@ namespace MSSQLTool.Analysis
                     // Only SELECT INTO targets whose offset falls inside this statement's text
                     // range are added.
                     if (reference.Index < context.Statement.Start || reference.Index > context.Statement.End) continue;
-                    SqlToken target = context.Tokens.FirstOrDefault(t => t.Start == reference.Index);
+                    // Index is the SELECT's offset; the target is the first token after it with
+                    // the reference's name.
+                    SqlToken target = context.Tokens.FirstOrDefault(t => t.Start > reference.Index && SqlTokenizer.Unquote(t) == reference.Name);
                     if (target != null) tempTables.Add(target);
                 }
             }
