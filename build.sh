@@ -16,11 +16,13 @@ dotnet build tests/MSSQLTool.Tests.csproj -c Release -nologo -v q -clp:ErrorsOnl
 
 runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48" -name xunit.console.exe | head -1)
 export MONO_IOMAP=all
+log=$(mktemp)
 set +e
-(cd tests/bin/Release/net48 && xvfb-run -a mono "$runner" MSSQLTool.Tests.dll -noshadow -parallel none) | tee /tmp/mssqltool-tests.log
+(cd tests/bin/Release/net48 && xvfb-run -a mono "$runner" MSSQLTool.Tests.dll -noshadow -parallel none "$@") | tee "$log"
 status=${PIPESTATUS[0]}
 set -e
-summary=$(grep -E "Total: [0-9]+" /tmp/mssqltool-tests.log | tail -1)
+summary=$(grep -E "Total: [0-9]+" "$log" | tail -1)
+rm -f "$log"
 total=$(echo "$summary" | sed -E 's/.*Total: ([0-9]+).*/\1/')
 errors=$(echo "$summary" | sed -E 's/.*Errors: ([0-9]+).*/\1/')
 failed=$(echo "$summary" | sed -E 's/.*Failed: ([0-9]+).*/\1/')
