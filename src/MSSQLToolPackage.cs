@@ -22,6 +22,7 @@ namespace MSSQLTool
     [Guid(PackageGuidString)]
     [ProvideMenuResource("Menus.ctmenu", 1)]
     [ProvideAutoLoad(VSConstants.UICONTEXT.ShellInitialized_string, PackageAutoLoadFlags.BackgroundLoad)]
+    [ProvideToolWindow(typeof(QueryTextHistoryWindow))]
     public sealed class MSSQLToolPackage : AsyncPackage
     {
         public const string PackageGuidString = "8f3d6a52-1c4e-4b7a-9d2f-5e6b7c8a9d01";
@@ -41,6 +42,8 @@ namespace MSSQLTool
             var proffer = await GetServiceAsync(typeof(SVsProfferCommands)) as IVsProfferCommands3;
             EditorContextMenuInstaller.Install(dte, proffer);
             RecoveredTempFileService.Schedule();
+            QueryTextCaptureService.Initialize(this, dte as DTE);
+            await QueryTextHistoryWindowCommand.InitializeAsync(this);
         }
 
         /// <summary>
@@ -79,6 +82,7 @@ namespace MSSQLTool
         {
             if (disposing)
             {
+                QueryTextCaptureService.Shutdown();
                 LogManager.Shutdown();
             }
 
