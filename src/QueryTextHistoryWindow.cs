@@ -46,15 +46,15 @@ namespace MSSQLTool
         private const int GroupLimit = 1000;
         private const int VersionLimit = 500;
 
-        private readonly TextBox words = new TextBox { Width = 200 };
+        internal readonly TextBox words = new TextBox { Width = 200 };
         private readonly ComboBox server = new ComboBox { Width = 150 };
         private readonly ComboBox database = new ComboBox { Width = 150 };
         private readonly DateTimePicker from = new DateTimePicker { Format = DateTimePickerFormat.Short, ShowCheckBox = true, Checked = false, Width = 120 };
         private readonly DateTimePicker to = new DateTimePicker { Format = DateTimePickerFormat.Short, ShowCheckBox = true, Checked = false, Width = 120 };
         private readonly ComboBox source = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 110 };
-        private readonly ListView groups = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false };
-        private readonly ListView versions = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false };
-        private readonly TextBox text = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Font = new Font(FontFamily.GenericMonospace, 9f) };
+        internal readonly ListView groups = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false };
+        internal readonly ListView versions = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false };
+        internal readonly TextBox text = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Font = new Font(FontFamily.GenericMonospace, 9f) };
         private readonly Button importButton = new Button { AutoSize = true };
         private readonly Button cancelButton = new Button { AutoSize = true, Enabled = false };
         private readonly ProgressBar progress = new ProgressBar { Width = 120, Height = 20 };
@@ -82,7 +82,7 @@ namespace MSSQLTool
             var deleteGroup = new Button { Text = LocalizationManager.T("Delete query"), AutoSize = true };
             importButton.Text = LocalizationManager.T("Import SQL Prompt history...");
             cancelButton.Text = LocalizationManager.T("Cancel import");
-            open.Click += (_, __) => OpenSelected();
+            open.Click += OpenSelected;
             deleteVersion.Click += (_, __) => DeleteSelectedVersion();
             deleteGroup.Click += (_, __) => DeleteSelectedGroup();
             importButton.Click += (_, __) => ChooseAndImport();
@@ -101,14 +101,18 @@ namespace MSSQLTool
             versions.Columns.Add(LocalizationManager.T("Preview"), 300);
             groups.SelectedIndexChanged += (_, __) => ShowVersions();
             versions.SelectedIndexChanged += (_, __) => text.Text = SelectedVersion()?.QueryText ?? string.Empty;
-            versions.DoubleClick += (_, __) => OpenSelected();
+            versions.DoubleClick += OpenSelected;
 
-            var lower = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 300 };
-            lower.Panel1.Controls.Add(versions);
-            lower.Panel2.Controls.Add(text);
-            var main = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, SplitterDistance = 200 };
-            main.Panel1.Controls.Add(groups);
-            main.Panel2.Controls.Add(lower);
+            // Groups on the upper half; the versions and the selected text share the lower half.
+            var main = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2 };
+            main.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 40));
+            main.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 60));
+            main.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
+            main.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
+            main.Controls.Add(groups, 0, 0);
+            main.SetColumnSpan(groups, 2);
+            main.Controls.Add(versions, 0, 1);
+            main.Controls.Add(text, 1, 1);
             Controls.Add(main);
             Controls.Add(actions);
             Controls.Add(filters);
@@ -130,7 +134,7 @@ namespace MSSQLTool
         }
 
         /// <summary>Refills the server and database lists; typed values stay as they are.</summary>
-        internal void LoadFacets()
+        private void LoadFacets()
         {
             List<string> servers, databases;
             string error;
@@ -149,7 +153,7 @@ namespace MSSQLTool
             box.Text = typed;
         }
 
-        internal QueryTextHistoryFilter Filter()
+        private QueryTextHistoryFilter Filter()
         {
             return new QueryTextHistoryFilter
             {
@@ -230,8 +234,9 @@ namespace MSSQLTool
             if (versions.Items.Count > 0) versions.Items[0].Selected = true;
         }
 
-        private void OpenSelected()
+        private void OpenSelected(object sender, EventArgs e)
         {
+            ThreadHelper.ThrowIfNotOnUIThread();
             string query = SelectedVersion()?.QueryText ?? SelectedGroup()?.Latest?.QueryText;
             if (string.IsNullOrEmpty(query)) return;
             try
@@ -297,7 +302,7 @@ namespace MSSQLTool
         /// Imports on a worker thread; progress and the result come back to this control, and
         /// Cancel import rolls the whole import back.
         /// </summary>
-        internal Task Import(string path)
+        private void Import(string path)
         {
             var cancellation = new CancellationTokenSource();
             import = cancellation;
@@ -310,7 +315,7 @@ namespace MSSQLTool
                 status.Text = LocalizationManager.Format("Importing {0}: {1} rows read, {2} imported, {3} skipped",
                     state.Table, state.RowsScanned, state.Imported, state.Skipped);
             });
-            return Task.Run(() =>
+            _ = Task.Run(() =>
             {
                 int imported, skipped;
                 string error;
