@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using Xunit;
 
 namespace MSSQLTool.Tests
@@ -6,6 +7,12 @@ namespace MSSQLTool.Tests
     [Collection(DataFolder.Name)]
     public class HistoryDatabaseMigrationTests
     {
+        // The migration runs once per process; each test starts it afresh.
+        private static void Rearm()
+        {
+            typeof(HistoryDatabaseMigration).GetField("completed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        }
+
         [Fact]
         public void OldFileNamesMoveInOrderOnce()
         {
@@ -16,11 +23,32 @@ namespace MSSQLTool.Tests
                 File.WriteAllText(Path.Combine(folder, "query-history.db"), "executions");
                 File.WriteAllText(Path.Combine(folder, "query-text-history.db"), "texts");
 
+                Rearm();
                 HistoryDatabaseMigration.EnsureMigrated();
 
                 Assert.Equal("executions", File.ReadAllText(Path.Combine(folder, "execution-history.db")));
                 Assert.Equal("texts", File.ReadAllText(Path.Combine(folder, "query-history.db")));
                 Assert.False(File.Exists(Path.Combine(folder, "query-text-history.db")));
+            }
+        }
+
+        [Fact]
+        public void ExistingTargetsAreLeftAlone()
+        {
+            using (var data = new DataFolder())
+            {
+                Directory.CreateDirectory(AppPaths.QueryHistoryFolder);
+                string folder = AppPaths.QueryHistoryFolder;
+                File.WriteAllText(Path.Combine(folder, "query-history.db"), "current texts");
+                File.WriteAllText(Path.Combine(folder, "execution-history.db"), "executions");
+                File.WriteAllText(Path.Combine(folder, "query-text-history.db"), "old texts");
+
+                Rearm();
+                HistoryDatabaseMigration.EnsureMigrated();
+
+                Assert.Equal("current texts", File.ReadAllText(Path.Combine(folder, "query-history.db")));
+                Assert.Equal("executions", File.ReadAllText(Path.Combine(folder, "execution-history.db")));
+                Assert.Equal("old texts", File.ReadAllText(Path.Combine(folder, "query-text-history.db")));
             }
         }
     }
