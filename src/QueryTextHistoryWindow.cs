@@ -172,6 +172,9 @@ namespace MSSQLTool
             string error;
             var filter = Filter();
             List<QueryTextHistoryGroup> found = QueryTextHistoryStore.SearchGroups(filter, GroupLimit, out error);
+            // The group that was selected stays selected (after a delete, for example).
+            string selected = SelectedGroup()?.GroupKey;
+            ListViewItem reselect = null;
             groups.BeginUpdate();
             try
             {
@@ -185,13 +188,14 @@ namespace MSSQLTool
                     item.SubItems.Add(group.LastSeenAt.ToString("g"));
                     item.SubItems.Add(group.Preview);
                     groups.Items.Add(item);
+                    if (group.GroupKey == selected) reselect = item;
                 }
             }
             finally
             {
                 groups.EndUpdate();
             }
-            if (groups.Items.Count > 0) groups.Items[0].Selected = true;
+            if (groups.Items.Count > 0) (reselect ?? groups.Items[0]).Selected = true;
             else ShowVersions();
             status.Text = error ?? LocalizationManager.Format("{0} of {1} queries", found.Count,
                 QueryTextHistoryStore.CountGroups(filter, out error));
