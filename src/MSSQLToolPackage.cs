@@ -24,6 +24,7 @@ namespace MSSQLTool
     [ProvideMenuResource("Menus.ctmenu", 1)]
     [ProvideAutoLoad(VSConstants.UICONTEXT.ShellInitialized_string, PackageAutoLoadFlags.BackgroundLoad)]
     [ProvideOptionPage(typeof(AnalysisOptionsPage), "MSSQLTool", "Code Analysis", 0, 0, true)]
+    [ProvideToolWindow(typeof(QueryTextHistoryWindow))]
     public sealed class MSSQLToolPackage : AsyncPackage
     {
         public const string PackageGuidString = "8f3d6a52-1c4e-4b7a-9d2f-5e6b7c8a9d01";
@@ -43,6 +44,8 @@ namespace MSSQLTool
             var proffer = await GetServiceAsync(typeof(SVsProfferCommands)) as IVsProfferCommands3;
             EditorContextMenuInstaller.Install(dte, proffer);
             RecoveredTempFileService.Schedule();
+            QueryTextCaptureService.Initialize(this, dte as DTE);
+            await QueryTextHistoryWindowCommand.InitializeAsync(this);
         }
 
         /// <summary>
@@ -81,6 +84,7 @@ namespace MSSQLTool
         {
             if (disposing)
             {
+                QueryTextCaptureService.Shutdown();
                 LogManager.Shutdown();
             }
 
