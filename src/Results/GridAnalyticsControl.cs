@@ -1130,6 +1130,28 @@ namespace MSSQLTool.Results
             ApplyStatistics(scaffold);
             allFields = fields;
             RebuildFieldList();
+
+            // The statistics are computed off the UI thread and replace the scaffold unless another
+            // result set was loaded meanwhile.
+            var cts = analysisCts = new CancellationTokenSource();
+            _ = System.Threading.Tasks.Task.Run(() =>
+            {
+                try
+                {
+                    GridAnalyticsResult result = GridAnalytics.Analyze(table, GridAnalytics.DefaultRowCap, cts.Token);
+                    Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        if (cts.IsCancellationRequested || !ReferenceEquals(source, table)) return;
+                        ApplyStatistics(result);
+                        allFields = result.Columns;
+                        RebuildFieldList();
+                    }));
+                }
+                catch (Exception ex) when (!(ex is OperationCanceledException))
+                {
+                    MSSQLToolPackage._logger?.Debug(ex, "Could not compute the column statistics.");
+                }
+            });
         }
 
         private void CancelAnalysis()
@@ -2119,9 +2141,7 @@ namespace MSSQLTool.Results
                 ApplyView();
             }
 
-            // The second argument is ordinal + 1, but FocusColumn passes it to
-            // SelectStatisticsRow, which looks insights up by their 0-based Ordinal.
-            FocusColumn(sortKey, ordinal + 1);
+            FocusColumn(sortKey, ordinal);
             status.Text = LocalizationManager.Format(
                 "Column '{0}'  ({1} of {2})",
                 displayName,

@@ -125,6 +125,7 @@ namespace MSSQLTool.Results
                         }
                     }
                 };
+                InstallMenu(grid);
                 MSSQLToolPackage._logger?.Info("Results grid menu: left-click panel hook installed on a results grid.");
             }
             catch (Exception ex)

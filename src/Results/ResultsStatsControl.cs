@@ -394,6 +394,10 @@ namespace MSSQLTool.Results
                 // here; the cell count below guards that case.
                 int startRow = 0, endRow = Math.Max(0, current.Rows.Count - 1);
                 int startColumn = 0, endColumn = Math.Max(0, current.Columns.Count - 1);
+                // The grid's selected cells narrow the range; a row-header block can reach past the last column.
+                bool selected = ReadSelection(grid, ref startRow, ref startColumn, ref endRow, ref endColumn);
+                endRow = Math.Min(endRow, current.Rows.Count - 1);
+                endColumn = Math.Min(endColumn, current.Columns.Count - 1);
                 // Nothing changed since last tick: keep the current cell-column read and combo filter.
                 if (ReferenceEquals(current, lastTable) && startRow == lastRowFrom && endRow == lastRowTo && startColumn == lastColumnFrom && endColumn == lastColumnTo)
                     return;
@@ -411,6 +415,35 @@ namespace MSSQLTool.Results
                     "Column(s): {0}",
                     string.Join(", ", Enumerable.Range(startColumn, endColumn - startColumn + 1).Select(
                         i => i < headers.Count && !string.IsNullOrWhiteSpace(headers[i]) ? headers[i] : ColumnDisplayName(current.Columns[i]))));
+
+                if (selected)
+                {
+                    // Count and Distinct cover the non-NULL cells, Sum to Max the ones that read as numbers.
+                    int count = 0, numeric = 0;
+                    decimal sum = 0, min = decimal.MaxValue, max = decimal.MinValue;
+                    var distinct = new HashSet<string>(StringComparer.Ordinal);
+                    for (int r = startRow; r <= endRow; r++)
+                        for (int c = startColumn; c <= endColumn; c++)
+                        {
+                            var value = current.Rows[r][c];
+                            if (value == null || value == DBNull.Value) continue;
+                            count++;
+                            distinct.Add(Convert.ToString(value, System.Globalization.CultureInfo.CurrentCulture));
+                            if (value is bool || !decimal.TryParse(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var number)) continue;
+                            numeric++;
+                            sum += number;
+                            min = Math.Min(min, number);
+                            max = Math.Max(max, number);
+                        }
+                    values["Count"].Text = count.ToString("#,0", System.Globalization.CultureInfo.CurrentCulture);
+                    values["Sum"].Text = Dec(sum, numeric);
+                    values["Average"].Text = Dec(numeric == 0 ? 0 : sum / numeric, numeric);
+                    values["Min"].Text = Dec(min, numeric);
+                    values["Max"].Text = Dec(max, numeric);
+                    values["Distinct"].Text = distinct.Count.ToString("#,0", System.Globalization.CultureInfo.CurrentCulture);
+                    status.Text = string.Empty;
+                    return;
+                }
 
                 // No computation: a result set may be hundreds of thousands of rows.
                 values["Count"].Text = "-";
