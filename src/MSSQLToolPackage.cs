@@ -1,12 +1,16 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Windows.Forms;
+using System.Windows.Forms.Integration;
 using EnvDTE;
 using EnvDTE80;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
+using MSSQLTool.Results;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
@@ -28,6 +32,8 @@ namespace MSSQLTool
 
         internal static ModuleLogger _logger;
 
+        private System.Windows.Threading.DispatcherTimer resultsTimer;
+
         protected override async Task InitializeAsync(CancellationToken cancellationToken, IProgress<ServiceProgressData> progress)
         {
             ConfigureLogging();
@@ -41,6 +47,41 @@ namespace MSSQLTool
             var proffer = await GetServiceAsync(typeof(SVsProfferCommands)) as IVsProfferCommands3;
             EditorContextMenuInstaller.Install(dte, proffer);
             RecoveredTempFileService.Schedule();
+            // Results grids appear with each executed query; the next tick hosts the explorer and hooks them.
+            resultsTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            resultsTimer.Tick += (_, __) => HookResults();
+            resultsTimer.Start();
+        }
+
+        /// <summary>
+        /// Docks the data explorer under the results tabs of the active query window, once per
+        /// results control, and hooks its grids (jump menu, results panel on click).
+        /// </summary>
+        private static void HookResults()
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+            try
+            {
+                object results = GridAccess.GetSQLResultsControl();
+                if (GridAccess.GetGridContainers()?.Count > 0)
+                {
+                    var pane = results as System.Windows.Forms.Control ?? GridAccess.GetNonPublicField(results, "m_gridResultsPage") as System.Windows.Forms.Control;
+                    if (pane != null && !pane.Controls.OfType<ElementHost>().Any())
+                    {
+                        var explorer = new GridAnalyticsControl();
+                        var host = new ElementHost { Dock = DockStyle.Bottom, Height = 300, Child = explorer };
+                        host.Disposed += (_, __) => explorer.Dispose();
+                        pane.Controls.Add(new Splitter { Dock = DockStyle.Bottom });
+                        pane.Controls.Add(host);
+                    }
+
+                    ResultsGridMenu.AttachTo(results);
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger?.Debug(ex, "Could not hook the results grid.");
+            }
         }
 
         /// <summary>
@@ -79,6 +120,7 @@ namespace MSSQLTool
         {
             if (disposing)
             {
+                resultsTimer?.Stop();
                 LogManager.Shutdown();
             }
 
