@@ -107,7 +107,7 @@ namespace MSSQLTool.Results
                 DataColumn dataColumn = table.Columns[column];
                 insights[column] = new GridColumnInsight
                 {
-                    Ordinal = column + 1,
+                    Ordinal = column,
                     Name = DisplayName(dataColumn),
                     DataType = FriendlyTypeName(dataColumn)
                 };
@@ -143,7 +143,7 @@ namespace MSSQLTool.Results
                     }
 
                     insight.NonNull++;
-                    rowBuilder.Append(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
+                    rowBuilder.Append(Convert.ToString(value is byte[] bytes ? BinaryKey(bytes) : value, System.Globalization.CultureInfo.InvariantCulture));
                     rowBuilder.Append('\u0002');
 
                     ColumnKind kind = columnKind[column];
