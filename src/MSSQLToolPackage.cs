@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.Windows.Forms;
 using System.Windows.Forms.Integration;
 using EnvDTE;
 using EnvDTE80;
@@ -69,9 +68,9 @@ namespace MSSQLTool
                     if (pane != null && !pane.Controls.OfType<ElementHost>().Any())
                     {
                         var explorer = new GridAnalyticsControl();
-                        var host = new ElementHost { Dock = DockStyle.Bottom, Height = 300, Child = explorer };
+                        var host = new ElementHost { Dock = System.Windows.Forms.DockStyle.Bottom, Height = 300, Child = explorer };
                         host.Disposed += (_, __) => explorer.Dispose();
-                        pane.Controls.Add(new Splitter { Dock = DockStyle.Bottom });
+                        pane.Controls.Add(new System.Windows.Forms.Splitter { Dock = System.Windows.Forms.DockStyle.Bottom });
                         pane.Controls.Add(host);
                     }
 
