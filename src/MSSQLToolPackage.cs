@@ -49,6 +49,7 @@ namespace MSSQLTool
             var proffer = await GetServiceAsync(typeof(SVsProfferCommands)) as IVsProfferCommands3;
             EditorContextMenuInstaller.Install(dte, proffer);
             RecoveredTempFileService.Schedule();
+            QueryTabSessionService.Initialize(dte);
             QueryTextCaptureService.Initialize(this, dte as DTE);
             await QueryTextHistoryWindowCommand.InitializeAsync(this);
             // Results grids appear with each executed query; the next tick hosts the explorer and hooks them.
@@ -125,6 +126,7 @@ namespace MSSQLTool
             if (disposing)
             {
                 QueryTextCaptureService.Shutdown();
+                QueryTabSessionService.Shutdown();
                 resultsTimer?.Stop();
                 LogManager.Shutdown();
             }
