@@ -76,4 +76,14 @@ namespace MSSQLTool.Completion
         /// </summary>
         public bool HasGap { get; set; }
     }
+
+    /// <summary>What produced a debug report; anything unlisted reads as automatic completion.</summary>
+    internal enum CompletionDebugOrigin
+    {
+        Automatic,
+        Cache,
+        Refresh,
+        Manual,
+        Suppressed
+    }
 }

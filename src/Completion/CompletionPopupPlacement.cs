@@ -49,4 +49,12 @@ namespace MSSQLTool.Completion
             };
         }
     }
+
+    /// <summary>Screen bounds chosen for the completion popup.</summary>
+    internal sealed class CompletionPopupLayout
+    {
+        public Point Location { get; set; }
+        public Size Size { get; set; }
+        public Size MinimumSize { get; set; }
+    }
 }

@@ -284,4 +284,54 @@ namespace MSSQLTool.Completion
             return Analyze(sql).HasChanges;
         }
     }
+
+    /// <summary>
+    /// The objects one batch changed, or the verdict that only a full reload is safe.
+    /// </summary>
+    internal sealed class SchemaChangeSet
+    {
+        /// <summary>
+        /// "schema.name", or the bare name when the batch gave no schema; each object once.
+        /// </summary>
+        public HashSet<string> Objects { get; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+        public bool RequiresFullReload { get; set; }
+
+        /// <summary>
+        /// #temp tables live in tempdb, not in the database's catalog, so they are counted and
+        /// left out.
+        /// </summary>
+        public int IgnoredTempTables { get; private set; }
+
+        public bool HasChanges
+        {
+            get { return RequiresFullReload || Objects.Count > 0; }
+        }
+
+        /// <summary>
+        /// Takes one object; a null or blank schema means the name was unqualified. Returns false
+        /// for an empty name, which the set cannot refresh.
+        /// </summary>
+        public bool Add(string schema, string name)
+        {
+            if (string.IsNullOrWhiteSpace(name)) return false;
+            name = name.Trim();
+            if (name[0] == '#')
+            {
+                IgnoredTempTables++;
+                return true;
+            }
+            Objects.Add(string.IsNullOrWhiteSpace(schema) ? name : schema.Trim() + "." + name);
+            return true;
+        }
+
+        /// <summary>
+        /// Strips one pair of brackets or double quotes from a name part: "[Order]]s]" gives
+        /// "Order]s".
+        /// </summary>
+        public static string Unquote(string namePart)
+        {
+            return MSSQLTool.Model.SqlTokenizer.Unquote((namePart ?? string.Empty).Trim());
+        }
+    }
 }

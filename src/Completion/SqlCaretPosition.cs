@@ -46,4 +46,26 @@ namespace MSSQLTool.Completion
         public string PredicateOwner { get; set; }
         public string EnclosingClause { get; set; }
     }
+
+    /// <summary>
+    /// The kind of completion position SqlCaretPositionResolver reports.
+    /// </summary>
+    internal enum SqlCaretKind
+    {
+        Unknown,
+        StatementStart,
+        SelectList,
+        /// <summary>A table source is expected (FROM, INTO, UPDATE).</summary>
+        DataSource,
+        /// <summary>After a joined source: its alias or its ON condition may follow.</summary>
+        JoinSource,
+        /// <summary>A table source is expected after JOIN or APPLY.</summary>
+        Join,
+        /// <summary>After "qualifier.", or after a source written in FROM.</summary>
+        Member,
+        Predicate,
+        GroupBy,
+        OrderBy,
+        MergeSource
+    }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using MSSQLTool.Helper;
 
 namespace MSSQLTool.Completion
 {
@@ -384,6 +385,251 @@ namespace MSSQLTool.Completion
             {
                 return SqlTypeDisplay.Format(DataType, MaxLength, Precision, Scale);
             }
+        }
+    }
+
+    // The names are part of the persisted usage keys (completion-history.json): keep them stable.
+    internal enum CompletionItemKind
+    {
+        Keyword,
+        Table,
+        View,
+        Column,
+        Parameter,
+        Procedure,
+        Function,
+        Synonym,
+        Sequence,
+        Type,
+        Snippet,
+        Join
+    }
+
+    internal sealed class ColumnMetadata
+    {
+        private string name;
+        private string dataType;
+
+        public string Name
+        {
+            get => name;
+            // Column names repeat across tables (Id, Name, CreatedAt), so they are pooled.
+            set => name = MetadataStringPool.Share(value);
+        }
+
+        public string DataType
+        {
+            get => dataType;
+            // A null type is stored as an empty string.
+            set => dataType = MetadataStringPool.Share(value);
+        }
+
+        public short MaxLength { get; set; }
+
+        public byte Precision { get; set; }
+
+        public byte Scale { get; set; }
+
+        public bool IsNullable { get; set; }
+
+        public int Ordinal { get; set; }
+
+        public string Description { get; set; }
+
+        /// <summary>
+        /// This is recomputed on every read and not cached.
+        /// </summary>
+        public string TypeDisplay
+        {
+            get
+            {
+                return SqlTypeDisplay.Format(DataType, MaxLength, Precision, Scale);
+            }
+        }
+    }
+
+    internal sealed class DatabaseObjectMetadata
+    {
+        private string schema;
+
+        /// <summary>
+        /// Null or empty for objects the script creates (#temp tables, CTEs).
+        /// </summary>
+        public string Schema
+        {
+            get => schema;
+            set => schema = MetadataStringPool.Share(value);
+        }
+
+        public string Name { get; set; }
+
+        public CompletionItemKind Kind { get; set; }
+
+        public bool IsExternal { get; set; }
+
+        public string Description { get; set; }
+
+        /// <summary>
+        /// The column list is getter-only and never null. Table-valued functions carry their
+        /// result columns here, which tells them apart from scalar functions.
+        /// </summary>
+        public List<ColumnMetadata> Columns { get; } = new List<ColumnMetadata>();
+
+        /// <summary>
+        /// "schema.name", or the bare name when there is no schema. Recomputed on every read.
+        /// </summary>
+        public string QualifiedName
+        {
+            get { return string.IsNullOrEmpty(Schema) ? Name : Schema + "." + Name; }
+        }
+
+        /// <summary>
+        /// The first non-blank line of Description, cut to 120 characters; null without a
+        /// description.
+        /// </summary>
+        public string DescriptionSummary
+        {
+            get
+            {
+                if (string.IsNullOrWhiteSpace(Description)) return null;
+                foreach (string line in Description.Split('\n'))
+                {
+                    string text = line.Trim();
+                    if (text.Length == 0) continue;
+                    return text.Length <= 120 ? text : text.Substring(0, 120) + "…";
+                }
+                return null;
+            }
+        }
+    }
+
+    /// <summary>
+    /// One database's metadata as the cache loaded it. The lists are getter-only and never null;
+    /// a published snapshot is not changed any more.
+    /// </summary>
+    internal sealed class MetadataSnapshot
+    {
+        private SnapshotObjectIndex index;
+
+        /// <summary>
+        /// Shared stand-in for "no metadata"; nothing may be added to it.
+        /// </summary>
+        public static MetadataSnapshot Empty { get; } = new MetadataSnapshot();
+
+        /// <summary>"server|database" the snapshot belongs to.</summary>
+        public string Scope { get; set; }
+
+        /// <summary>Where the snapshot came from (server, disk cache, …).</summary>
+        public string Source { get; set; }
+
+        public string ErrorMessage { get; set; }
+
+        /// <summary>
+        /// The database's compatibility level, or 0 when unknown.
+        /// </summary>
+        public int CompatibilityLevel { get; set; }
+
+        public int Revision { get; set; }
+
+        /// <summary>
+        /// default(DateTime) means unknown.
+        /// </summary>
+        public DateTime LoadedUtc { get; set; }
+
+        public DateTime PublishedUtc { get; set; }
+
+        public bool IsStale { get; set; }
+
+        public bool IsPartial { get; set; }
+
+        public List<DatabaseObjectMetadata> Objects { get; } = new List<DatabaseObjectMetadata>();
+
+        /// <summary>
+        /// Parameters of every procedure and function; ObjectName holds the routine's qualified
+        /// name.
+        /// </summary>
+        public List<RoutineParameterMetadata> Parameters { get; } = new List<RoutineParameterMetadata>();
+
+        public List<string> Databases { get; } = new List<string>();
+
+        public List<string> LinkedServers { get; } = new List<string>();
+
+        /// <summary>
+        /// Built on first use. It is rebuilt when the object count has changed since, so a
+        /// snapshot still being filled is not looked up through a stale index.
+        /// </summary>
+        public SnapshotObjectIndex GetIndex()
+        {
+            SnapshotObjectIndex current = index;
+            if (current == null || current.Count != Objects.Count)
+            {
+                current = new SnapshotObjectIndex(Objects);
+                index = current;
+            }
+            return current;
+        }
+    }
+
+    /// <summary>
+    /// Objects of a snapshot by normalized name (DatabaseIdentifier.NormalizeSqlServer), under
+    /// both the qualified and the bare name.
+    /// </summary>
+    internal sealed class SnapshotObjectIndex
+    {
+        private readonly List<DatabaseObjectMetadata> objects;
+        private readonly Dictionary<string, List<DatabaseObjectMetadata>> byName =
+            new Dictionary<string, List<DatabaseObjectMetadata>>(StringComparer.Ordinal);
+
+        internal SnapshotObjectIndex(List<DatabaseObjectMetadata> source)
+        {
+            objects = new List<DatabaseObjectMetadata>(source);
+            foreach (DatabaseObjectMetadata item in objects)
+            {
+                if (item == null) continue;
+                Add(DatabaseIdentifier.NormalizeSqlServer(item.QualifiedName), item);
+                if (!string.IsNullOrEmpty(item.Schema)) Add(DatabaseIdentifier.NormalizeSqlServer(item.Name), item);
+            }
+        }
+
+        internal int Count { get { return objects.Count; } }
+
+        /// <summary>
+        /// Returns the first object, in snapshot order, that match accepts for the normalized name.
+        /// Objects filed under the name, or under its last one or two parts for a longer name
+        /// (db.dbo.t), are tried first; when none is accepted every object is tried, so the result
+        /// never depends on how the index filed it. Null when nothing matches.
+        /// </summary>
+        public DatabaseObjectMetadata Find(string normalizedName, Func<DatabaseObjectMetadata, string, bool> match)
+        {
+            if (string.IsNullOrEmpty(normalizedName) || match == null) return null;
+            string[] parts = normalizedName.Split('.');
+            for (int take = parts.Length; take >= 1; take--)
+            {
+                string key = string.Join(".", parts, parts.Length - take, take);
+                List<DatabaseObjectMetadata> filed;
+                if (!byName.TryGetValue(key, out filed)) continue;
+                foreach (DatabaseObjectMetadata item in filed)
+                {
+                    if (match(item, normalizedName)) return item;
+                }
+            }
+            foreach (DatabaseObjectMetadata item in objects)
+            {
+                if (item != null && match(item, normalizedName)) return item;
+            }
+            return null;
+        }
+
+        private void Add(string key, DatabaseObjectMetadata item)
+        {
+            if (string.IsNullOrEmpty(key)) return;
+            List<DatabaseObjectMetadata> filed;
+            if (!byName.TryGetValue(key, out filed))
+            {
+                filed = new List<DatabaseObjectMetadata>();
+                byName[key] = filed;
+            }
+            filed.Add(item);
         }
     }
 }
