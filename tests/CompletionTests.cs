@@ -295,6 +295,10 @@ namespace MSSQLTool.Tests
             Assert.Equal("SELECT (1", window.BeforeCaret);
             Assert.Equal(";2)", window.AfterCaret);
             Assert.Equal(text.IndexOf("SELECT (1"), window.BatchStart);
+            // A word cut by the caret is part of the statement, even when it spells GO.
+            window = SqlStatementWindow.Find(text, text.IndexOf("GO") + 1);
+            Assert.Equal("UPDATE t SET a = 1\nG", window.BeforeCaret);
+            Assert.Equal("O\nSELECT (1;2)", window.AfterCaret);
 
             const string sql = "a = 'x' -- c\n/* d\ne */ b";
             string masked = SqlTextContext.MaskCommentsAndStrings(sql);

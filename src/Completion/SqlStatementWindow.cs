@@ -94,6 +94,13 @@ namespace MSSQLTool.Completion
             {
                 SqlToken token = tokens[index];
                 if (token.IsComment) continue;
+                if (token.End > caret)
+                {
+                    // The word the caret is in belongs to the statement, whatever it spells.
+                    if (leading == null) leading = token.Text;
+                    index++;
+                    break;
+                }
                 if (IsGoSeparator(text, token))
                 {
                     batchStart = start = token.End;
