@@ -63,6 +63,29 @@ namespace MSSQLTool
             return Load().logging;
         }
 
+        public static bool SaveColorSettings(ColorSettingsData settings)
+        {
+            return settings != null && Save(document => document.colors = settings);
+        }
+
+        public static bool SaveEditorBackgroundSettings(EditorBackgroundSettings settings)
+        {
+            return settings != null && Save(document => document.editorBackground = settings);
+        }
+
+        public static bool SaveSqlCompletionSettings(SqlCompletionSettings settings)
+        {
+            return settings != null && Save(document => document.completion = settings);
+        }
+
+        /// <summary>The module switches take effect at once, as they do at start.</summary>
+        public static bool SaveLoggingSettings(LoggingSettings settings)
+        {
+            if (settings == null || !Save(document => document.logging = settings)) return false;
+            ModuleLogSettings.Apply(settings);
+            return true;
+        }
+
         private static SettingsDocument Load()
         {
             lock (Sync)
