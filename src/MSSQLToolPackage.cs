@@ -9,7 +9,9 @@ using EnvDTE80;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
+using MSSQLTool.Completion;
 using MSSQLTool.Modules;
+using MSSQLTool.Rendering;
 using MSSQLTool.Results;
 using NLog;
 using NLog.Config;
@@ -28,6 +30,8 @@ namespace MSSQLTool
     [ProvideAutoLoad(VSConstants.UICONTEXT.ShellInitialized_string, PackageAutoLoadFlags.BackgroundLoad)]
     [ProvideOptionPage(typeof(AnalysisOptionsPage), "MSSQLTool", "Code Analysis", 0, 0, true)]
     [ProvideToolWindow(typeof(QueryTextHistoryWindow))]
+    [ProvideToolWindow(typeof(AnalysisResultsWindow))]
+    [ProvideToolWindow(typeof(CompletionDebugWindow))]
     public sealed class MSSQLToolPackage : AsyncPackage
     {
         public const string PackageGuidString = "8f3d6a52-1c4e-4b7a-9d2f-5e6b7c8a9d01";
@@ -35,6 +39,7 @@ namespace MSSQLTool
         internal static ModuleLogger _logger;
 
         private System.Windows.Threading.DispatcherTimer resultsTimer;
+        private CommandEvents queryExecuteEvents;
 
         protected override async Task InitializeAsync(CancellationToken cancellationToken, IProgress<ServiceProgressData> progress)
         {
@@ -52,6 +57,20 @@ namespace MSSQLTool
             QueryTabSessionService.Initialize(dte);
             QueryTextCaptureService.Initialize(this, dte as DTE);
             await QueryTextHistoryWindowCommand.InitializeAsync(this);
+            await AnalysisResultsCommand.InitializeAsync(this);
+            await FixAtCaretCommand.InitializeAsync(this);
+            await CompletionDebugWindow.InitializeAsync(this);
+            try
+            {
+                // A batch that changes the schema makes the connection's metadata stale.
+                Command execute = dte.Commands.Item("Query.Execute");
+                queryExecuteEvents = dte.Events.CommandEvents[execute.Guid, execute.ID];
+                queryExecuteEvents.BeforeExecute += OnQueryExecute;
+            }
+            catch (Exception ex)
+            {
+                _logger?.Debug(ex, "Could not follow query execution.");
+            }
             // Results grids appear with each executed query; the next tick hosts the explorer and hooks them.
             resultsTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             resultsTimer.Tick += (_, __) => HookResults();
@@ -86,6 +105,26 @@ namespace MSSQLTool
             catch (Exception ex)
             {
                 _logger?.Debug(ex, "Could not hook the results grid.");
+            }
+        }
+
+        /// <summary>
+        /// Hands the batch about to run (the selection, or the whole query) to the metadata cache.
+        /// </summary>
+        private void OnQueryExecute(string guid, int id, object customIn, object customOut, ref bool cancelDefault)
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+            try
+            {
+                var dte = (DTE2)GetService(typeof(DTE));
+                if (!(dte?.ActiveDocument?.Object("TextDocument") is TextDocument document)) return;
+                string sql = document.Selection.Text;
+                if (string.IsNullOrWhiteSpace(sql)) sql = document.StartPoint.CreateEditPoint().GetText(document.EndPoint);
+                SqlMetadataCache.SchemaChanged(ScriptFactoryAccess.GetCurrentConnectionInfo(false, false), sql);
+            }
+            catch (Exception ex)
+            {
+                _logger?.Debug(ex, "Could not read the executed batch.");
             }
         }
 
@@ -128,6 +167,7 @@ namespace MSSQLTool
                 QueryTextCaptureService.Shutdown();
                 QueryTabSessionService.Shutdown();
                 resultsTimer?.Stop();
+                if (queryExecuteEvents != null) queryExecuteEvents.BeforeExecute -= OnQueryExecute;
                 LogManager.Shutdown();
             }
 
