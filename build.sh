@@ -10,7 +10,7 @@ if ! command -v mono >/dev/null 2>&1 || ! command -v xvfb-run >/dev/null 2>&1 \
     apt-get update -qq
     apt-get install -y -qq mono-runtime mono-devel libmono-system-windows-forms4.0-cil \
         libmono-system-data4.0-cil libmono-system-xml-linq4.0-cil libmono-system-net-http4.0-cil \
-        libmono-system-runtime4.0-cil libsqlite3-0 xvfb xauth >/dev/null
+        libmono-system-runtime4.0-cil libmono-windowsbase4.0-cil libsqlite3-0 xvfb xauth >/dev/null
 fi
 
 dotnet build tests/MSSQLTool.Tests.csproj -c Release -nologo -v q -clp:ErrorsOnly
