@@ -28,6 +28,7 @@ namespace MSSQLTool
     [ProvideAutoLoad(VSConstants.UICONTEXT.ShellInitialized_string, PackageAutoLoadFlags.BackgroundLoad)]
     [ProvideOptionPage(typeof(AnalysisOptionsPage), "MSSQLTool", "Code Analysis", 0, 0, true)]
     [ProvideToolWindow(typeof(QueryTextHistoryWindow))]
+    [ProvideToolWindow(typeof(SettingsWindow))]
     public sealed class MSSQLToolPackage : AsyncPackage
     {
         public const string PackageGuidString = "8f3d6a52-1c4e-4b7a-9d2f-5e6b7c8a9d01";
@@ -52,6 +53,7 @@ namespace MSSQLTool
             QueryTabSessionService.Initialize(dte);
             QueryTextCaptureService.Initialize(this, dte as DTE);
             await QueryTextHistoryWindowCommand.InitializeAsync(this);
+            await SettingsWindowCommand.InitializeAsync(this);
             // Results grids appear with each executed query; the next tick hosts the explorer and hooks them.
             resultsTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             resultsTimer.Tick += (_, __) => HookResults();
