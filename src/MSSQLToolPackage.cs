@@ -32,6 +32,7 @@ namespace MSSQLTool
     [ProvideToolWindow(typeof(QueryTextHistoryWindow))]
     [ProvideToolWindow(typeof(AnalysisResultsWindow))]
     [ProvideToolWindow(typeof(CompletionDebugWindow))]
+    [ProvideToolWindow(typeof(SettingsWindow))]
     public sealed class MSSQLToolPackage : AsyncPackage
     {
         public const string PackageGuidString = "8f3d6a52-1c4e-4b7a-9d2f-5e6b7c8a9d01";
@@ -71,6 +72,7 @@ namespace MSSQLTool
             {
                 _logger?.Debug(ex, "Could not follow query execution.");
             }
+            await SettingsWindowCommand.InitializeAsync(this);
             // Results grids appear with each executed query; the next tick hosts the explorer and hooks them.
             resultsTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             resultsTimer.Tick += (_, __) => HookResults();
