@@ -19,8 +19,9 @@ runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9
 export MONO_IOMAP=all
 log=$(mktemp)
 set +e
-# A temp folder of their own, since some tests write where SSMS keeps its temp query files.
-(cd tests/bin/Release/net48 && TMPDIR=$(mktemp -d) xvfb-run -a mono "$runner" MSSQLTool.Tests.dll -noshadow -parallel none "$@") | tee "$log"
+# A temp folder and a data folder of their own, since some tests write where SSMS keeps its temp
+# query files and where MSSQLTool keeps its data.
+(cd tests/bin/Release/net48 && TMPDIR=$(mktemp -d) XDG_DATA_HOME=$(mktemp -d) xvfb-run -a mono "$runner" MSSQLTool.Tests.dll -noshadow -parallel none "$@") | tee "$log"
 status=${PIPESTATUS[0]}
 set -e
 summary=$(grep -E "Total: [0-9]+" "$log" | tail -1)
