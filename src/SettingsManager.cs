@@ -208,7 +208,7 @@ namespace MSSQLTool
             public bool enableColumnPicker = true;
             public bool preferRecentlyUsed = true;
             public bool trustServerCertificate = true;
-            public bool resultsPanelAutoShow;
+            public bool resultsPanelAutoShow = true;
             public bool testMode;
             public bool detailedCompletionLog;
             public bool completionFocusLog;
