@@ -77,8 +77,6 @@ namespace MSSQLTool.Editor.Vs2022
             // run on this dispatcher.
             dispatcher = Dispatcher.CurrentDispatcher;
 
-            RelatedHighlightActivation.Register();
-
             debounce = new DispatcherTimer(DispatcherPriority.Background, dispatcher)
             {
                 Interval = TimeSpan.FromMilliseconds(DebounceMilliseconds)
@@ -172,6 +170,8 @@ namespace MSSQLTool.Editor.Vs2022
             }
 
             view = found;
+            // Counted per attached view, so a buffer that never shows in a view does not count.
+            RelatedHighlightActivation.Register();
             // The palette is invalidated and the colour reapplied here because the format map can
             // only be fetched once a view exists.
             attachAttempts = 0;
@@ -665,6 +665,7 @@ namespace MSSQLTool.Editor.Vs2022
             view.Caret.PositionChanged -= OnCaretPositionChanged;
             view.Closed -= OnViewClosed;
             view = null;
+            RelatedHighlightActivation.Unregister();
 
             debounce.Stop();
             attach.Stop();
@@ -722,7 +723,6 @@ namespace MSSQLTool.Editor.Vs2022
 
             formatMap = null;
 
-            RelatedHighlightActivation.Unregister();
             debounce.Stop();
             debounce.Tick -= OnDebounceTick;
             attach.Stop();
@@ -734,6 +734,7 @@ namespace MSSQLTool.Editor.Vs2022
                 view.Caret.PositionChanged -= OnCaretPositionChanged;
                 view.Closed -= OnViewClosed;
                 view = null;
+                RelatedHighlightActivation.Unregister();
             }
 
             CancelPendingAnalysis();
