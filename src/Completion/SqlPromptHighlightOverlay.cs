@@ -168,7 +168,7 @@ namespace MSSQLTool.Completion
             try
             {
                 if (host == null
-                    || !host.TryGetViewport(out logicalLeft, out logicalTop, out lineHeight))
+                    || !host.TryGetViewport(out logicalTop, out _, out lineHeight))
                 {
                     // This falls back to native scroll info and line height. Failures leave zeros,
                     // which still give a usable signature.
