@@ -34,11 +34,12 @@ namespace MSSQLTool
             4162, 4166, 4167
         };
 
-        // Sections found in the SQL editor menu; requiring a couple avoids mistaking some
-        // other menu on these views for the SQL one.
+        // Sections found in the SQL editor menu, in the Chinese and the English shell; requiring
+        // a couple avoids mistaking some other menu on these views for the SQL one.
         private static readonly string[] SqlMarkers =
             {
-                "查询选项", "显示估计的执行计划", "IntelliSense", "包括实际执行计划"
+                "查询选项", "显示估计的执行计划", "IntelliSense", "包括实际执行计划",
+                "Query Options", "Display Estimated Execution Plan", "Include Actual Execution Plan"
             };
 
         public void TextViewCreated(IWpfTextView textView)
@@ -162,7 +163,7 @@ namespace MSSQLTool
             for (var i = 0; i < CommandIds.Length; i++)
             {
                 var commandId = CommandIds[i];
-                var item = new MenuItem { Header = Captions[i] };
+                var item = new MenuItem { Header = ShellLocalization.TranslateCommandCaption(Captions[i]) };
                 // The lambda captures the per-iteration copy in commandId rather than i, so each
                 // item invokes its own command.
                 item.Click += (_, __) => Invoke(commandId);
@@ -179,8 +180,9 @@ namespace MSSQLTool
             {
                 var header = HeaderText(item);
                 // The menu counts as already extended when any item's header exactly matches the
-                // second caption. A host item with that same header would also suppress appending.
-                if (!string.IsNullOrEmpty(header) && string.Equals(header, Captions[1], StringComparison.Ordinal))
+                // second caption as shown. A host item with that same header would also suppress
+                // appending.
+                if (!string.IsNullOrEmpty(header) && string.Equals(header, ShellLocalization.TranslateCommandCaption(Captions[1]), StringComparison.Ordinal))
                 {
                     return true;
                 }

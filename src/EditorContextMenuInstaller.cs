@@ -298,6 +298,9 @@ namespace MSSQLTool
         {
             try
             {
+                // The caption as ShellLocalization shows it in the current language, so the
+                // check below also finds the items it has translated.
+                caption = ShellLocalization.TranslateCommandCaption(caption);
                 // Skips commands whose caption is already present. This keeps repeated Install and
                 // Reinforce passes from adding duplicates.
                 if (ContainsCaption(bar, caption))
@@ -306,7 +309,7 @@ namespace MSSQLTool
                 }
 
                 // Appends at the end of the bar (position = current count). The caption is then
-                // overwritten with the Chinese source text.
+                // overwritten with that text.
                 proffer.AddCommandBarControl(canonicalName, bar, (uint)bar.Controls.Count, 24u, out var commandBarControl);
                 if (commandBarControl is CommandBarControl control && !string.IsNullOrEmpty(caption))
                 {
