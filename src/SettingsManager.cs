@@ -63,9 +63,12 @@ namespace MSSQLTool
             return Load().logging;
         }
 
+        /// <summary>Open editors repaint their highlights in the saved colours at once.</summary>
         public static bool SaveColorSettings(ColorSettingsData settings)
         {
-            return settings != null && Save(document => document.colors = settings);
+            if (settings == null || !Save(document => document.colors = settings)) return false;
+            ColorSettingsRuntime.NotifyChanged();
+            return true;
         }
 
         public static bool SaveEditorBackgroundSettings(EditorBackgroundSettings settings)
