@@ -55,6 +55,8 @@ namespace MSSQLTool
             // Results grids appear with each executed query; the next tick hosts the explorer and hooks them.
             resultsTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             resultsTimer.Tick += (_, __) => HookResults();
+            // The same tick lays the overlay windows over a SQL view that cannot take MEF decorations.
+            resultsTimer.Tick += (_, __) => Rendering.EditorOverlays.Track();
             resultsTimer.Start();
         }
 
@@ -128,6 +130,7 @@ namespace MSSQLTool
                 QueryTextCaptureService.Shutdown();
                 QueryTabSessionService.Shutdown();
                 resultsTimer?.Stop();
+                Rendering.EditorOverlays.Shutdown();
                 LogManager.Shutdown();
             }
 
