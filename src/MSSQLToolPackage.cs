@@ -73,9 +73,13 @@ namespace MSSQLTool
                 _logger?.Debug(ex, "Could not follow query execution.");
             }
             await SettingsWindowCommand.InitializeAsync(this);
+            await RenameSymbolCommand.InitializeAsync(this);
+            await QualifyObjectNamesCommand.InitializeAsync(this);
             // Results grids appear with each executed query; the next tick hosts the explorer and hooks them.
             resultsTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             resultsTimer.Tick += (_, __) => HookResults();
+            // The same tick lays the overlay windows over a SQL view that cannot take MEF decorations.
+            resultsTimer.Tick += (_, __) => Rendering.EditorOverlays.Track();
             resultsTimer.Start();
         }
 
@@ -170,6 +174,7 @@ namespace MSSQLTool
                 QueryTabSessionService.Shutdown();
                 resultsTimer?.Stop();
                 if (queryExecuteEvents != null) queryExecuteEvents.BeforeExecute -= OnQueryExecute;
+                Rendering.EditorOverlays.Shutdown();
                 LogManager.Shutdown();
             }
 

@@ -192,11 +192,10 @@ namespace MSSQLTool
             {
                 string normalized = ColorSettingsCatalog.NormalizeColor(color.Text);
                 color.Text = savedText = normalized;
-                bool saved = Update(SettingsManager.GetColorSettings,
+                // The save tells open editors and the completion popup to re-read their colours.
+                Update(SettingsManager.GetColorSettings,
                     data => data.entries[definition.Id] = new SettingsManager.ColorSettingEntry { enabled = enabled.IsChecked == true, color = normalized },
                     SettingsManager.SaveColorSettings);
-                // Open editors and the completion popup re-read their colours on this event.
-                if (saved) ColorSettingsRuntime.NotifyChanged();
                 showEffective();
             };
             enabled.Checked += (_, __) => save();
