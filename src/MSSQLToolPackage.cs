@@ -61,6 +61,9 @@ namespace MSSQLTool
             await AnalysisResultsCommand.InitializeAsync(this);
             await FixAtCaretCommand.InitializeAsync(this);
             await CompletionDebugWindow.InitializeAsync(this);
+            await SettingsWindowCommand.InitializeAsync(this);
+            await RenameSymbolCommand.InitializeAsync(this);
+            await QualifyObjectNamesCommand.InitializeAsync(this);
             try
             {
                 // A batch that changes the schema makes the connection's metadata stale.
@@ -72,9 +75,6 @@ namespace MSSQLTool
             {
                 _logger?.Debug(ex, "Could not follow query execution.");
             }
-            await SettingsWindowCommand.InitializeAsync(this);
-            await RenameSymbolCommand.InitializeAsync(this);
-            await QualifyObjectNamesCommand.InitializeAsync(this);
             // Results grids appear with each executed query; the next tick hosts the explorer and hooks them.
             resultsTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             resultsTimer.Tick += (_, __) => HookResults();
