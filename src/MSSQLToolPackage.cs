@@ -62,8 +62,7 @@ namespace MSSQLTool
             await FixAtCaretCommand.InitializeAsync(this);
             await CompletionDebugWindow.InitializeAsync(this);
             await SettingsWindowCommand.InitializeAsync(this);
-            await RenameSymbolCommand.InitializeAsync(this);
-            await QualifyObjectNamesCommand.InitializeAsync(this);
+            await RefactoringCommands.InitializeAsync(this);
             try
             {
                 // A batch that changes the schema makes the connection's metadata stale.

@@ -10,13 +10,14 @@ using MSSQLTool.Results;
 namespace MSSQLTool.Rendering
 {
     /// <summary>
-    /// Puts a schema before the unqualified table names of the active editor (the editor context
-    /// menu's Qualify object names).
+    /// The editor context menu's Rename (4166: the table, column, alias or variable at the caret)
+    /// and Qualify object names (4167: a schema before the unqualified table names).
     /// </summary>
-    internal static class QualifyObjectNamesCommand
+    internal static class RefactoringCommands
     {
         public static readonly Guid CommandSet = new Guid("45457e02-6dec-4a4d-ab22-c9ee126d23c5");
-        public const int CommandId = 4167;
+        public const int RenameCommandId = 4166;
+        public const int QualifyCommandId = 4167;
 
         public static async Task InitializeAsync(AsyncPackage package)
         {
@@ -25,14 +26,17 @@ namespace MSSQLTool.Rendering
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(package.DisposalToken);
             var service = await package.GetServiceAsync(typeof(IMenuCommandService)) as IMenuCommandService;
             if (service == null) return;
-            service.AddCommand(new MenuCommand((_, __) => Execute(), new CommandID(CommandSet, CommandId)));
+            service.AddCommand(new MenuCommand((_, __) => Execute("Rename", (host, lines) => EditorRefactoring.Rename(host, lines, name => TextPromptWindow.Ask(
+                Application.Current?.MainWindow, LocalizationManager.T("Rename"), LocalizationManager.T("New name:"), name))), new CommandID(CommandSet, RenameCommandId)));
+            service.AddCommand(new MenuCommand((_, __) => Execute("Qualify object names", (host, lines) => EditorRefactoring.Qualify(host, lines, schema => TextPromptWindow.Ask(
+                Application.Current?.MainWindow, LocalizationManager.T("Qualify object names"), LocalizationManager.T("Schema to add:"), schema))), new CommandID(CommandSet, QualifyCommandId)));
         }
 
         /// <summary>
-        /// Asks for the schema and qualifies through EditorRefactoring; failures are reported
+        /// Runs one refactoring on the active editor and shows its status; failures are reported
         /// rather than thrown into the shell.
         /// </summary>
-        private static void Execute()
+        private static void Execute(string feature, Func<IEditorHost, IVsTextLines, string> refactor)
         {
             ThreadHelper.ThrowIfNotOnUIThread();
             try
@@ -42,14 +46,13 @@ namespace MSSQLTool.Rendering
                     if (host == null) return;
                     IVsTextLines lines = null;
                     ActiveEditorLocator.GetActiveView(false)?.GetBuffer(out lines);
-                    string status = EditorRefactoring.Qualify(host, lines, schema => TextPromptWindow.Ask(
-                        Application.Current?.MainWindow, LocalizationManager.T("Qualify object names"), LocalizationManager.T("Schema to add:"), schema));
+                    string status = refactor(host, lines);
                     if (status != null) EditorRefactoring.ShowStatus(status);
                 }
             }
             catch (Exception ex)
             {
-                FeatureDiagnostics.Report("Qualify object names", "Qualifying object names failed", ex);
+                FeatureDiagnostics.Report(feature, feature + " failed", ex);
             }
         }
     }
