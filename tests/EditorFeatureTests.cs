@@ -124,7 +124,7 @@ namespace MSSQLTool.Tests
         [Fact]
         public void SavedColoursAreReadAndAnnounced()
         {
-            using (new DataFolder())
+            using (var data = new DataFolder())
             {
                 int changes = 0;
                 EventHandler counter = (_, __) => changes++;
@@ -137,11 +137,23 @@ namespace MSSQLTool.Tests
                     settings.entries[ColorSettingsCatalog.CompletionTableId] = new SettingsManager.ColorSettingEntry { enabled = true, color = "not a colour" };
                     Assert.True(SettingsManager.SaveColorSettings(settings));
                     Assert.Equal(1, changes);
+                    // A subscriber that throws is logged, and the others still hear of the change.
+                    EventHandler failing = (_, __) => { throw new InvalidOperationException(); };
+                    ColorSettingsRuntime.Changed += failing;
+                    ColorSettingsRuntime.NotifyChanged();
+                    ColorSettingsRuntime.Changed -= failing;
+                    Assert.Equal(2, changes);
                 }
                 finally
                 {
                     ColorSettingsRuntime.Changed -= counter;
                 }
+
+                // Read back from the file, with the id in any case.
+                AppPaths.Root = Path.Combine(data.Path, "elsewhere");
+                SettingsManager.GetColorSettings();
+                AppPaths.Root = data.Path;
+                Assert.Equal("#FF0000", ColorSettingsRuntime.EffectiveColorHex("EDITOR.BRACEMATCH"));
 
                 Assert.False(ColorSettingsRuntime.IsEnabled("EDITOR.relatedHighlight"));
                 Assert.True(ColorSettingsRuntime.IsEnabled("no.such.id"));

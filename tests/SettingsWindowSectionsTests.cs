@@ -47,38 +47,6 @@ namespace MSSQLTool.Tests
         }
 
         [Fact]
-        public void SavedColourIsWhatTheRuntimeHandsOutAndSubscribersHearOfIt()
-        {
-            using (var data = new DataFolder())
-            {
-                SettingsManager.ColorSettingsData colors = SettingsManager.GetColorSettings();
-                colors.entries[ColorSettingsCatalog.CompletionTableId] = new SettingsManager.ColorSettingEntry { color = ColorSettingsCatalog.NormalizeColor("red") };
-                colors.entries[ColorSettingsCatalog.CompletionViewId] = new SettingsManager.ColorSettingEntry { enabled = false, color = "#123456" };
-                colors.entries[ColorSettingsCatalog.CompletionColumnId] = new SettingsManager.ColorSettingEntry { color = "not a colour" };
-                Assert.True(SettingsManager.SaveColorSettings(colors));
-                Reread(data);
-
-                Assert.Equal("#FF0000", ColorSettingsRuntime.EffectiveColorHex("COMPLETION.TABLE"));
-                // Unticked and unreadable colours give the catalog default; popup surfaces have none.
-                Assert.Equal("#259173", ColorSettingsRuntime.EffectiveColorHex(ColorSettingsCatalog.CompletionViewId));
-                Assert.Equal("#3C8241", ColorSettingsRuntime.EffectiveColorHex(ColorSettingsCatalog.CompletionColumnId));
-                Assert.Equal(string.Empty, ColorSettingsRuntime.EffectiveColorHex(ColorSettingsCatalog.CompletionBackgroundId));
-                Assert.False(ColorSettingsRuntime.IsEnabled(ColorSettingsCatalog.CompletionViewId));
-
-                int heard = 0;
-                EventHandler failing = (_, __) => { throw new InvalidOperationException(); };
-                EventHandler counting = (_, __) => heard++;
-                ColorSettingsRuntime.Changed += counting;
-                ColorSettingsRuntime.NotifyChanged();
-                ColorSettingsRuntime.Changed += failing;
-                ColorSettingsRuntime.NotifyChanged();
-                ColorSettingsRuntime.Changed -= counting;
-                ColorSettingsRuntime.Changed -= failing;
-                Assert.Equal(2, heard);
-            }
-        }
-
-        [Fact]
         public void BackgroundTransparencyIsSavedAsClampedOpacity()
         {
             using (var data = new DataFolder())

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.VisualStudio.Shell;
-using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;
 using MSSQLTool.Editor;
 using MSSQLTool.Model;
@@ -82,20 +80,6 @@ namespace MSSQLTool.Rendering
                 }
                 transaction.Complete();
                 return true;
-            }
-        }
-
-        internal static void ShowStatus(string message)
-        {
-            ThreadHelper.ThrowIfNotOnUIThread();
-            try
-            {
-                // The status bar is optional; without it the message is dropped.
-                var statusbar = ServiceProvider.GlobalProvider?.GetService(typeof(SVsStatusbar)) as IVsStatusbar;
-                statusbar?.SetText(message ?? string.Empty);
-            }
-            catch (Exception)
-            {
             }
         }
     }

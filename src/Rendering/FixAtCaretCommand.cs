@@ -78,7 +78,7 @@ namespace MSSQLTool.Rendering
             }
         }
 
-        private static void ShowStatus(string message)
+        internal static void ShowStatus(string message)
         {
             ThreadHelper.ThrowIfNotOnUIThread();
             try

@@ -47,7 +47,7 @@ namespace MSSQLTool.Rendering
                     IVsTextLines lines = null;
                     ActiveEditorLocator.GetActiveView(false)?.GetBuffer(out lines);
                     string status = refactor(host, lines);
-                    if (status != null) EditorRefactoring.ShowStatus(status);
+                    if (status != null) FixAtCaretCommand.ShowStatus(status);
                 }
             }
             catch (Exception ex)
