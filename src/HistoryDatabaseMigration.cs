@@ -5,7 +5,8 @@ namespace MSSQLTool
 {
     /// <summary>
     /// Renames the history database files once per process: the old "query-history.db" becomes
-    /// "execution-history.db", then "query-text-history.db" becomes "query-history.db".
+    /// "execution-history.db", then "query-text-history.db" becomes "query-history.db". The first move
+    /// happens only in that old layout, when query-text-history.db is there to take the name.
     /// A file is only moved when its target does not exist yet.
     /// </summary>
     internal static class HistoryDatabaseMigration
@@ -36,7 +37,8 @@ namespace MSSQLTool
 
                     // Order matters: the old query-history.db must be moved away first, or the
                     // second move would find its target taken and be skipped.
-                    MoveIfMissing(Path.Combine(folder, "query-history.db"), Path.Combine(folder, "execution-history.db"));
+                    if (File.Exists(Path.Combine(folder, "query-text-history.db")))
+                        MoveIfMissing(Path.Combine(folder, "query-history.db"), Path.Combine(folder, "execution-history.db"));
                     MoveIfMissing(Path.Combine(folder, "query-text-history.db"), Path.Combine(folder, "query-history.db"));
                 }
                 catch (Exception ex)

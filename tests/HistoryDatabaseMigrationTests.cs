@@ -33,6 +33,25 @@ namespace MSSQLTool.Tests
         }
 
         [Fact]
+        public void AStartAfterACaptureKeepsTheHistory()
+        {
+            using (var data = new DataFolder())
+            {
+                QueryTextHistoryStore.ResetForDataFolderChange();
+                bool inserted;
+                string error;
+                Assert.True(QueryTextHistoryStore.TryInsert(new QueryTextHistoryEntry { QueryText = "select 1", GroupKey = "tab:a" }, out inserted, out error), error);
+
+                Rearm();
+                HistoryDatabaseMigration.EnsureMigrated();
+                QueryTextHistoryStore.ResetForDataFolderChange();
+
+                Assert.Equal(1, QueryTextHistoryStore.Count(out error));
+                Assert.False(File.Exists(Path.Combine(AppPaths.QueryHistoryFolder, "execution-history.db")));
+            }
+        }
+
+        [Fact]
         public void ExistingTargetsAreLeftAlone()
         {
             using (var data = new DataFolder())
