@@ -183,11 +183,13 @@ namespace MSSQLTool
                 throw Failure(db, rc);
             }
 
+            /// <summary>Runs the statement to its end and resets it, so it can be bound and run again.</summary>
             public void StepToCompletion()
             {
                 while (Step())
                 {
                 }
+                raw.sqlite3_reset(statement);
             }
 
             /// <summary>The column as text (integers included), or null for NULL.</summary>

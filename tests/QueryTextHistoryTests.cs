@@ -180,6 +180,27 @@ namespace MSSQLTool.Tests
         }
 
         [Fact]
+        public void FileAtVersionOneWithKeysOfAnotherRuleIsRegrouped()
+        {
+            using (Fresh())
+            {
+                CreateDatabase(QueryTextHistoryStore.DatabasePath,
+                    @"CREATE TABLE QueryTextHistory (Id INTEGER PRIMARY KEY AUTOINCREMENT, ContentHash TEXT NOT NULL,
+                      CapturedAt TEXT NOT NULL, LastSeenAt TEXT NOT NULL, Title TEXT NOT NULL DEFAULT '', FilePath TEXT NOT NULL DEFAULT '',
+                      ServerName TEXT NOT NULL DEFAULT '', DatabaseName TEXT NOT NULL DEFAULT '', Source TEXT NOT NULL DEFAULT 'MSSQLTool',
+                      QueryText TEXT NOT NULL DEFAULT '', CaptureCount INTEGER NOT NULL DEFAULT 1, GroupKey TEXT NOT NULL DEFAULT '');",
+                    "INSERT INTO QueryTextHistory (ContentHash, CapturedAt, LastSeenAt, Title, QueryText, GroupKey) VALUES ('" + QueryTextHistoryStore.ComputeHash("select 1") + "', '2024-01-01 10:00:00', '2024-01-01 10:00:00', 'A', 'select 1', 'old:1');",
+                    "INSERT INTO QueryTextHistory (ContentHash, CapturedAt, LastSeenAt, Title, QueryText, GroupKey) VALUES ('" + QueryTextHistoryStore.ComputeHash("select 2") + "', '2024-01-02 10:00:00', '2024-01-02 10:00:00', 'B', 'select 2', 'old:2');",
+                    "PRAGMA user_version = 1;");
+
+                Assert.Equal(new[] { "select 1" }, Versions("tab:a||").Select(v => v.QueryText));
+                Assert.Equal(new[] { "select 2" }, Versions("tab:b||").Select(v => v.QueryText));
+                Assert.True(Insert("select 3", "A"));
+                Assert.False(Insert("select 2", "B"));
+            }
+        }
+
+        [Fact]
         public void ImportReadsSqlPromptSchemaByColumnNames()
         {
             using (var data = Fresh())
