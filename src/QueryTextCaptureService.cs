@@ -46,6 +46,10 @@ internal static class QueryTextCaptureService
     private static DTE dte;
     private static System.Windows.Threading.DispatcherTimer timer;
 
+    // Kept so they are not collected: a collected events object no longer raises its events.
+    private static DocumentEvents documentEvents;
+    private static WindowEvents windowEvents;
+
     /// <summary>
     /// The tab most recently captured with its temporary file, used to carry
     /// the tab's accumulated history onto its file when it is saved.
@@ -63,8 +67,10 @@ internal static class QueryTextCaptureService
         dte = dteInstance;
         try
         {
-            dte.Events.DocumentEvents.DocumentSaved += OnDocumentSaved;
-            dte.Events.WindowEvents.WindowClosing += OnWindowClosing;
+            documentEvents = dte.Events.DocumentEvents;
+            documentEvents.DocumentSaved += OnDocumentSaved;
+            windowEvents = dte.Events.WindowEvents;
+            windowEvents.WindowClosing += OnWindowClosing;
         }
         catch (Exception ex)
         {
@@ -103,12 +109,17 @@ internal static class QueryTextCaptureService
                 timer.Stop();
                 timer = null;
             }
-            if (dte != null)
+            if (documentEvents != null)
             {
-                dte.Events.DocumentEvents.DocumentSaved -= OnDocumentSaved;
-                dte.Events.WindowEvents.WindowClosing -= OnWindowClosing;
-                dte = null;
+                documentEvents.DocumentSaved -= OnDocumentSaved;
+                documentEvents = null;
             }
+            if (windowEvents != null)
+            {
+                windowEvents.WindowClosing -= OnWindowClosing;
+                windowEvents = null;
+            }
+            dte = null;
         }
         catch (Exception ex)
         {
