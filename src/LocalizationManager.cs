@@ -13,19 +13,34 @@ namespace MSSQLTool
     {
         private const string Chinese = "zh-CN";
 
-        /// <summary>The shell's UI culture name; every Chinese culture maps to the one Chinese table.</summary>
+        /// <summary>
+        /// The name of the tables' language for the shell's UI culture: zh-TW for traditional Chinese,
+        /// zh-CN for other Chinese, ja-JP, ko-KR, de-DE, fr-FR or es-ES by language, else the culture name.
+        /// </summary>
         public static string CurrentLanguage
         {
             get
             {
                 CultureInfo culture = CultureInfo.CurrentUICulture;
-                return culture.TwoLetterISOLanguageName == "zh" ? Chinese : culture.Name;
+                switch (culture.TwoLetterISOLanguageName)
+                {
+                    case "zh":
+                        return culture.Name == "zh-TW" || culture.Name == "zh-HK" || culture.Name == "zh-MO"
+                            || culture.Name.StartsWith("zh-Hant", StringComparison.OrdinalIgnoreCase) ? "zh-TW" : Chinese;
+                    case "ja": return "ja-JP";
+                    case "ko": return "ko-KR";
+                    case "de": return "de-DE";
+                    case "fr": return "fr-FR";
+                    case "es": return "es-ES";
+                    default: return culture.Name;
+                }
             }
         }
 
+        /// <summary>True for both Chinese tables, simplified and traditional.</summary>
         public static bool IsChinese
         {
-            get { return CurrentLanguage == Chinese; }
+            get { return CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "zh"; }
         }
 
         public static string T(string englishText)

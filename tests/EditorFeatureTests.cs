@@ -183,7 +183,7 @@ namespace MSSQLTool.Tests
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo("ja-JP");
                 Assert.Equal("名前の変更", ShellLocalization.TranslateCommandCaption("Rename"));
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo("zh-TW");
-                Assert.Equal("重命名", ShellLocalization.TranslateCommandCaption("Rename"));
+                Assert.Equal("重新命名", ShellLocalization.TranslateCommandCaption("Rename"));
                 // A language without a column falls back to English.
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo("pt-BR");
                 Assert.Equal("Fix Problem at Caret", ShellLocalization.TranslateCommandCaption("修复光标处的问题"));

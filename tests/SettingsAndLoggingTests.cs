@@ -81,7 +81,12 @@ namespace MSSQLTool.Tests
                 Assert.Equal("3 件中 2 件を選択", LocalizationManager.Format("{0} of {1} selected", 2, 3));
                 Assert.False(LocalizationManager.IsChinese);
 
-                Thread.CurrentThread.CurrentUICulture = new CultureInfo("zh-TW");
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo("de-AT");
+                Assert.Equal("Aktualisieren", LocalizationManager.T("Refresh"));
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo("zh-HK");
+                Assert.Equal("zh-TW", LocalizationManager.CurrentLanguage);
+                Assert.True(LocalizationManager.IsChinese);
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo("zh-SG");
                 Assert.Equal("zh-CN", LocalizationManager.CurrentLanguage);
                 Assert.True(LocalizationManager.IsChinese);
 
