@@ -744,7 +744,7 @@ namespace MSSQLTool
 
         /// <summary>
         /// Skips this method's frame plus logger and forwarder frames, and looks at no more than 16
-        /// frames. The first remaining declaring type decides the module. It falls back to General
+        /// frames. The first remaining outermost declaring type decides the module. It falls back to General
         /// when nothing qualifies.
         /// </summary>
         internal static LogModule ClassifyCaller()
@@ -755,6 +755,9 @@ namespace MSSQLTool
                 for (int i = 0; i < stack.FrameCount && i < 16; i++)
                 {
                     Type type = stack.GetFrame(i)?.GetMethod()?.DeclaringType;
+                    // Async state machines and lambda closures are nested types: the outermost
+                    // declaring type stands for them.
+                    while (type?.DeclaringType != null) type = type.DeclaringType;
                     if (type == null || type == typeof(ModuleLogger)
                         || type == typeof(LogModuleCatalog) || IsForwarder(type))
                         continue;

@@ -1,7 +1,9 @@
+using System;
 using System.Globalization;
 using System.IO;
 using System.Threading;
 using MSSQLTool.Analysis;
+using MSSQLTool.Completion;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
@@ -112,6 +114,11 @@ namespace MSSQLTool.Tests
                 ModuleLogSettings.Apply(new SettingsManager.LoggingSettings { logCompletion = false });
                 logger.For(LogModule.Completion).Info("completion");
                 logger.For(LogModule.Highlight).Info("highlight");
+                // A line from an async method of the metadata cache follows the cache's switch.
+                ModuleLogSettings.Apply(new SettingsManager.LoggingSettings { logMetadataCache = false });
+                MSSQLToolPackage._logger = logger;
+                var connection = new ScriptFactoryAccess.ConnectionInfo { FullConnectionString = "no such keyword=1" };
+                Assert.NotNull(SqlMetadataCache.GetAsync(connection, CancellationToken.None, TimeSpan.FromSeconds(30)).Result.ErrorMessage);
                 ModuleLogSettings.Apply(null);
                 logger.For(LogModule.Completion).Info("completion again");
 
@@ -119,6 +126,7 @@ namespace MSSQLTool.Tests
             }
             finally
             {
+                MSSQLToolPackage._logger = null;
                 ModuleLogSettings.ApplyMask(ModuleLogSettings.AllModulesMask);
             }
         }
