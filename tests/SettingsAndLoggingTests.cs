@@ -1,7 +1,9 @@
+using System;
 using System.Globalization;
 using System.IO;
 using System.Threading;
 using MSSQLTool.Analysis;
+using MSSQLTool.Completion;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
@@ -81,7 +83,12 @@ namespace MSSQLTool.Tests
                 Assert.Equal("3 件中 2 件を選択", LocalizationManager.Format("{0} of {1} selected", 2, 3));
                 Assert.False(LocalizationManager.IsChinese);
 
-                Thread.CurrentThread.CurrentUICulture = new CultureInfo("zh-TW");
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo("de-AT");
+                Assert.Equal("Aktualisieren", LocalizationManager.T("Refresh"));
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo("zh-HK");
+                Assert.Equal("zh-TW", LocalizationManager.CurrentLanguage);
+                Assert.True(LocalizationManager.IsChinese);
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo("zh-SG");
                 Assert.Equal("zh-CN", LocalizationManager.CurrentLanguage);
                 Assert.True(LocalizationManager.IsChinese);
 
@@ -107,6 +114,11 @@ namespace MSSQLTool.Tests
                 ModuleLogSettings.Apply(new SettingsManager.LoggingSettings { logCompletion = false });
                 logger.For(LogModule.Completion).Info("completion");
                 logger.For(LogModule.Highlight).Info("highlight");
+                // A line from an async method of the metadata cache follows the cache's switch.
+                ModuleLogSettings.Apply(new SettingsManager.LoggingSettings { logMetadataCache = false });
+                MSSQLToolPackage._logger = logger;
+                var connection = new ScriptFactoryAccess.ConnectionInfo { FullConnectionString = "no such keyword=1" };
+                Assert.NotNull(SqlMetadataCache.GetAsync(connection, CancellationToken.None, TimeSpan.FromSeconds(30)).Result.ErrorMessage);
                 ModuleLogSettings.Apply(null);
                 logger.For(LogModule.Completion).Info("completion again");
 
@@ -114,6 +126,7 @@ namespace MSSQLTool.Tests
             }
             finally
             {
+                MSSQLToolPackage._logger = null;
                 ModuleLogSettings.ApplyMask(ModuleLogSettings.AllModulesMask);
             }
         }
