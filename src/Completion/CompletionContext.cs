@@ -103,6 +103,9 @@ namespace MSSQLTool.Completion
         /// <summary>Zero-based argument of the innermost open function call, or -1.</summary>
         public int ArgumentIndex { get; set; } = -1;
 
+        /// <summary>The name (its last part) of that function call, or null.</summary>
+        public string FunctionName { get; set; }
+
         /// <summary>The snippet shortcut the prefix spells exactly, or null.</summary>
         public string ExactSnippetPrefix { get; set; }
 

@@ -43,53 +43,11 @@ namespace MSSQLTool.Completion
             if (!TryReadDocument(view, out text, out line, out column,
                                  out lastLine, out lastColumn))
                 return null;
-            int caret = OffsetOf(text, line, column);
-            SqlStatementWindow window = SqlStatementWindow.Find(text, caret);
             var connection = ScriptFactoryAccess.GetCurrentConnectionInfo(false, true);
-            string scope = connection == null ? string.Empty :
-                connection.ServerName + "|" + connection.Database;
-            // Used when no cached snapshot reports a positive compatibility level.
-            int compatibility = 170;
-            MetadataSnapshot cached;
-            if (connection != null && SqlMetadataCache.TryGetCached(connection, out cached)
-                && cached.CompatibilityLevel > 0)
-                compatibility = cached.CompatibilityLevel;
             var watch = Stopwatch.StartNew();
-            CompletionContext context = await Task.Run(() =>
-            {
-                // Local objects are gathered only from text before the statement window, clamped
-                // to the text length.
-                var locals = SqlCompletionAnalyzer.CollectSessionLocalObjects(
-                    text.Substring(0, Math.Min(window.Start, text.Length)), 0, null, -1);
-                // Variables are collected only when the batch starts before the window. Otherwise
-                // the substring would be empty or have a negative length.
-                var variables = window.BatchStart < window.Start
-                    ? SqlCompletionAnalyzer.CollectDeclaredVariables(
-                        text.Substring(window.BatchStart, window.Start - window.BatchStart))
-                    : new List<DeclaredVariableInfo>();
-                var result = SqlCompletionAnalyzer.Analyze(
-                    window.BeforeCaret, window.CaretColumn, window.AfterCaret,
-                    locals, compatibility, variables, null);
-                if (result != null)
-                {
-                    // Stamped inside the worker so the report carries the caret and scope that
-                    // were actually analysed.
-                    result.IsExplicitRequest = true; result.MetadataScope = scope;
-                    result.CaretLine = line; result.CaretColumn = column;
-                }
-                return result;
-            }, token).ConfigureAwait(false);
-
-            MetadataSnapshot metadata = null;
-            try
-            {
-                if (connection != null)
-                    metadata = await SqlMetadataCache.GetAsync(connection, token,
-                        TimeSpan.FromSeconds(5)).ConfigureAwait(false);
-            }
-            catch (OperationCanceledException) { throw; }
-            catch (Exception) { /* evidence can be captured with empty metadata */ }
-            if (metadata == null) metadata = MetadataSnapshot.Empty;
+            CompletionContext context = await Task.Run(
+                () => Analyze(text, line, column, connection, true), token).ConfigureAwait(false);
+            MetadataSnapshot metadata = await GetMetadataAsync(connection, token).ConfigureAwait(false);
             // This includes the metadata wait, so it can take up to the five-second timeout beyond
             // the analysis.
             long analysisMs = watch.ElapsedMilliseconds;
@@ -118,6 +76,65 @@ namespace MSSQLTool.Completion
                 TryGetVersion(view),
                 connection == null ? string.Empty : connection.DisplayName,
                 true);
+        }
+        /// <summary>
+        /// The caret's context, as the capture and the completion popup work it out: the
+        /// statement around the caret, the objects the script creates before it and the variables
+        /// its batch declares before it, analysed at the compatibility level of the connection's
+        /// cached snapshot and stamped with the caret and the connection's scope.
+        /// </summary>
+        internal static CompletionContext Analyze(string text, int line, int column,
+            ScriptFactoryAccess.ConnectionInfo connection, bool explicitRequest)
+        {
+            int caret = OffsetOf(text, line, column);
+            SqlStatementWindow window = SqlStatementWindow.Find(text, caret);
+            string scope = connection == null ? string.Empty :
+                connection.ServerName + "|" + connection.Database;
+            // Used when no cached snapshot reports a positive compatibility level.
+            int compatibility = 170;
+            MetadataSnapshot cached;
+            if (connection != null && SqlMetadataCache.TryGetCached(connection, out cached)
+                && cached.CompatibilityLevel > 0)
+                compatibility = cached.CompatibilityLevel;
+            // Local objects are gathered only from text before the statement window, clamped
+            // to the text length.
+            var locals = SqlCompletionAnalyzer.CollectSessionLocalObjects(
+                text.Substring(0, Math.Min(window.Start, text.Length)), 0, null, -1);
+            // Variables are collected only when the batch starts before the window. Otherwise
+            // the substring would be empty or have a negative length.
+            var variables = window.BatchStart < window.Start
+                ? SqlCompletionAnalyzer.CollectDeclaredVariables(
+                    text.Substring(window.BatchStart, window.Start - window.BatchStart))
+                : new List<DeclaredVariableInfo>();
+            var result = SqlCompletionAnalyzer.Analyze(
+                window.BeforeCaret, window.CaretColumn, window.AfterCaret,
+                locals, compatibility, variables, null);
+            if (result != null)
+            {
+                // Stamped here so the report carries the caret and scope that were actually
+                // analysed.
+                result.IsExplicitRequest = explicitRequest; result.MetadataScope = scope;
+                result.CaretLine = line; result.CaretColumn = column;
+            }
+            return result;
+        }
+        /// <summary>
+        /// The connection's snapshot, waiting up to five seconds for a load; MetadataSnapshot.Empty
+        /// without a connection or snapshot. Cancellation propagates, any other failure gives Empty.
+        /// </summary>
+        internal static async Task<MetadataSnapshot> GetMetadataAsync(
+            ScriptFactoryAccess.ConnectionInfo connection, CancellationToken token)
+        {
+            MetadataSnapshot metadata = null;
+            try
+            {
+                if (connection != null)
+                    metadata = await SqlMetadataCache.GetAsync(connection, token,
+                        TimeSpan.FromSeconds(5)).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) { throw; }
+            catch (Exception) { /* evidence can be captured with empty metadata */ }
+            return metadata ?? MetadataSnapshot.Empty;
         }
         /// <summary>
         /// Returns -1 when no snapshot is available or reading it throws.

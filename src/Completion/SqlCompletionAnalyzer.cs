@@ -222,6 +222,7 @@ namespace MSSQLTool.Completion
                     else if (depth == 0 && head[i].Text == ",") argument++;
                 }
                 context.ArgumentIndex = argument;
+                context.FunctionName = callee.Text;
             }
 
             bool inCast = callee != null && CastWords.Contains(callee.Text);
