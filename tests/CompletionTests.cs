@@ -1,7 +1,9 @@
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using MSSQLTool.Completion;
+using MSSQLTool.Editor;
 using Xunit;
 
 namespace MSSQLTool.Tests
@@ -205,7 +207,8 @@ namespace MSSQLTool.Tests
             Assert.Equal(2, SqlLanguageService.Instance.SignatureHelp("convert", 0).Length);
             Assert.Equal(new[] { "CONVERT(data_type, expression, style)" }, SqlLanguageService.Instance.SignatureHelp("CONVERT", 2));
             Assert.Empty(SqlLanguageService.Instance.SignatureHelp("dbo.fn_Tax", 0));
-            Assert.Equal(1, At("SELECT DATEADD(day, |").ArgumentIndex);
+            CompletionContext call = At("SELECT DATEADD(day, |");
+            Assert.Equal("1 DATEADD", call.ArgumentIndex + " " + call.FunctionName);
             Assert.True(SqlCompletionAnalyzer.HasUsageNotes("DateAdd"));
             Assert.False(SqlCompletionAnalyzer.HasUsageNotes("fn_Tax"));
             Assert.Null(SqlCompletionAnalyzer.FunctionDocumentation("fn_Tax"));
@@ -322,6 +325,74 @@ namespace MSSQLTool.Tests
                 Assert.Equal("@recent", report.Items[0].DisplayText);
             }
         }
+
+        [Fact]
+        public void TheListOpensAtTheCaretRefiltersAsOneTypesAndCommitsWithTheCommitKey()
+        {
+            using (var data = new DataFolder())
+            {
+                CompletionUsageStore.UseFileForTests(Path.Combine(data.Path, "usage.json"));
+                try
+                {
+                    var metadata = new MetadataSnapshot { Scope = "srv|shop" };
+                    metadata.Objects.Add(Table("dbo", "Invoices", CompletionItemKind.Table, "InvoiceId"));
+                    metadata.Objects.Add(Table("dbo", "Inventory", CompletionItemKind.Table, "ItemId"));
+                    var host = new StringEditorHost("SELECT * FROM Inv") { Caret = 17 };
+                    var session = new CompletionSession(host);
+                    Assert.True(session.Open(false, null, metadata));
+                    Assert.Equal(new[] { "dbo.Inventory", "dbo.Invoices" }, session.Items.Select(i => i.DisplayText));
+                    host.Text += "o";
+                    host.Caret++;
+                    Assert.False(session.AfterTyped('o'));
+                    Assert.Equal("dbo.Invoices", session.Items[0].DisplayText);
+                    Assert.True(session.HandleKey(new SettingsManager.SqlCompletionSettings().completionCommitKey));
+                    Assert.Equal("SELECT * FROM dbo.Invoices i", host.Text);
+                    Assert.False(session.IsOpen);
+                    Assert.Equal("dbo.Invoices  x1", CompletionUsageStore.Snapshot().Single().Summary);
+                }
+                finally
+                {
+                    CompletionUsageStore.UseFileForTests(null);
+                }
+            }
+        }
+
+        [Fact]
+        public void EscapeClosesTheListAndNoListOpensWhereTheContextIsSuppressed()
+        {
+            using (new DataFolder())
+            {
+                var host = new StringEditorHost("SELECT * FROM Ord") { Caret = 17 };
+                var session = new CompletionSession(host);
+                Assert.True(session.Open(true, null, Snapshot()));
+                Assert.True(session.HandleKey("Escape"));
+                Assert.False(session.IsOpen);
+                // Closed, the key goes on to the editor; a letter or a dot asks for a list, a space does not.
+                Assert.False(session.HandleKey("Escape"));
+                Assert.True(session.AfterTyped('.'));
+                Assert.False(session.AfterTyped(' '));
+                host.Text = "SELECT 'Ord";
+                host.Caret = 11;
+                Assert.False(session.Open(true, null, Snapshot()));
+                Assert.False(session.IsOpen);
+            }
+        }
+
+        [Fact]
+        public void PopupTakesTheSideOfTheCaretWithMoreRoomInsideTheWorkArea()
+        {
+            var screen = new Rectangle(0, 0, 1000, 800);
+            var size = new Size(400, 300);
+            var minimum = new Size(CompletionPopupPlacement.MinimumUsableWidth, CompletionPopupPlacement.MinimumUsableHeight);
+            // Below the caret line and a gap.
+            Assert.Equal(new Rectangle(100, 322, 400, 300), Bounds(CompletionPopupPlacement.Resolve(screen, size, minimum, new Point(100, 300), 18)));
+            // Above near the bottom, pulled left to stay on screen.
+            Assert.Equal(new Rectangle(600, 396, 400, 300), Bounds(CompletionPopupPlacement.Resolve(screen, size, minimum, new Point(900, 700), 18)));
+            // Cut to the room there is.
+            Assert.Equal(new Rectangle(0, 122, 400, 178), Bounds(CompletionPopupPlacement.Resolve(new Rectangle(0, 0, 1000, 300), size, minimum, new Point(0, 100), 18)));
+        }
+
+        private static Rectangle Bounds(CompletionPopupLayout layout) => new Rectangle(layout.Location, layout.Size);
 
         private static CompletionDebugReport Report(CompletionContext context)
         {

@@ -27,7 +27,7 @@ namespace MSSQLTool.Tests
             return Caret >= 0;
         }
         public bool TryGetSelection(out EditorSelection selection) { selection = default(EditorSelection); return false; }
-        public bool TryGetLineText(int line, out string text) { text = null; return false; }
+        public bool TryGetLineText(int line, out string text) { text = Text.Split('\n')[line].TrimEnd('\r'); return true; }
         public bool TryGetCaretScreenPoint(out int x, out int y, out int lineHeight) { x = y = lineHeight = 0; return false; }
         public bool TryGetPointOfLineColumn(int line, int column, out int x, out int y) { x = y = 0; return false; }
         public bool TryGetViewport(out int firstVisibleLine, out int visibleLines, out int lineHeight) { firstVisibleLine = visibleLines = lineHeight = 0; return false; }
