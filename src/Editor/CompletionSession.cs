@@ -48,26 +48,40 @@ namespace MSSQLTool.Editor
             if (!host.TryReadAllText(out text) || !host.TryGetCaret(out line, out column)) return false;
             var watch = Stopwatch.StartNew();
             CompletionContext context = CompletionDebugCapture.Analyze(text, line, column, connection, explicitRequest);
-            if (context == null || context.Suppress) return false;
+            if (context == null) return false;
+            if (context.Suppress)
+            {
+                Report(CompletionDebugOrigin.Suppressed, context, new List<CompletionItem>(), new List<CompletionItem>(), metadata, watch, text, line, column, connection);
+                return false;
+            }
             List<CompletionItem> all = SqlLanguageService.Instance.Complete(context, metadata);
             List<CompletionItem> items = SqlLanguageService.Instance.Filter(all, context.Prefix, explicitRequest);
             if (items.Count == 0) return false;
             Context = context; candidates = all; Items = items; Selected = 0;
-            CompletionDebugOrigin origin = explicitRequest ? CompletionDebugOrigin.Manual : CompletionDebugOrigin.Automatic;
+            Report(explicitRequest ? CompletionDebugOrigin.Manual : CompletionDebugOrigin.Automatic, context, all, items, metadata, watch, text, line, column, connection);
+            Changed?.Invoke();
+            return true;
+        }
+
+        /// <summary>
+        /// A list shown, or a request the context suppressed, goes to the debug window that follows
+        /// and to the completion log.
+        /// </summary>
+        private static void Report(CompletionDebugOrigin origin, CompletionContext context, List<CompletionItem> all, List<CompletionItem> items,
+            MetadataSnapshot metadata, Stopwatch watch, string text, int line, int column, ScriptFactoryAccess.ConnectionInfo connection)
+        {
             // The report is built only for a debug window that follows.
             if (CompletionDebugStore.HasSubscribers)
             {
                 int lastLine, lastColumn;
                 TextPositions.ToLineColumn(text, text.Length, out lastLine, out lastColumn);
                 CompletionDebugStore.Publish(CompletionDebugReport.Create(origin, context, all, items, metadata,
-                    LocalizationManager.T("shown in the completion popup"), watch.ElapsedMilliseconds, line, column,
+                    LocalizationManager.T(origin == CompletionDebugOrigin.Suppressed ? "the context suppresses completion" : "shown in the completion popup"), watch.ElapsedMilliseconds, line, column,
                     text.Length, lastLine, lastColumn, -1, connection == null ? string.Empty : connection.DisplayName,
-                    explicitRequest));
+                    context.IsExplicitRequest));
             }
             if (RuntimeLog.Enabled && ModuleLogSettings.IsEnabled(LogModule.Completion))
                 CompletionTrace.Write("popup " + origin + " " + CompletionTrace.Describe(context) + " " + CompletionTrace.DescribeItems(items));
-            Changed?.Invoke();
-            return true;
         }
 
         /// <summary>
