@@ -180,7 +180,7 @@ namespace MSSQLTool.Editor.Vs2022
                     token.ThrowIfCancellationRequested();
                     // Tags, buffer properties and TagsChanged are touched only on the UI thread
                     // that created the tagger.
-                    dispatcher.BeginInvoke((Action)(() => Apply(version, snapshot, settings, results, text, signature)));
+                    dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => Apply(version, snapshot, settings, results, text, signature)));
                 }
                 finally { ConcurrencyGate.Release(); }
             }
@@ -252,7 +252,7 @@ namespace MSSQLTool.Editor.Vs2022
             try
             {
                 if (dispatcher.CheckAccess()) TagsChanged?.Invoke(this, changed);
-                else dispatcher.BeginInvoke((Action)(() => TagsChanged?.Invoke(this, changed)));
+                else dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => TagsChanged?.Invoke(this, changed)));
             }
             catch (Exception)
             {
