@@ -1,5 +1,5 @@
 #!/bin/bash
-# Builds src/, stubs/ and tests/, then runs the tests under Mono.
+# Builds src/, stubs/, tests/ and example/, then runs the tests under Mono.
 # Installs what it needs on a clean Debian machine that has only the .NET SDK.
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -14,6 +14,7 @@ if ! command -v mono >/dev/null 2>&1 || ! command -v xvfb-run >/dev/null 2>&1 \
 fi
 
 dotnet build tests/MSSQLTool.Tests.csproj -c Release -nologo -v q -clp:ErrorsOnly
+dotnet build example/MSSQLTool.Example.csproj -c Release -nologo -v q -clp:ErrorsOnly
 
 runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48" -name xunit.console.exe | head -1)
 export MONO_IOMAP=all

@@ -9,12 +9,16 @@ using System.Resources;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Threading;
 using Microsoft.VisualStudio.Text;
+using Microsoft.VisualStudio.Text.Tagging;
 using MSSQLTool.Completion;
 using MSSQLTool.Editor;
 using MSSQLTool.Editor.Vs2022;
 using MSSQLTool.Model;
 using MSSQLTool.Rendering;
+using MSSQLTool.Stubs;
 using Xunit;
 
 namespace MSSQLTool.Tests
@@ -242,6 +246,44 @@ namespace MSSQLTool.Tests
                 classifier.Dispose();
             }
             Assert.False(RelatedHighlightActivation.IsAdornmentActive);
+        }
+
+        [Fact]
+        public void DiagnosticsTaggerTagsFindingsOfTheCurrentText()
+        {
+            using (new DataFolder())
+            {
+                var buffer = new StringTextBuffer("DELETE FROM dbo.Orders;");
+                ITagger<IErrorTag> tagger = new SqlDiagnosticsTaggerProvider().CreateTagger<IErrorTag>(buffer);
+                try
+                {
+                    Assert.Equal("[0..6) syntax error", TagsOnceChanged(tagger, buffer));
+                    // An edit that removes the finding removes its tag.
+                    buffer.Replace(new Span(22, 0), " WHERE Id = 1");
+                    Assert.Equal(string.Empty, TagsOnceChanged(tagger, buffer));
+                }
+                finally
+                {
+                    ((IDisposable)tagger).Dispose();
+                }
+            }
+        }
+
+        /// <summary>Pumps the dispatcher as the editor's UI thread does until the tagger raises TagsChanged, then lists its tags.</summary>
+        private static string TagsOnceChanged(ITagger<IErrorTag> tagger, ITextBuffer buffer)
+        {
+            var frame = new DispatcherFrame();
+            bool changed = false;
+            EventHandler<SnapshotSpanEventArgs> handler = (_, __) => { changed = true; frame.Continue = false; };
+            tagger.TagsChanged += handler;
+            Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
+            Task.Delay(10000).ContinueWith(_ => dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => frame.Continue = false)));
+            Dispatcher.PushFrame(frame);
+            tagger.TagsChanged -= handler;
+            Assert.True(changed, "no TagsChanged within 10 s");
+            ITextSnapshot snapshot = buffer.CurrentSnapshot;
+            return string.Join(" | ", tagger.GetTags(new NormalizedSnapshotSpanCollection(new SnapshotSpan(snapshot, 0, snapshot.Length)))
+                .Select(tag => tag.Span.Span + " " + tag.Tag.ErrorType));
         }
 
         /// <summary>A text buffer for the refactorings: lines and columns as the editor counts them.</summary>
