@@ -258,6 +258,10 @@ namespace MSSQLTool.Tests
                 try
                 {
                     Assert.Equal("[0..6) syntax error", TagsOnceChanged(tagger, buffer));
+                    // An edit and its undo: the same text on a new snapshot is tagged again.
+                    buffer.Replace(new Span(0, 0), "x");
+                    buffer.Replace(new Span(0, 1), string.Empty);
+                    Assert.Equal("[0..6) syntax error", TagsOnceChanged(tagger, buffer));
                     // An edit that removes the finding removes its tag.
                     buffer.Replace(new Span(22, 0), " WHERE Id = 1");
                     Assert.Equal(string.Empty, TagsOnceChanged(tagger, buffer));

@@ -37,6 +37,7 @@ namespace MSSQLTool.Editor.Vs2022
         private int analysisRunning;
         private int analysisQueued;
         private string lastAppliedSignature;
+        private DiagnosticSnapshot lastApplied;
         private bool disposed;
         private const int DebounceMilliseconds = 650;
 
@@ -169,15 +170,20 @@ namespace MSSQLTool.Editor.Vs2022
                     string text = snapshot.GetText();
                     AnalysisSettings settings = SettingsManager.GetAnalysisSettings();
                     // Length, text hash and settings together; an identical signature means the
-                    // last applied result still holds, so the engine is skipped.
+                    // last applied result still holds, so the engine is skipped. On another snapshot
+                    // (an edit undone) that result is applied again: same text, same offsets.
                     string signature = text.Length.ToString() + "|" + MSSQLTool.Model.SqlDocumentModel.Hash(text).ToString() + "|" + settings.Signature();
+                    List<AnalysisDiagnostic> results;
                     if (string.Equals(signature, lastAppliedSignature, StringComparison.Ordinal))
                     {
-                        return;
+                        if (ReferenceEquals(lastApplied.Snapshot, snapshot)) return;
+                        results = lastApplied.Diagnostics;
                     }
-
-                    List<AnalysisDiagnostic> results = engine.Analyze(text, settings, -1, token);
-                    token.ThrowIfCancellationRequested();
+                    else
+                    {
+                        results = engine.Analyze(text, settings, -1, token);
+                        token.ThrowIfCancellationRequested();
+                    }
                     // Tags, buffer properties and TagsChanged are touched only on the UI thread
                     // that created the tagger.
                     dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => Apply(version, snapshot, settings, results, text, signature)));
@@ -242,7 +248,7 @@ namespace MSSQLTool.Editor.Vs2022
 
             // Stored with the full unfiltered results and settings, so hover text is available
             // even for findings that were not drawn.
-            buffer.Properties[SnapshotKey] = new DiagnosticSnapshot { Snapshot = snapshot, Diagnostics = results, Settings = settings };
+            buffer.Properties[SnapshotKey] = lastApplied = new DiagnosticSnapshot { Snapshot = snapshot, Diagnostics = results, Settings = settings };
             tags = displayTags;
             lastAppliedSignature = signature;
             AnalysisResultsBroker.Publish("active", text, results, settings);
