@@ -75,6 +75,7 @@ namespace MSSQLTool
             if (subscribed) return;
             CompletionDebugStore.Subscribe(reportHandler);
             subscribed = true;
+            Render(CompletionDebugStore.Latest);
         }
 
         private void Unsubscribe()

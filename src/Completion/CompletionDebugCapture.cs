@@ -17,20 +17,10 @@ namespace MSSQLTool.Completion
     internal static class CompletionDebugCapture
     {
         /// <summary>
-        /// Returns null when the text manager is unavailable, when no view is active, or when the
-        /// lookup throws.
+        /// The last active view counts even without focus, since Refresh gives the focus to the
+        /// tool window. Null when no view is active or the lookup fails.
         /// </summary>
-        internal static IVsTextView GetActiveView()
-        {
-            try
-            {
-                var textManager = Package.GetGlobalService(typeof(SVsTextManager)) as IVsTextManager;
-                IVsTextView view;
-                return textManager != null && textManager.GetActiveView(1, null, out view) == 0
-                    ? view : null;
-            }
-            catch (Exception) { return null; }
-        }
+        internal static IVsTextView GetActiveView() => MSSQLTool.Editor.ActiveEditorLocator.GetActiveView(false);
         /// <summary>
         /// Returns null when there is no view or the document can't be read. Cancellation
         /// propagates, but any other metadata failure still yields a report.
