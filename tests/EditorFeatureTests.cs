@@ -244,6 +244,13 @@ namespace MSSQLTool.Tests
             Assert.False(RelatedHighlightActivation.IsAdornmentActive);
         }
 
+        [Fact]
+        public void ProbeFindsTheWpfAdornmentLayerSoOverlaysStayOff()
+        {
+            // EditorOverlays.Track lays its overlays only where decorations are not supported.
+            Assert.True(EditorHostFactory.Probe().SupportsDecorations);
+        }
+
         /// <summary>A text buffer for the refactorings: lines and columns as the editor counts them.</summary>
         private sealed class TextHost : IEditorHost
         {

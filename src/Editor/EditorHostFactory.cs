@@ -59,8 +59,6 @@ namespace MSSQLTool.Editor
 
             try
             {
-                var textUiAssembly = FindLoadedAssembly("Microsoft.VisualStudio.Text.UI");
-                capabilities.HasTextAdornmentLayer = textUiAssembly != null && textUiAssembly.GetType("Microsoft.VisualStudio.Text.Adornments.ITextAdornmentLayer", false) != null;
                 capabilities.HasTrackingSpans = FindLoadedAssembly("Microsoft.VisualStudio.Text.Data") != null;
             }
             catch (Exception) { }
@@ -69,6 +67,7 @@ namespace MSSQLTool.Editor
             {
                 var wpfAssembly = FindLoadedAssembly("Microsoft.VisualStudio.Text.UI.Wpf");
                 capabilities.HasWpfTextView = wpfAssembly != null && wpfAssembly.GetType("Microsoft.VisualStudio.Text.Editor.IWpfTextView", false) != null;
+                capabilities.HasTextAdornmentLayer = wpfAssembly != null && wpfAssembly.GetType("Microsoft.VisualStudio.Text.Editor.IAdornmentLayer", false) != null;
             }
             catch (Exception) { }
 
