@@ -15,7 +15,7 @@ namespace MSSQLTool.Results
         // The grid instance(s) we have already hooked.
         private static readonly HashSet<object> hooked = new HashSet<object>();
 
-        // The grid most recently hooked; used when a context menu opens.
+        // The grid most recently hooked; used when a context menu opens without a source control.
         [ThreadStatic]
         private static object currentGrid;
 
@@ -168,9 +168,8 @@ namespace MSSQLTool.Results
             {
                 if (sender is ContextMenuStrip strip)
                 {
-                    // The menu is filled for CurrentGrid, not necessarily the grid that owns this
-                    // strip.
-                    Fill(strip.Items, CurrentGrid);
+                    // A shared strip is filled for the grid it opened on.
+                    Fill(strip.Items, (object)strip.SourceControl ?? CurrentGrid);
                 }
             }
             catch (Exception ex)
@@ -185,7 +184,7 @@ namespace MSSQLTool.Results
             {
                 if (sender is ContextMenu menu)
                 {
-                    Fill(menu.MenuItems, CurrentGrid);
+                    Fill(menu.MenuItems, (object)menu.SourceControl ?? CurrentGrid);
                 }
             }
             catch (Exception ex)
