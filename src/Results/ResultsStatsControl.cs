@@ -940,9 +940,9 @@ namespace MSSQLTool.Results
                 {
                     var arguments = new object[] { 0L, 0 };
                     method.Invoke(grid, arguments);
-                    // This path returns the raw GetCurrentCell column without taking off the row
-                    // header, unlike TryGetCaret and the SelectedCells branch above it.
-                    return ToInt(arguments[1], -1);
+                    // The row header is taken off as in TryGetCaret; a caret on it gives column 0.
+                    int column = ToInt(arguments[1], -1);
+                    return column < 1 ? column : column - 1;
                 }
             }
             catch (Exception) { }
