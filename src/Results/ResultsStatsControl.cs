@@ -270,7 +270,7 @@ namespace MSSQLTool.Results
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var labelBlock = new TextBlock
             {
-                Text = LocalizationManager.T(label + ":"), Opacity = 0.75,
+                Text = (LocalizationManager.IsChinese ? label : LocalizationManager.T(key)) + ":", Opacity = 0.75,
                 Margin = new Thickness(0, 1, 8, 3),
                 VerticalAlignment = VerticalAlignment.Center
             };
