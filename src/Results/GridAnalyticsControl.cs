@@ -391,6 +391,13 @@ namespace MSSQLTool.Results
             actionBar.Children.Add(CreateButton("Auto-fit columns", AutoFitColumns));
             actionBar.Children.Add(new TextBlock
             {
+                Text = T("Find column:"),
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(12, 0, 6, 0)
+            });
+            actionBar.Children.Add(columnSearch);
+            actionBar.Children.Add(new TextBlock
+            {
                 Text = T("Freeze columns:"),
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(12, 0, 6, 0)
