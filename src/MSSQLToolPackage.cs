@@ -41,6 +41,7 @@ namespace MSSQLTool
 
         private System.Windows.Threading.DispatcherTimer resultsTimer;
         private CommandEvents queryExecuteEvents;
+        private CommandEvents deleteEvents, deleteBackwardsEvents;
 
         protected override async Task InitializeAsync(CancellationToken cancellationToken, IProgress<ServiceProgressData> progress)
         {
@@ -73,6 +74,20 @@ namespace MSSQLTool
             catch (Exception ex)
             {
                 _logger?.Debug(ex, "Could not follow query execution.");
+            }
+            try
+            {
+                // SSMS turns Delete and Backspace into these commands before a text box of the data
+                // explorer or the results panel sees the key.
+                Command delete = dte.Commands.Item("Edit.Delete"), deleteBackwards = dte.Commands.Item("Edit.DeleteBackwards");
+                deleteEvents = dte.Events.CommandEvents[delete.Guid, delete.ID];
+                deleteEvents.BeforeExecute += OnDelete;
+                deleteBackwardsEvents = dte.Events.CommandEvents[deleteBackwards.Guid, deleteBackwards.ID];
+                deleteBackwardsEvents.BeforeExecute += OnDeleteBackwards;
+            }
+            catch (Exception ex)
+            {
+                _logger?.Debug(ex, "Could not follow the delete commands.");
             }
             // Results grids appear with each executed query; the next tick hosts the explorer and hooks them.
             resultsTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
@@ -133,6 +148,33 @@ namespace MSSQLTool
             }
         }
 
+        private static void OnDelete(string guid, int id, object customIn, object customOut, ref bool cancelDefault) => cancelDefault |= HandleDeleteKey(false);
+
+        private static void OnDeleteBackwards(string guid, int id, object customIn, object customOut, ref bool cancelDefault) => cancelDefault |= HandleDeleteKey(true);
+
+        /// <summary>
+        /// Hands the key to the data explorer or results panel that has the keyboard focus; true
+        /// when it handled the key, so the shell's default is cancelled.
+        /// </summary>
+        private static bool HandleDeleteKey(bool back)
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+            try
+            {
+                for (var node = System.Windows.Input.Keyboard.FocusedElement as System.Windows.DependencyObject; node != null;
+                     node = node is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(node) : System.Windows.LogicalTreeHelper.GetParent(node))
+                {
+                    if (node is GridAnalyticsControl explorer) return explorer.TryHandleDeleteKey(back);
+                    if (node is ResultsStatsControl panel) return panel.TryHandleDeleteKey(back);
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger?.Debug(ex, "Could not hand the delete key on.");
+            }
+            return false;
+        }
+
         /// <summary>
         /// One file target under AppPaths.Root\logs; the message and exception go through the
         /// project's redacting renderers, which are registered before the layout is parsed.
@@ -173,6 +215,8 @@ namespace MSSQLTool
                 QueryTabSessionService.Shutdown();
                 resultsTimer?.Stop();
                 if (queryExecuteEvents != null) queryExecuteEvents.BeforeExecute -= OnQueryExecute;
+                if (deleteEvents != null) deleteEvents.BeforeExecute -= OnDelete;
+                if (deleteBackwardsEvents != null) deleteBackwardsEvents.BeforeExecute -= OnDeleteBackwards;
                 Rendering.EditorOverlays.Shutdown();
                 LogManager.Shutdown();
             }

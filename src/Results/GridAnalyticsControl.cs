@@ -3782,14 +3782,14 @@ namespace MSSQLTool.Results
 
         internal bool TryHandleDeleteKey(bool back)
         {
-            Window window = Window.GetWindow(this);
-            if (window == null || !window.IsActive)
+            // The explorer is hosted in an ElementHost, which has no WPF Window to ask.
+            if (!IsKeyboardFocusWithin)
             {
                 return false;
             }
 
-            // When this window is active but focus is not in one of this control's text boxes, the
-            // key is still reported as handled (true) and nothing is deleted.
+            // When focus is in this control but not in one of its text boxes, the key is still
+            // reported as handled (true) and nothing is deleted.
             TextBox textBox = Keyboard.FocusedElement as TextBox;
             if (textBox == null || !IsAncestorOf(textBox))
             {
