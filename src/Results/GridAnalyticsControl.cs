@@ -391,6 +391,13 @@ namespace MSSQLTool.Results
             actionBar.Children.Add(CreateButton("Auto-fit columns", AutoFitColumns));
             actionBar.Children.Add(new TextBlock
             {
+                Text = T("Find column:"),
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(12, 0, 6, 0)
+            });
+            actionBar.Children.Add(columnSearch);
+            actionBar.Children.Add(new TextBlock
+            {
                 Text = T("Freeze columns:"),
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(12, 0, 6, 0)
@@ -3775,14 +3782,14 @@ namespace MSSQLTool.Results
 
         internal bool TryHandleDeleteKey(bool back)
         {
-            Window window = Window.GetWindow(this);
-            if (window == null || !window.IsActive)
+            // The explorer is hosted in an ElementHost, which has no WPF Window to ask.
+            if (!IsKeyboardFocusWithin)
             {
                 return false;
             }
 
-            // When this window is active but focus is not in one of this control's text boxes, the
-            // key is still reported as handled (true) and nothing is deleted.
+            // When focus is in this control but not in one of its text boxes, the key is still
+            // reported as handled (true) and nothing is deleted.
             TextBox textBox = Keyboard.FocusedElement as TextBox;
             if (textBox == null || !IsAncestorOf(textBox))
             {

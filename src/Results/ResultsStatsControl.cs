@@ -270,7 +270,7 @@ namespace MSSQLTool.Results
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var labelBlock = new TextBlock
             {
-                Text = LocalizationManager.T(label + ":"), Opacity = 0.75,
+                Text = (LocalizationManager.IsChinese ? label : LocalizationManager.T(key)) + ":", Opacity = 0.75,
                 Margin = new Thickness(0, 1, 8, 3),
                 VerticalAlignment = VerticalAlignment.Center
             };
@@ -940,9 +940,9 @@ namespace MSSQLTool.Results
                 {
                     var arguments = new object[] { 0L, 0 };
                     method.Invoke(grid, arguments);
-                    // This path returns the raw GetCurrentCell column without taking off the row
-                    // header, unlike TryGetCaret and the SelectedCells branch above it.
-                    return ToInt(arguments[1], -1);
+                    // The row header is taken off as in TryGetCaret; a caret on it gives column 0.
+                    int column = ToInt(arguments[1], -1);
+                    return column < 1 ? column : column - 1;
                 }
             }
             catch (Exception) { }
