@@ -225,11 +225,16 @@ namespace MSSQLTool.Rendering
             {
                 viewLineHeight = 18;
             }
+            NativePoint origin = new NativePoint();
+            if (!ClientToScreen(window, ref origin))
+            {
+                return;
+            }
             // Rendering depends only on the text view's geometry and the diagnostic set (lastAnalyzedText
             // pins the text the offsets point into; the caret is deliberately excluded — moving it must
             // not redraw squiggles that did not change).
             string signature = client.Left + "," + client.Top + "," + client.Right + "," + client.Bottom
-                + "|" + viewTop + "|" + viewLineHeight + "|" + diagnostics.Count
+                + "|" + origin.X + "," + origin.Y + "|" + viewTop + "|" + viewLineHeight + "|" + diagnostics.Count
                 + "|" + (lastAnalyzedText == null ? 0 : lastAnalyzedText.Length)
                 + "|" + (settings.showInfoSquiggles ? "1" : "0");
             // The caret is not in the signature, so moving it never redraws. A change in the
@@ -240,11 +245,6 @@ namespace MSSQLTool.Rendering
                 return;
             }
             EnsureSurface();
-            NativePoint origin = new NativePoint();
-            if (!ClientToScreen(window, ref origin))
-            {
-                return;
-            }
             // Win32 reports device pixels while WPF positions windows in DIPs, so every coordinate
             // is divided by the DPI scale. For example, at 150% a 300 px client width becomes 200
             // DIPs.
