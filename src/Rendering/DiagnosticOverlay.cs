@@ -539,7 +539,7 @@ namespace MSSQLTool.Rendering
             double left = x / dpi.DpiScaleX;
             // The tooltip sits 10 px above the anchor and is clamped so it never goes above the
             // top edge of the screen.
-            double top = Math.Max(0, (y - height - 10) / dpi.DpiScaleY);
+            double top = Math.Max(0, (y - 10) / dpi.DpiScaleY - height);
             // The signature stops the tooltip from being re-laid out and re-shown on every tick
             // while nothing about it has changed.
             string signature = diagnostic.Start + ":" + diagnostic.Length + "|" + body.GetHashCode() + "|" + left + ":" + top
