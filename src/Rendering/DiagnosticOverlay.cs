@@ -225,11 +225,16 @@ namespace MSSQLTool.Rendering
             {
                 viewLineHeight = 18;
             }
+            NativePoint origin = new NativePoint();
+            if (!ClientToScreen(window, ref origin))
+            {
+                return;
+            }
             // Rendering depends only on the text view's geometry and the diagnostic set (lastAnalyzedText
             // pins the text the offsets point into; the caret is deliberately excluded — moving it must
             // not redraw squiggles that did not change).
             string signature = client.Left + "," + client.Top + "," + client.Right + "," + client.Bottom
-                + "|" + viewTop + "|" + viewLineHeight + "|" + diagnostics.Count
+                + "|" + origin.X + "," + origin.Y + "|" + viewTop + "|" + viewLineHeight + "|" + diagnostics.Count
                 + "|" + (lastAnalyzedText == null ? 0 : lastAnalyzedText.Length)
                 + "|" + (settings.showInfoSquiggles ? "1" : "0");
             // The caret is not in the signature, so moving it never redraws. A change in the
@@ -240,11 +245,6 @@ namespace MSSQLTool.Rendering
                 return;
             }
             EnsureSurface();
-            NativePoint origin = new NativePoint();
-            if (!ClientToScreen(window, ref origin))
-            {
-                return;
-            }
             // Win32 reports device pixels while WPF positions windows in DIPs, so every coordinate
             // is divided by the DPI scale. For example, at 150% a 300 px client width becomes 200
             // DIPs.
@@ -539,7 +539,7 @@ namespace MSSQLTool.Rendering
             double left = x / dpi.DpiScaleX;
             // The tooltip sits 10 px above the anchor and is clamped so it never goes above the
             // top edge of the screen.
-            double top = Math.Max(0, (y - height - 10) / dpi.DpiScaleY);
+            double top = Math.Max(0, (y - 10) / dpi.DpiScaleY - height);
             // The signature stops the tooltip from being re-laid out and re-shown on every tick
             // while nothing about it has changed.
             string signature = diagnostic.Start + ":" + diagnostic.Length + "|" + body.GetHashCode() + "|" + left + ":" + top
