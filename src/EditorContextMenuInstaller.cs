@@ -59,7 +59,8 @@ namespace MSSQLTool
             {
                 if (!(dte.CommandBars is CommandBars commandBars))
                 {
-                    return;
+                    // Thrown, not returned, so the retry below is still scheduled.
+                    throw new InvalidOperationException("The command bars are not available yet.");
                 }
 
                 var popupCount = 0;
