@@ -108,7 +108,7 @@ namespace MSSQLTool
 
                 MSSQLToolPackage._logger?.Info(
                     "CTX-MENU attempt=" + attempts + " popups=" + popupCount + " matched=" + matchedCount);
-                if (matchedCount == 0 && popupNames.Count > 0)
+                if (popupNames.Count > 0)
                 {
                     MSSQLToolPackage._logger?.Info("CTX-MENU popup names: " + string.Join(" | ", popupNames));
                 }
