@@ -210,6 +210,9 @@ namespace MSSQLTool
                     {
                         try
                         {
+                            // As in ResolveFromWindow, the selection change must propagate before
+                            // the callback is read, or it reports the previously selected server.
+                            System.Windows.Forms.Application.DoEvents();
                             matched = string.Equals(
                                 selectedServerName(),
                                 serverName,
