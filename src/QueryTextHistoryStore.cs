@@ -605,7 +605,7 @@ namespace MSSQLTool
                                 h.Title, h.FilePath, h.ServerName, h.DatabaseName, h.Source, h.QueryText,
                                 h.CaptureCount, h.GroupKey,
                                 (SELECT COUNT(1) FROM QueryTextHistory c WHERE c.GroupKey = h.GroupKey),
-                                (SELECT MIN(c.LastSeenAt) FROM QueryTextHistory c WHERE c.GroupKey = h.GroupKey)
+                                (SELECT MIN(c.CapturedAt) FROM QueryTextHistory c WHERE c.GroupKey = h.GroupKey)
                             FROM QueryTextHistory h
                             JOIN (SELECT GroupKey AS gk, MAX(LastSeenAt) AS lastSeen FROM QueryTextHistory" + where + @"
                                   GROUP BY GroupKey) g
