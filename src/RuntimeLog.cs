@@ -131,9 +131,12 @@ namespace MSSQLTool
         public static string RedactSql(string text)
         {
             if (string.IsNullOrEmpty(text)) return text ?? string.Empty;
-            string redacted = SqlBlockComment.Replace(text, "/*<comment>*/");
-            redacted = SqlLineComment.Replace(redacted, "--<comment>");
-            redacted = SqlStringLiteral.Replace(redacted, RedactSqlLiteral);
+            // One pass, leftmost first, so a comment marker inside a literal (or a quote inside a
+            // comment) does not start the other.
+            string redacted = Regex.Replace(text, SqlBlockComment + "|" + SqlLineComment + "|" + SqlStringLiteral,
+                m => m.Value.StartsWith("/*", StringComparison.Ordinal) ? "/*<comment>*/"
+                    : m.Value.StartsWith("--", StringComparison.Ordinal) ? "--<comment>" : RedactSqlLiteral(m),
+                RegexOptions.Singleline | RegexOptions.CultureInvariant);
             redacted = SqlGuid.Replace(redacted, "<guid>");
             redacted = EmailAddress.Replace(redacted, "<email>");
             redacted = SqlBinary.Replace(redacted, "<binary>");
