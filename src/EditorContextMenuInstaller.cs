@@ -59,7 +59,8 @@ namespace MSSQLTool
             {
                 if (!(dte.CommandBars is CommandBars commandBars))
                 {
-                    return;
+                    // Thrown, not returned, so the retry below is still scheduled.
+                    throw new InvalidOperationException("The command bars are not available yet.");
                 }
 
                 var popupCount = 0;
@@ -107,7 +108,7 @@ namespace MSSQLTool
 
                 MSSQLToolPackage._logger?.Info(
                     "CTX-MENU attempt=" + attempts + " popups=" + popupCount + " matched=" + matchedCount);
-                if (matchedCount == 0 && popupNames.Count > 0)
+                if (popupNames.Count > 0)
                 {
                     MSSQLToolPackage._logger?.Info("CTX-MENU popup names: " + string.Join(" | ", popupNames));
                 }
