@@ -446,7 +446,7 @@ namespace MSSQLTool.Completion
             section.Append("  ").AppendLine(LocalizationManager.Format("query text: {0} characters, {1} lines · this request parsed lines {2}-{3} only", (report.DocumentText ?? string.Empty).Length, documentLines, statementFirstLine, statementLastLine));
             section.AppendLine();
             section.AppendLine("== " + LocalizationManager.T("complete query text") + " ==");
-            section.AppendLine(RenderDocumentWithCaret(report.DocumentText, report.CaretInDocument, report.StatementStartInDocument, report.StatementStartInDocument + report.StatementText.Length, MaximumDocumentLines));
+            section.AppendLine(RenderDocumentWithCaret(report.DocumentText, report.CaretInDocument, report.StatementStartInDocument, report.StatementStartInDocument + (report.StatementText ?? string.Empty).Length, MaximumDocumentLines));
             // Mentions the total only when the document view above was windowed, using the same
             // cap passed to the renderer.
             if (documentLines > MaximumDocumentLines)
@@ -707,7 +707,7 @@ namespace MSSQLTool.Completion
             prompt.AppendLine();
             prompt.AppendLine("## " + LocalizationManager.T("complete query text"));
             prompt.AppendLine("```text");
-            prompt.AppendLine(RenderDocumentWithCaret(report.DocumentText, report.CaretInDocument, report.StatementStartInDocument, report.StatementStartInDocument + report.StatementText.Length, MaximumPromptDocumentLines));
+            prompt.AppendLine(RenderDocumentWithCaret(report.DocumentText, report.CaretInDocument, report.StatementStartInDocument, report.StatementStartInDocument + (report.StatementText ?? string.Empty).Length, MaximumPromptDocumentLines));
             prompt.AppendLine("```");
             prompt.AppendLine(LocalizationManager.T("lines marked > are the parsed statement; the rest is context only"));
             prompt.AppendLine();
