@@ -94,7 +94,7 @@ namespace MSSQLTool.Completion
         // EXEC(@sql) and sp_executesql build the statement at runtime, so no scan can see
         // what they create. These must force a full reload.
         private static readonly Regex DynamicExecute = new Regex(
-            @"\bEXEC(?:UTE)?\s*(?:\(|\@)", Options);
+            @"\bEXEC(?:UTE)?\s*(?:\(|\@)|\bsp_executesql\b", Options);
 
         /// <summary>
         /// Never returns null. An empty set means no change only when the input had no structural
@@ -115,9 +115,9 @@ namespace MSSQLTool.Completion
             bool hasRename = Rename.IsMatch(code);
             bool hasDatabaseOp = DatabaseOperation.IsMatch(code);
 
-            // sp_rename is checked apart from the keyword scan because it is a procedure call and
-            // holds none of those keywords.
-            if (!hasStructuralKeyword && !hasRename && !hasDatabaseOp)
+            // sp_rename and dynamic SQL are checked apart from the keyword scan because they are
+            // calls and hold none of those keywords outside their strings.
+            if (!hasStructuralKeyword && !hasRename && !hasDatabaseOp && !DynamicExecute.IsMatch(code))
             {
                 return set;
             }
