@@ -471,12 +471,18 @@ namespace MSSQLTool.Completion
 
         // Works back from the end of what was written to the comparison the predicate is one side of, and names
         // the column on its near side. The clause keyword they sit under is what routes the condition here at
-        // all, so this is only reached where a comparison can be open.
+        // all, so this is only reached where a comparison can be open. The search ends at the WHERE, HAVING or
+        // ON that owns the condition, so a comparison in an earlier SET or ON is not taken.
         static string PredicateColumn(List<TSqlParserToken> tokens, int[] depths, int last, int level)
         {
             int compare = last;
             for (; compare >= 0; compare--)
-                if (depths[compare] == level && IsComparisonToken(tokens[compare])) break;
+            {
+                if (depths[compare] != level) continue;
+                if (IsComparisonToken(tokens[compare])) break;
+                string word = Word(tokens[compare]);
+                if (word == "WHERE" || word == "HAVING" || word == "ON") return null;
+            }
             // A comparison at index 0 has nothing on its left, so no column is reported.
             if (compare <= 0) return null;
 
