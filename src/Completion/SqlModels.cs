@@ -14,6 +14,7 @@ namespace MSSQLTool.Completion
         private string key;
         private string scopeKey;
         private string usageKey;
+        private string usageContext;
         private string matchText;
         private string bareMatchText;
         private uint matchMask;
@@ -101,7 +102,11 @@ namespace MSSQLTool.Completion
 
         public int Score { get; set; }
 
-        internal string UsageContext { get; set; }
+        internal string UsageContext
+        {
+            get => usageContext;
+            set { usageContext = value; usageKey = null; }
+        }
 
         internal string UsageKind
         {
