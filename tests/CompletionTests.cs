@@ -236,6 +236,9 @@ namespace MSSQLTool.Tests
             Assert.True(SchemaChangeAnalyzer.Analyze("CREATE SCHEMA s").RequiresFullReload);
             Assert.True(SchemaChangeAnalyzer.Analyze("CREATE LOGIN x WITH PASSWORD = 'p'").RequiresFullReload);
             Assert.False(SchemaChangeAnalyzer.IsStructuralChange("SELECT 'DROP TABLE t'"));
+            // Dynamic SQL hides its DDL in a string, so it always asks for a full reload.
+            Assert.True(SchemaChangeAnalyzer.Analyze("DECLARE @s nvarchar(100) = N'CREATE TABLE t3 (a int)'; EXEC (@s)").RequiresFullReload);
+            Assert.True(SchemaChangeAnalyzer.Analyze("EXEC sp_executesql N'DROP TABLE t4'").RequiresFullReload);
         }
 
         [Fact]
@@ -258,6 +261,9 @@ namespace MSSQLTool.Tests
             Assert.Equal("Na", member.Prefix);
             Assert.False(member.IsDataSourceMember);
             Assert.Equal(SqlCaretKind.Predicate, Resolve("SELECT * FROM t WHERE a = 1 AND |").Kind);
+            // The active column comes from the condition the caret is in, not from an earlier SET or ON.
+            Assert.Null(Resolve("UPDATE t SET a = 1 WHERE |").ActiveColumn);
+            Assert.Null(Resolve("SELECT * FROM t JOIN u ON t.a = u.a WHERE |").ActiveColumn);
             Assert.Equal(SqlCaretKind.GroupBy, Resolve("SELECT a FROM t GROUP BY |").Kind);
             Assert.Equal(SqlCaretKind.OrderBy, Resolve("SELECT a FROM t ORDER BY |").Kind);
             // A statement keyword after a blank line starts a statement, unless it goes on with the last one.
@@ -323,6 +329,18 @@ namespace MSSQLTool.Tests
                 Assert.Equal(new[] { "candidate pipeline", "variable coverage", "table source coverage" }, report.Checks.Select(c => c.Label));
                 Assert.All(report.Checks, c => Assert.False(c.HasGap, c.Label + ": " + c.Detail));
                 Assert.Equal("@recent", report.Items[0].DisplayText);
+            }
+        }
+
+        [Fact]
+        public void DebugTextOfAReportWithoutStatementTextIsStillBuilt()
+        {
+            using (new DataFolder())
+            {
+                CompletionDebugReport report = Report(At("SELECT * FROM |"));
+                report.StatementText = null;
+                Assert.Contains("SELECT * FROM", CompletionDebugText.BuildPlainText(report));
+                Assert.Contains("SELECT * FROM", CompletionDebugText.BuildAgentPrompt(report));
             }
         }
 
