@@ -93,6 +93,14 @@ namespace MSSQLTool.Tests
             Assert.False(QuickFixService.CanFix(new AnalysisDiagnostic { RuleId = "nolock-hint" }));
         }
 
+        [Theory]
+        [InlineData("SELECT ROW_NUMBER() OVER (PARTITION BY a ORDER BY b) AS rn FROM dbo.t")]
+        [InlineData("SELECT STRING_AGG(a, ',') WITHIN GROUP (ORDER BY a) AS s FROM dbo.t")]
+        public void OrderByOfAWindowOrAggregateIsNotMeaningless(string sql)
+        {
+            Assert.DoesNotContain("meaningless-order-by", Findings(sql, new AnalysisSettings()));
+        }
+
         [Fact]
         public void SelectIntoTempTableDroppedLaterIsNotReported()
         {

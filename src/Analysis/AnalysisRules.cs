@@ -474,9 +474,10 @@ namespace MSSQLTool.Analysis
                 if (context.IsSymbol(j, ")")) { depth++; continue; }
                 if (context.IsSymbol(j, "("))
                 {
-                    // Reaching the opening parenthesis of the subquery that holds the ORDER BY
-                    // ends the search without a TOP, so the ORDER BY is reported.
-                    if (depth == 0) return -1;
+                    // Reaching the opening parenthesis that holds the ORDER BY ends the search:
+                    // an OVER or WITHIN GROUP clause orders by it, a subquery without TOP does
+                    // not, so only then is the ORDER BY reported.
+                    if (depth == 0) return context.IsWord(context.Previous(j), "OVER") || context.IsWord(context.Previous(j), "GROUP") ? j : -1;
                     depth--;
                     continue;
                 }
