@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using MSSQLTool.Analysis;
 using MSSQLTool.Editor;
+using MSSQLTool.Model;
 using Xunit;
 
 namespace MSSQLTool.Tests
@@ -107,6 +108,19 @@ namespace MSSQLTool.Tests
             var settings = new AnalysisSettings();
             Assert.DoesNotContain("temp-table-not-dropped", Findings("SELECT a INTO #t FROM dbo.o\nDROP TABLE #t", settings));
             Assert.Contains("temp-table-not-dropped Info #t", Findings("SELECT a INTO #t FROM dbo.o", settings));
+        }
+
+        [Fact]
+        public void SelectIntoRulesWithoutAStatementScanTheWholeText()
+        {
+            string sql = "SELECT a INTO #t FROM dbo.o";
+            SqlDocumentModel model = SqlDocumentModel.Get(sql);
+            var context = new RuleContext { Text = model.Text, Tokens = model.Tokens, Model = model };
+            AnalysisRules.Run("select-into", context);
+            AnalysisRules.Run("temp-table-not-dropped", context);
+
+            Assert.Equal("select-into INTO | temp-table-not-dropped #t",
+                string.Join(" | ", context.Diagnostics.Select(d => d.RuleId + " " + sql.Substring(d.Start, d.Length))));
         }
 
         [Fact]

@@ -669,8 +669,8 @@ namespace MSSQLTool.Analysis
                 foreach (SelectIntoReference reference in SqlSelectIntoScanner.Find(context.Text))
                 {
                     // Only SELECT INTO targets whose offset falls inside this statement's text
-                    // range are added.
-                    if (reference.Index < context.Statement.Start || reference.Index > context.Statement.End) continue;
+                    // range are added; with no statement, the whole text is in range.
+                    if (context.Statement != null && (reference.Index < context.Statement.Start || reference.Index > context.Statement.End)) continue;
                     // Index is the SELECT's offset; the target is the first token after it with
                     // the reference's name.
                     SqlToken target = context.Tokens.FirstOrDefault(t => t.Start > reference.Index && SqlTokenizer.Unquote(t) == reference.Name);
@@ -710,7 +710,7 @@ namespace MSSQLTool.Analysis
             RuleDefinition rule = Rule("select-into");
             foreach (SelectIntoReference reference in SqlSelectIntoScanner.Find(context.Text))
             {
-                if (reference.Index < context.Statement.Start || reference.Index > context.Statement.End) continue;
+                if (context.Statement != null && (reference.Index < context.Statement.Start || reference.Index > context.Statement.End)) continue;
                 // The report covers the first INTO found at or after the reference offset, four
                 // characters long.
                 int into = context.Text.IndexOf("INTO", reference.Index, StringComparison.OrdinalIgnoreCase);
