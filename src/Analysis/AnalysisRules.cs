@@ -389,7 +389,7 @@ namespace MSSQLTool.Analysis
                     beginCount++;
                 else if (context.IsWord(i, "COMMIT"))
                     endCount++;
-                else if (context.IsWord(i, "ROLLBACK") && !context.IsWord(i + 1, "TRAN"))
+                else if (context.IsWord(i, "ROLLBACK"))
                     endCount++;
             }
             // Zero begins in the batch range means nothing to balance; otherwise the finding is
