@@ -130,7 +130,7 @@ namespace MSSQLTool.Analysis
             var chars = Text.Substring(start, Math.Min(end, Text.Length) - start).ToCharArray();
             for (int i = 0; i < chars.Length; i++)
             {
-                if (chars[i] == '\r' || chars[i] == '\n' || chars[i] == '\t') chars[i] = chars[i];
+                if (chars[i] == '\r' || chars[i] == '\n' || chars[i] == '\t') chars[i] = ' ';
             }
             return new string(chars);
         }
