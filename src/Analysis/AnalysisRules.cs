@@ -458,6 +458,16 @@ namespace MSSQLTool.Analysis
                     // only nested ones are considered.
                     if (context.DepthAt(i) == 0) continue;
                     if (FindEnclosingTop(context, i) >= 0) continue;
+                    // OFFSET follows the ORDER BY it pages, so it is looked for ahead, at the
+                    // same depth, up to the parenthesis that closes the subquery.
+                    int depth = 0;
+                    int ahead = context.Next(next);
+                    for (; ahead >= 0 && depth >= 0 && !(depth == 0 && context.IsWord(ahead, "OFFSET")); ahead = context.Next(ahead))
+                    {
+                        if (context.IsSymbol(ahead, "(")) depth++;
+                        else if (context.IsSymbol(ahead, ")")) depth--;
+                    }
+                    if (ahead >= 0 && depth == 0) continue;
                     SqlToken token = context.Tokens[i];
                     context.Add(rule, token.Start, context.Tokens[next].End - token.Start);
                 }
