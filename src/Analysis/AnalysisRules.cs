@@ -389,7 +389,7 @@ namespace MSSQLTool.Analysis
                     beginCount++;
                 else if (context.IsWord(i, "COMMIT"))
                     endCount++;
-                else if (context.IsWord(i, "ROLLBACK") && !context.IsWord(i + 1, "TRAN"))
+                else if (context.IsWord(i, "ROLLBACK"))
                     endCount++;
             }
             // Zero begins in the batch range means nothing to balance; otherwise the finding is
@@ -458,6 +458,16 @@ namespace MSSQLTool.Analysis
                     // only nested ones are considered.
                     if (context.DepthAt(i) == 0) continue;
                     if (FindEnclosingTop(context, i) >= 0) continue;
+                    // OFFSET follows the ORDER BY it pages, so it is looked for ahead, at the
+                    // same depth, up to the parenthesis that closes the subquery.
+                    int depth = 0;
+                    int ahead = context.Next(next);
+                    for (; ahead >= 0 && depth >= 0 && !(depth == 0 && context.IsWord(ahead, "OFFSET")); ahead = context.Next(ahead))
+                    {
+                        if (context.IsSymbol(ahead, "(")) depth++;
+                        else if (context.IsSymbol(ahead, ")")) depth--;
+                    }
+                    if (ahead >= 0 && depth == 0) continue;
                     SqlToken token = context.Tokens[i];
                     context.Add(rule, token.Start, context.Tokens[next].End - token.Start);
                 }
@@ -474,9 +484,10 @@ namespace MSSQLTool.Analysis
                 if (context.IsSymbol(j, ")")) { depth++; continue; }
                 if (context.IsSymbol(j, "("))
                 {
-                    // Reaching the opening parenthesis of the subquery that holds the ORDER BY
-                    // ends the search without a TOP, so the ORDER BY is reported.
-                    if (depth == 0) return -1;
+                    // Reaching the opening parenthesis that holds the ORDER BY ends the search:
+                    // an OVER or WITHIN GROUP clause orders by it, a subquery without TOP does
+                    // not, so only then is the ORDER BY reported.
+                    if (depth == 0) return context.IsWord(context.Previous(j), "OVER") || context.IsWord(context.Previous(j), "GROUP") ? j : -1;
                     depth--;
                     continue;
                 }
@@ -668,8 +679,8 @@ namespace MSSQLTool.Analysis
                 foreach (SelectIntoReference reference in SqlSelectIntoScanner.Find(context.Text))
                 {
                     // Only SELECT INTO targets whose offset falls inside this statement's text
-                    // range are added.
-                    if (reference.Index < context.Statement.Start || reference.Index > context.Statement.End) continue;
+                    // range are added; with no statement, the whole text is in range.
+                    if (context.Statement != null && (reference.Index < context.Statement.Start || reference.Index > context.Statement.End)) continue;
                     // Index is the SELECT's offset; the target is the first token after it with
                     // the reference's name.
                     SqlToken target = context.Tokens.FirstOrDefault(t => t.Start > reference.Index && SqlTokenizer.Unquote(t) == reference.Name);
@@ -709,7 +720,7 @@ namespace MSSQLTool.Analysis
             RuleDefinition rule = Rule("select-into");
             foreach (SelectIntoReference reference in SqlSelectIntoScanner.Find(context.Text))
             {
-                if (reference.Index < context.Statement.Start || reference.Index > context.Statement.End) continue;
+                if (context.Statement != null && (reference.Index < context.Statement.Start || reference.Index > context.Statement.End)) continue;
                 // The report covers the first INTO found at or after the reference offset, four
                 // characters long.
                 int into = context.Text.IndexOf("INTO", reference.Index, StringComparison.OrdinalIgnoreCase);
