@@ -61,6 +61,8 @@ namespace MSSQLTool.Tests
 
             string cte = "WITH recent AS (SELECT Id FROM dbo.Orders) SELECT r.Id FROM recent r";
             Assert.Equal("Source  CTE  recent", Reference(cte, "r.Id"));
+            string ctes = "WITH a AS (SELECT 1 x), recent AS (SELECT Id FROM dbo.Orders) SELECT r.Id FROM recent r";
+            Assert.Equal("Source  CTE  recent", Reference(ctes, "r.Id"));
             string derived = "SELECT d.Id FROM (SELECT Id FROM dbo.Orders) d";
             Assert.Equal("Column  Id\nSource  Derived table  d", Reference(derived, "d.Id", 2));
         }

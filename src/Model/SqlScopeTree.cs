@@ -471,8 +471,8 @@ namespace MSSQLTool.Model
         }
 
         /// <summary>
-        /// Reads "WITH a (...), b (...)" names; each name must be followed by its parenthesised
-        /// body and a comma to go on to the next.
+        /// Reads "WITH a AS (...), b AS (...)" names; each name must be followed by an optional AS,
+        /// its parenthesised body and a comma to go on to the next.
         /// </summary>
         private static void CollectCteNames(IList<SqlToken> tokens, int first, int last, SqlScopeTree tree)
         {
@@ -482,6 +482,8 @@ namespace MSSQLTool.Model
                     break;
                 tree.CteNames.Add(SqlTokenizer.Unquote(tokens[i]));
                 int afterName = NextSignificant(tokens, i + 1, last);
+                if (afterName >= 0 && tokens[afterName].Is("AS"))
+                    afterName = NextSignificant(tokens, afterName + 1, last);
                 if (afterName < 0 || tokens[afterName].Text != "(")
                     break;
                 int close = FindMatchingParen(tokens, afterName, last);
