@@ -85,6 +85,8 @@ namespace MSSQLTool.Tests
             var plan = SqlRenameService.Build(sql, sql.Length, "Order Lines", true);
             Assert.True(plan.Success, plan.Error);
             Assert.Equal("SELECT [Order Lines].id, \"Order Lines\".x FROM [Order Lines]", SqlRenameService.Apply(sql, plan.Changes));
+            plan = SqlRenameService.Build("SELECT a FROM t", 7, "Order", false);
+            Assert.Equal("SELECT [Order] FROM t", SqlRenameService.Apply("SELECT a FROM t", plan.Changes));
         }
 
         [Fact]

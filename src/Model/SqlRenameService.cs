@@ -162,7 +162,7 @@ namespace MSSQLTool.Model
                 return "[" + name.Replace("]", "]]") + "]";
             if (original.StartsWith("\"", StringComparison.Ordinal))
                 return "\"" + name.Replace("\"", "\"\"") + "\"";
-            if (NeedsQuoting(name))
+            if (NeedsQuoting(name) || IsStatementKeyword(name))
                 return "[" + name.Replace("]", "]]") + "]";
             return name;
         }
