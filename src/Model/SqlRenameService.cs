@@ -19,7 +19,7 @@ namespace MSSQLTool.Model
             { plan.Error = "Place the caret on a table, column, alias or variable name first."; return plan; }
 
             var oldName = SqlTokenizer.Unquote(token);
-            if (string.IsNullOrWhiteSpace(oldName) || IsStatementKeyword(oldName))
+            if (string.IsNullOrWhiteSpace(oldName) || IsStatementKeyword(token.Text))
             { plan.Error = "Place the caret on a table, column, alias or variable name first."; return plan; }
 
             var cleanedNew = CleanName(newName);
