@@ -151,6 +151,8 @@ namespace MSSQLTool.Tests
             Assert.Equal(SqlPredicateState.LogicalExpected, SqlPredicateStateClassifier.Classify(from + "a = 'x' /* c */"));
             Assert.Equal(SqlPredicateState.BetweenLowerBound, SqlPredicateStateClassifier.Classify(from + "a BETWEEN 1"));
             Assert.Equal(SqlPredicateState.LogicalExpected, SqlPredicateStateClassifier.Classify(from + "a BETWEEN 1 AND 2"));
+            Assert.Equal(SqlPredicateState.BetweenLowerBound, SqlPredicateStateClassifier.Classify(from + "a BETWEEN f(b)"));
+            Assert.Equal(SqlPredicateState.LogicalExpected, SqlPredicateStateClassifier.Classify(from + "a BETWEEN (1) AND 2"));
             Assert.Equal(SqlPredicateState.OperatorExpected, SqlPredicateStateClassifier.Classify(from + "a = 1 AND f(b)"));
             Assert.Equal(SqlPredicateState.LogicalExpected, SqlPredicateStateClassifier.Classify(from + "a IN (1, 2)"));
             int depth;

@@ -21,6 +21,10 @@ namespace MSSQLTool.Model
             public ParenKind Kind;
             public bool ComparisonSeen;
             /// <summary>
+            /// True when the parenthesis is, or is inside, the lower bound of a BETWEEN.
+            /// </summary>
+            public bool BetweenBound;
+            /// <summary>
             /// Used when a closing parenthesis has no opening one, so unbalanced input is treated
             /// as a closed group.
             /// </summary>
@@ -91,11 +95,12 @@ namespace MSSQLTool.Model
                 if (token.Text == "(")
                 {
                     // Each frame saves the outer comparison flag, so closing a function call or IN
-                    // list brings it back.
+                    // list brings it back, and whether it belongs to a BETWEEN's lower bound.
                     frames.Push(new Frame
                     {
                         Kind = ClassifyParen(previous, betweenPending),
-                        ComparisonSeen = comparisonSeen
+                        ComparisonSeen = comparisonSeen,
+                        BetweenBound = betweenPending || betweenLowerSeen
                     });
                     operandExpected = true;
                 }
@@ -104,7 +109,7 @@ namespace MSSQLTool.Model
                     Frame closed = frames.Count > 0 ? frames.Pop() : Frame.None;
                     operandExpected = false;
                     betweenPending = false;
-                    betweenLowerSeen = false;
+                    betweenLowerSeen = closed.BetweenBound;
                     // Closing a group or EXISTS counts as a finished comparison, so "(a = 1)"
                     // expects AND or OR next.
                     comparisonSeen = closed.Kind == ParenKind.Group ||
