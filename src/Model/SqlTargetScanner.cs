@@ -116,11 +116,9 @@ namespace MSSQLTool.Model
                         for (; index < tokens.Count; index++)
                         {
                             if (tokens[index].Text == "(") depth++;
-                            else if (tokens[index].Text == ")")
+                            else if (tokens[index].Text == ")" && --depth == 0)
                             {
-                                depth--;
-                                // Stops just past the first closing parenthesis, so nested
-                                // parentheses inside TOP are not tracked to their matching close.
+                                // Stops just past the parenthesis that closes the count.
                                 index++;
                                 break;
                             }
