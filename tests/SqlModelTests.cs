@@ -129,7 +129,6 @@ namespace MSSQLTool.Tests
             Assert.Equal("dbo.Log", target.Name);
             Assert.Equal(12, target.Start);
             Assert.Equal(11, target.Length);
-            Assert.Equal("dbo.Log", SqlTargetScanner.Find("INSERT INTO [dbo].[Log] (a) VALUES (1)", 0, 15)?.Name);
             const string sql = "CREATE VIEW v AS SELECT 1; CREATE INDEX IX ON dbo.t (a); EXEC @rc = dbo.p; UPDATE TOP (5) s SET a = 1";
             target = SqlTargetScanner.Find(sql, 0, sql.Length);
             Assert.Equal(SqlTargetKind.Index, target.Kind);

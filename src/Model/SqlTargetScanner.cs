@@ -127,9 +127,9 @@ namespace MSSQLTool.Model
                     else if (index < tokens.Count)
                         index++;
                 }
-                // The limit is the text end, so a name is read whole even where the range ends
-                // at the keyword or inside the name.
-                SqlTargetReference target = ReadName(tokens, index, text.Length);
+                // The limit is the range end, so name parts starting at or after it are left out
+                // of the result.
+                SqlTargetReference target = ReadName(tokens, index, max);
                 if (target != null)
                 {
                     target.Kind = kind;
