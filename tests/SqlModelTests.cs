@@ -85,6 +85,8 @@ namespace MSSQLTool.Tests
             var plan = SqlRenameService.Build(sql, sql.Length, "Order Lines", true);
             Assert.True(plan.Success, plan.Error);
             Assert.Equal("SELECT [Order Lines].id, \"Order Lines\".x FROM [Order Lines]", SqlRenameService.Apply(sql, plan.Changes));
+            plan = SqlRenameService.Build("SELECT a FROM t", 7, "Order", false);
+            Assert.Equal("SELECT [Order] FROM t", SqlRenameService.Apply("SELECT a FROM t", plan.Changes));
         }
 
         [Fact]
@@ -149,6 +151,8 @@ namespace MSSQLTool.Tests
             Assert.Equal(SqlPredicateState.LogicalExpected, SqlPredicateStateClassifier.Classify(from + "a = 'x' /* c */"));
             Assert.Equal(SqlPredicateState.BetweenLowerBound, SqlPredicateStateClassifier.Classify(from + "a BETWEEN 1"));
             Assert.Equal(SqlPredicateState.LogicalExpected, SqlPredicateStateClassifier.Classify(from + "a BETWEEN 1 AND 2"));
+            Assert.Equal(SqlPredicateState.BetweenLowerBound, SqlPredicateStateClassifier.Classify(from + "a BETWEEN f(b)"));
+            Assert.Equal(SqlPredicateState.LogicalExpected, SqlPredicateStateClassifier.Classify(from + "a BETWEEN (1) AND 2"));
             Assert.Equal(SqlPredicateState.OperatorExpected, SqlPredicateStateClassifier.Classify(from + "a = 1 AND f(b)"));
             Assert.Equal(SqlPredicateState.LogicalExpected, SqlPredicateStateClassifier.Classify(from + "a IN (1, 2)"));
             int depth;

@@ -19,7 +19,7 @@ namespace MSSQLTool.Model
             { plan.Error = "Place the caret on a table, column, alias or variable name first."; return plan; }
 
             var oldName = SqlTokenizer.Unquote(token);
-            if (string.IsNullOrWhiteSpace(oldName) || IsStatementKeyword(oldName))
+            if (string.IsNullOrWhiteSpace(oldName) || IsStatementKeyword(token.Text))
             { plan.Error = "Place the caret on a table, column, alias or variable name first."; return plan; }
 
             var cleanedNew = CleanName(newName);
@@ -162,7 +162,7 @@ namespace MSSQLTool.Model
                 return "[" + name.Replace("]", "]]") + "]";
             if (original.StartsWith("\"", StringComparison.Ordinal))
                 return "\"" + name.Replace("\"", "\"\"") + "\"";
-            if (NeedsQuoting(name))
+            if (NeedsQuoting(name) || IsStatementKeyword(name))
                 return "[" + name.Replace("]", "]]") + "]";
             return name;
         }
