@@ -540,7 +540,7 @@ namespace MSSQLTool.Editor
                 if (root != null)
                 {
                     // Shared: another view created this layer. RestoreBackdrop will not remove it
-                    // from the tree.
+                    // from the tree while it stays shared.
                     state.BackdropShared = true;
                 }
                 else
@@ -903,8 +903,16 @@ namespace MSSQLTool.Editor
 
             try
             {
-                // A shared layer belongs to the view that created it, so it is left in place.
-                if (!state.BackdropShared && state.BackdropParent != null && state.BackdropRoot != null)
+                // A shared layer belongs to the view that created it, so it is left in place. The
+                // creator's layer that another open view still shows passes to that view instead.
+                ViewState heir = state.BackdropShared || state.BackdropRoot == null ? null : OpenViews()
+                    .Select(other => States.TryGetValue(other, out ViewState candidate) ? candidate : null)
+                    .FirstOrDefault(candidate => candidate != null && candidate != state && candidate.BackdropRoot == state.BackdropRoot);
+                if (heir != null)
+                {
+                    heir.BackdropShared = false;
+                }
+                else if (!state.BackdropShared && state.BackdropParent != null && state.BackdropRoot != null)
                 {
                     state.BackdropParent.Children.Remove(state.BackdropRoot);
                 }
