@@ -1502,12 +1502,13 @@ namespace MSSQLTool.Editor
                 return;
             }
 
-            // A real outside change, such as a theme switch, becomes the new base. Dropping the
-            // saved snapshots lets Apply copy the map's new values.
+            // A real outside change, such as a theme switch, becomes the new base. The saved
+            // snapshots are dropped only when the map shows real values again, so Apply copies
+            // those and never this class's own transparent ones.
             state.BaseBrush = view.Background;
-            state.SavedProperties.Clear();
-            if (state.FormatMap != null)
+            if (state.FormatMap != null && HasOpaqueBackground(state))
             {
+                state.SavedProperties.Clear();
                 try
                 {
                     MapOriginals.Remove(state.FormatMap);
