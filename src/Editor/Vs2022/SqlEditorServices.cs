@@ -49,6 +49,8 @@ namespace MSSQLTool.Editor.Vs2022
                 // All access to the dictionary takes the lock, because views register on the UI
                 // thread while lookups may come from elsewhere.
                 lock (views) views[buffer] = new WeakReference<IWpfTextView>(textView);
+                // The entry goes when its view closes, so a closed document's buffer is not held.
+                textView.Closed += (sender, e) => { lock (views) { if (views.TryGetValue(buffer, out WeakReference<IWpfTextView> reference) && reference.TryGetTarget(out IWpfTextView current) && current == textView) views.Remove(buffer); } };
             }
             catch (Exception) { }
         }
