@@ -325,7 +325,9 @@ namespace MSSQLTool.Editor.Vs2022
                 Thread.VolatileWrite(ref analysisRunning, 0);
                 if (Interlocked.Exchange(ref analysisQueued, 0) != 0 && !disposed)
                 {
-                    Schedule();
+                    // Schedule touches the timers and attach fields, which belong to the
+                    // dispatcher thread.
+                    dispatcher.BeginInvoke(new Action(Schedule));
                 }
             }
 
