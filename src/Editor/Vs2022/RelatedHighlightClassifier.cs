@@ -270,6 +270,13 @@ namespace MSSQLTool.Editor.Vs2022
                 // The dedupe is reset so the queued rerun is not skipped as a repeat of this same
                 // request.
                 lastAnalyzedVersion = -1;
+                // The running pass may have ended after the failed CompareExchange and read the
+                // queued flag before it was set; the request is then rescheduled here.
+                if (Volatile.Read(ref analysisRunning) == 0 && Interlocked.Exchange(ref analysisQueued, 0) != 0)
+                {
+                    Schedule();
+                }
+
                 return;
             }
 

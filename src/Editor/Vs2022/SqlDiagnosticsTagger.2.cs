@@ -148,6 +148,9 @@ namespace MSSQLTool.Editor.Vs2022
             if (Interlocked.CompareExchange(ref analysisRunning, 1, 0) != 0)
             {
                 Interlocked.Exchange(ref analysisQueued, 1);
+                // The running pass may have ended after the failed CompareExchange and read the
+                // queued flag before it was set; the request is then rescheduled here.
+                if (Volatile.Read(ref analysisRunning) == 0 && Interlocked.Exchange(ref analysisQueued, 0) != 0) Schedule();
                 return;
             }
             Task.Run(() => AnalyzeAsync(version, token));
