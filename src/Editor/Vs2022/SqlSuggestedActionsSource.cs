@@ -128,7 +128,8 @@ namespace MSSQLTool.Editor.Vs2022
                     return null;
                 }
 
-                string sql = buffer.CurrentSnapshot.GetText();
+                ITextSnapshot snapshot = buffer.CurrentSnapshot;
+                string sql = snapshot.GetText();
                 // The offset may be taken against an older snapshot than the text read here; an
                 // offset past the end yields no fix instead of a later out-of-range edit.
                 if (caret > sql.Length)
@@ -143,8 +144,8 @@ namespace MSSQLTool.Editor.Vs2022
                 }
 
                 // Start, length and replacement are captured by the Apply closure, so they stay
-                // tied to this text; a buffer edited between building and invoking the fix still
-                // gets these offsets.
+                // tied to this text; a buffer edited between building and invoking the fix is
+                // left as it is.
                 if (!QuickFixService.TryBuildEdit(sql, diagnostic, out int start, out int length, out string replacement))
                 {
                     return null;
@@ -161,6 +162,11 @@ namespace MSSQLTool.Editor.Vs2022
                         {
                             using (ITextEdit edit = buffer.CreateEdit())
                             {
+                                if (edit.Snapshot != snapshot)
+                                {
+                                    return;
+                                }
+
                                 // A zero length means pure insertion at start; any other length
                                 // replaces that span.
                                 if (length == 0)
