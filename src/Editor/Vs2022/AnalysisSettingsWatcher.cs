@@ -44,9 +44,14 @@ namespace MSSQLTool.Editor.Vs2022
                 }
 
                 Listeners.Add(new WeakReference<IAnalysisSettingsListener>(listener));
-                // Resetting the version on registration means a change made before this listener
-                // existed does not trigger a notification on the next tick.
-                version = SettingsManager.AnalysisSettingsVersion;
+                // Resetting the version on the first registration means a change made before any
+                // listener existed does not trigger a notification on the next tick; a change
+                // still pending for registered listeners is kept.
+                if (Listeners.Count == 1)
+                {
+                    version = SettingsManager.AnalysisSettingsVersion;
+                }
+
                 EnsureTimer();
             }
         }
