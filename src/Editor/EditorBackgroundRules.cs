@@ -52,8 +52,11 @@ namespace MSSQLTool.Editor
                 // Older built-in names are mapped to their current ones, so "builtin:night-sky"
                 // resolves to the violet-starlight image.
                 if (LegacyBuiltInImages.TryGetValue(name, out replacement)) name = replacement;
-                // Unknown built-in names give null instead of a pack URI that would fail to load.
-                if (Array.IndexOf(BuiltInImages, name) < 0) return null;
+                // Unknown built-in names give null instead of a pack URI that would fail to load;
+                // letter case is ignored, as in the prefix and the older names.
+                int index = Array.FindIndex(BuiltInImages, image => string.Equals(image, name, StringComparison.OrdinalIgnoreCase));
+                if (index < 0) return null;
+                name = BuiltInImages[index];
                 return new Uri(BuiltInPackPrefix + name + ".jpg", UriKind.Absolute);
             }
             // Anything else is a file path; a missing file or a bad path gives null instead of
