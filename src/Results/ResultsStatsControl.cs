@@ -376,10 +376,9 @@ namespace MSSQLTool.Results
                     return;
                 }
                 table = current;
-                // A grid found once is kept for good; the lookups below only run until one is
-                // found.
-                var grid = cachedGrid;
-                if (grid == null) grid = FindGrid(SafeResultsControl());
+                // The grid is looked up on every refresh, so a grid found in another query window
+                // replaces the earlier one; the last one found stands in while none is found.
+                var grid = FindGrid(SafeResultsControl());
                 if (grid == null) grid = TryGetFocusGrid();
                 if (grid == null) grid = cachedGrid;           // focus left the grid but it is still there
                 if (grid != null)
