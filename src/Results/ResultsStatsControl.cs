@@ -375,6 +375,8 @@ namespace MSSQLTool.Results
                     Clear();
                     return;
                 }
+                // Matches found in another table name cells of that table, so the next find scans again.
+                if (!ReferenceEquals(current, table)) matches.Clear();
                 table = current;
                 // The grid is looked up on every refresh, so a grid found in another query window
                 // replaces the earlier one; the last one found stands in while none is found.
