@@ -2578,15 +2578,8 @@ namespace MSSQLTool.Results
                 return;
             }
 
-            // analytics is replaced with a one-column result built from the selection, keeping the
-            // row and column counts. Copy statistics and Top values then work on this selection
-            // insight, not on the full table.
-            analytics = new GridAnalyticsResult
-            {
-                RowCount = analytics?.RowCount ?? 0,
-                ColumnCount = analytics?.ColumnCount ?? 0,
-                Columns = new List<GridColumnInsight> { insight }
-            };
+            // The selection insight is only shown; analytics keeps the whole table's statistics,
+            // so Copy statistics, Top values and ordinal lookups still work on the full table.
             statsText.Text = FormatInsight(insight);
         }
 
