@@ -74,6 +74,20 @@ namespace MSSQLTool.Tests
         }
 
         [Fact]
+        public void TimesAndOffsetDatesGiveTheRangeTheyHold()
+        {
+            DataTable table = Table(("time", typeof(TimeSpan)), ("at", typeof(DateTimeOffset)));
+            table.Rows.Add(new TimeSpan(17, 30, 0), new DateTimeOffset(2024, 3, 1, 10, 0, 0, TimeSpan.FromHours(-5)));
+            table.Rows.Add(TimeSpan.Zero, new DateTimeOffset(2023, 12, 31, 23, 59, 59, TimeSpan.FromHours(-5)));
+
+            GridAnalyticsResult result = GridAnalytics.Analyze(table);
+
+            // Midnight is the smallest time; an offset value keeps its own clock time.
+            Assert.Equal(("00:00:00", "17:30:00"), (result.Columns[0].Minimum, result.Columns[0].Maximum));
+            Assert.Equal(("2023-12-31 23:59:59", "2024-03-01 10:00:00"), (result.Columns[1].Minimum, result.Columns[1].Maximum));
+        }
+
+        [Fact]
         public void BinaryValuesCountByContent()
         {
             DataTable table = Table(("data", typeof(byte[])));

@@ -62,6 +62,10 @@ namespace MSSQLTool.Results
     {
         public const int DefaultRowCap = 20000;
 
+        // A time of day (TimeSpan) is ranged as this date plus the time, so midnight is no default
+        // date and a day count still orders.
+        private static readonly DateTime TimeBase = new DateTime(2000, 1, 1);
+
         public static GridAnalyticsResult Analyze(DataTable table, int rowCap = DefaultRowCap) => Analyze(table, rowCap, CancellationToken.None);
 
         /// <summary>
@@ -188,10 +192,12 @@ namespace MSSQLTool.Results
                         DateTime timestamp;
                         // A DateTime equal to default, which is 0001-01-01 00:00, is sent through
                         // the parse path. That parse also yields default, so the value never
-                        // reaches the range. DateTimeOffset and TimeSpan values are parsed from
-                        // their invariant text, and any that fail to parse are left out of the
-                        // range too.
-                        if (!(value is DateTime directDate && directDate != default))
+                        // reaches the range. A DateTimeOffset keeps its own clock time and a
+                        // TimeSpan counts from TimeBase; other values are parsed from their
+                        // invariant text, and any that fail to parse are left out of the range too.
+                        if (value is DateTimeOffset offset) timestamp = offset.DateTime;
+                        else if (value is TimeSpan span) timestamp = TimeBase + span;
+                        else if (!(value is DateTime directDate && directDate != default))
                         {
                             DateTime.TryParse(
                                 Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture),
@@ -281,8 +287,10 @@ namespace MSSQLTool.Results
                 }
                 else if (minimumDates[column].HasValue)
                 {
-                    insight.Minimum = minimumDates[column]!.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.CurrentCulture);
-                    insight.Maximum = maximumDates[column]!.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.CurrentCulture);
+                    // A time column shows its times again, not dates.
+                    bool time = table.Columns[column].DataType == typeof(TimeSpan);
+                    insight.Minimum = time ? (minimumDates[column]!.Value - TimeBase).ToString() : minimumDates[column]!.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.CurrentCulture);
+                    insight.Maximum = time ? (maximumDates[column]!.Value - TimeBase).ToString() : maximumDates[column]!.Value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.CurrentCulture);
                 }
                 else
                 {
