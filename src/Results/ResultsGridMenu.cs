@@ -331,7 +331,7 @@ namespace MSSQLTool.Results
                     int steps = 0;
                     // The loop sends at most 250 key presses, because steps++ is checked before it
                     // increments. The cap ends the loop even if the caret never reports the target
-                    // column or the readout stays unknown.
+                    // column.
                     while (current != target && steps++ < 250)
                     {
                         PressKey(current < target ? Keys.Right : Keys.Left);
@@ -343,11 +343,15 @@ namespace MSSQLTool.Results
                         // SelectedCells before CurrentColumn reads it.
                         Application.DoEvents();
                         int after = CurrentColumn(grid);
-                        // A failed read (-1) keeps the last known column, so the key direction
-                        // stays the same until a real reading arrives or the cap is hit.
+                        // A failed read (-1) counts the press as one column moved, so an
+                        // unreadable caret stops at the target instead of running on to the cap.
                         if (after >= 0)
                         {
                             current = after;
+                        }
+                        else
+                        {
+                            current += current < target ? 1 : -1;
                         }
                     }
                     MSSQLToolPackage._logger?.Info(
