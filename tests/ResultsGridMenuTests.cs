@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using MSSQLTool.Results;
 using Xunit;
@@ -45,6 +46,30 @@ namespace MSSQLTool.Tests
                 Assert.Equal("id", jump.DropDownItems[0].Text);
                 strip.Close();
             }
+        }
+
+        [Fact]
+        public void ClosedGridIsReleased()
+        {
+            WeakReference closed = AttachAndClose();
+            using (var open = new ResultGrid("name"))
+            {
+                ResultsGridMenu.Attach(open);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                GC.Collect();
+
+                Assert.False(closed.IsAlive);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static WeakReference AttachAndClose()
+        {
+            var grid = new ResultGrid("id");
+            ResultsGridMenu.Attach(grid);
+            grid.Dispose();
+            return new WeakReference(grid);
         }
     }
 }

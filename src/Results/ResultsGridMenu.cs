@@ -101,6 +101,8 @@ namespace MSSQLTool.Results
                 {
                     return;
                 }
+                // A closed query window disposes its grid, which then leaves the set.
+                c.Disposed += (sender, e) => hooked.Remove(grid);
 
                 // A left click inside the results grid brings up the results panel,
                 // unless the setting turns that off.
