@@ -237,7 +237,7 @@ namespace MSSQLTool.Results
             }
             // The submenu and a separator go at the top of the menu, above the grid's own items.
             items.Insert(0, submenu);
-            items.Insert(1, new ToolStripSeparator());
+            items.Insert(1, new ToolStripSeparator { Name = "MSSQLToolJumpToColumn" });
         }
 
         private static void Fill(Menu.MenuItemCollection items, object grid)
