@@ -1825,6 +1825,8 @@ namespace MSSQLTool.Results
                 string signature = ColumnSignature(displayed);
                 if (string.Equals(signature, columnsSignature, StringComparison.Ordinal) && dataGrid.Columns.Count > 0)
                 {
+                    // The kept columns still take the frozen count, which a new result set resets.
+                    dataGrid.FrozenColumnCount = Math.Min(frozenColumns, dataGrid.Columns.Count);
                     SyncFreezeSelector();
                     return;
                 }
