@@ -1567,13 +1567,13 @@ namespace MSSQLTool.Results
                             "Only the first {0} matching cells are listed for Previous/Next.",
                             MatchHitCap);
                     }
-                    // This note is appended only in the branch where cells matched. A capped scan
-                    // with zero hits still reports "Nothing matches", even though rows past the
-                    // cap were never tested.
-                    if (scanned < source.Rows.Count)
-                    {
-                        viewNote += "  " + LocalizationManager.Format("Scanned the first {0} row(s).", ScanCap);
-                    }
+                }
+
+                // Every outcome says when rows past the cap were never tested, "Nothing matches"
+                // included.
+                if (scanned < source.Rows.Count)
+                {
+                    viewNote += "  " + LocalizationManager.Format("Scanned the first {0} row(s).", ScanCap);
                 }
             }
             else
