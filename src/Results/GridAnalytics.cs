@@ -449,19 +449,23 @@ namespace MSSQLTool.Results
             foreach (GridColumnInsight column in result.Columns)
             {
                 builder.AppendLine(string.Join("\t",
-                    column.Name,
+                    OneField(column.Name),
                     column.DataType,
                     column.NonNull.ToString(System.Globalization.CultureInfo.CurrentCulture),
                     column.NullCount.ToString(System.Globalization.CultureInfo.CurrentCulture),
                     column.Distinct.ToString(System.Globalization.CultureInfo.CurrentCulture),
-                    column.Minimum,
-                    column.Maximum,
+                    OneField(column.Minimum),
+                    OneField(column.Maximum),
                     column.Average,
                     column.Sum,
-                    (column.MostCommonCount > 0) ? column.MostCommon + " (" + column.MostCommonCount + ")" : string.Empty));
+                    (column.MostCommonCount > 0) ? OneField(column.MostCommon) + " (" + column.MostCommonCount + ")" : string.Empty));
             }
 
             return builder.ToString();
         }
+
+        // A tab or line break inside a value would start another field or line, so it becomes a space.
+        private static string OneField(string? value) =>
+            (value ?? string.Empty).Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' ');
     }
 }
