@@ -1567,13 +1567,13 @@ namespace MSSQLTool.Results
                             "Only the first {0} matching cells are listed for Previous/Next.",
                             MatchHitCap);
                     }
-                    // This note is appended only in the branch where cells matched. A capped scan
-                    // with zero hits still reports "Nothing matches", even though rows past the
-                    // cap were never tested.
-                    if (scanned < source.Rows.Count)
-                    {
-                        viewNote += "  " + LocalizationManager.Format("Scanned the first {0} row(s).", ScanCap);
-                    }
+                }
+
+                // Every outcome says when rows past the cap were never tested, "Nothing matches"
+                // included.
+                if (scanned < source.Rows.Count)
+                {
+                    viewNote += "  " + LocalizationManager.Format("Scanned the first {0} row(s).", ScanCap);
                 }
             }
             else
@@ -1825,6 +1825,8 @@ namespace MSSQLTool.Results
                 string signature = ColumnSignature(displayed);
                 if (string.Equals(signature, columnsSignature, StringComparison.Ordinal) && dataGrid.Columns.Count > 0)
                 {
+                    // The kept columns still take the frozen count, which a new result set resets.
+                    dataGrid.FrozenColumnCount = Math.Min(frozenColumns, dataGrid.Columns.Count);
                     SyncFreezeSelector();
                     return;
                 }
@@ -2578,15 +2580,8 @@ namespace MSSQLTool.Results
                 return;
             }
 
-            // analytics is replaced with a one-column result built from the selection, keeping the
-            // row and column counts. Copy statistics and Top values then work on this selection
-            // insight, not on the full table.
-            analytics = new GridAnalyticsResult
-            {
-                RowCount = analytics?.RowCount ?? 0,
-                ColumnCount = analytics?.ColumnCount ?? 0,
-                Columns = new List<GridColumnInsight> { insight }
-            };
+            // The selection insight is only shown; analytics keeps the whole table's statistics,
+            // so Copy statistics, Top values and ordinal lookups still work on the full table.
             statsText.Text = FormatInsight(insight);
         }
 

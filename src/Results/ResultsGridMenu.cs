@@ -101,6 +101,8 @@ namespace MSSQLTool.Results
                 {
                     return;
                 }
+                // A closed query window disposes its grid, which then leaves the set.
+                c.Disposed += (sender, e) => hooked.Remove(grid);
 
                 // A left click inside the results grid brings up the results panel,
                 // unless the setting turns that off.
@@ -235,7 +237,7 @@ namespace MSSQLTool.Results
             }
             // The submenu and a separator go at the top of the menu, above the grid's own items.
             items.Insert(0, submenu);
-            items.Insert(1, new ToolStripSeparator());
+            items.Insert(1, new ToolStripSeparator { Name = "MSSQLToolJumpToColumn" });
         }
 
         private static void Fill(Menu.MenuItemCollection items, object grid)
@@ -331,7 +333,7 @@ namespace MSSQLTool.Results
                     int steps = 0;
                     // The loop sends at most 250 key presses, because steps++ is checked before it
                     // increments. The cap ends the loop even if the caret never reports the target
-                    // column or the readout stays unknown.
+                    // column.
                     while (current != target && steps++ < 250)
                     {
                         PressKey(current < target ? Keys.Right : Keys.Left);
@@ -343,11 +345,15 @@ namespace MSSQLTool.Results
                         // SelectedCells before CurrentColumn reads it.
                         Application.DoEvents();
                         int after = CurrentColumn(grid);
-                        // A failed read (-1) keeps the last known column, so the key direction
-                        // stays the same until a real reading arrives or the cap is hit.
+                        // A failed read (-1) counts the press as one column moved, so an
+                        // unreadable caret stops at the target instead of running on to the cap.
                         if (after >= 0)
                         {
                             current = after;
+                        }
+                        else
+                        {
+                            current += current < target ? 1 : -1;
                         }
                     }
                     MSSQLToolPackage._logger?.Info(

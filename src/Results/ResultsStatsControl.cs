@@ -375,11 +375,12 @@ namespace MSSQLTool.Results
                     Clear();
                     return;
                 }
+                // Matches found in another table name cells of that table, so the next find scans again.
+                if (!ReferenceEquals(current, table)) matches.Clear();
                 table = current;
-                // A grid found once is kept for good; the lookups below only run until one is
-                // found.
-                var grid = cachedGrid;
-                if (grid == null) grid = FindGrid(SafeResultsControl());
+                // The grid is looked up on every refresh, so a grid found in another query window
+                // replaces the earlier one; the last one found stands in while none is found.
+                var grid = FindGrid(SafeResultsControl());
                 if (grid == null) grid = TryGetFocusGrid();
                 if (grid == null) grid = cachedGrid;           // focus left the grid but it is still there
                 if (grid != null)
