@@ -566,9 +566,9 @@ namespace MSSQLTool.Analysis
                 {
                     // A zero AliasStart or AliasLength falls back to the source start and the
                     // alias text length.
-                    int alias = source.AliasStart > 0 ? source.AliasStart : source.Start;
+                    int aliasStart = source.AliasStart > 0 ? source.AliasStart : source.Start;
                     int aliasLen = source.AliasLength > 0 ? source.AliasLength : source.Alias.Length;
-                    context.Add(rule, alias, aliasLen);
+                    context.Add(rule, aliasStart, aliasLen);
                 }
             }
         }
