@@ -697,12 +697,12 @@ namespace MSSQLTool.Analysis
                     if (!context.IsWord(i, "DROP")) continue;
                     int next = context.Next(i);
                     if (next < 0 || !context.IsWord(next, "TABLE")) continue;
-                    int trueName = context.Next(next);
+                    int dropTarget = context.Next(next);
                     // DROP TABLE IF EXISTS name: skips IF and EXISTS to reach the table name.
-                    if (trueName >= 0 && context.IsWord(trueName, "IF")) trueName = context.Next(context.Next(trueName));
+                    if (dropTarget >= 0 && context.IsWord(dropTarget, "IF")) dropTarget = context.Next(context.Next(dropTarget));
                     // A temp table counts as dropped only if the DROP is inside the same scope
                     // range; a DROP in another scope is not seen.
-                    if (trueName >= 0 && string.Equals(SqlTokenizer.Unquote(context.Tokens[trueName]), name, StringComparison.OrdinalIgnoreCase))
+                    if (dropTarget >= 0 && string.Equals(SqlTokenizer.Unquote(context.Tokens[dropTarget]), name, StringComparison.OrdinalIgnoreCase))
                     {
                         dropped = true;
                         break;
