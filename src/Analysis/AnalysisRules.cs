@@ -823,9 +823,9 @@ namespace MSSQLTool.Analysis
                 // Only the exact token sequence EXISTS ( SELECT DISTINCT is reported; a comment or
                 // other token between them breaks the match.
                 if (previous < 0 || !context.IsWord(previous, "SELECT")) continue;
-                int previous2 = context.Previous(previous);
-                if (previous2 < 0 || !context.IsSymbol(previous2, "(")) continue;
-                int exists = context.Previous(previous2);
+                int openParen = context.Previous(previous);
+                if (openParen < 0 || !context.IsSymbol(openParen, "(")) continue;
+                int exists = context.Previous(openParen);
                 if (exists < 0 || !context.IsWord(exists, "EXISTS")) continue;
                 context.Add(rule, context.Tokens[i].Start, context.Tokens[i].Length);
             }
