@@ -566,9 +566,9 @@ namespace MSSQLTool.Analysis
                 {
                     // A zero AliasStart or AliasLength falls back to the source start and the
                     // alias text length.
-                    int alias = source.AliasStart > 0 ? source.AliasStart : source.Start;
+                    int aliasStart = source.AliasStart > 0 ? source.AliasStart : source.Start;
                     int aliasLen = source.AliasLength > 0 ? source.AliasLength : source.Alias.Length;
-                    context.Add(rule, alias, aliasLen);
+                    context.Add(rule, aliasStart, aliasLen);
                 }
             }
         }
@@ -697,12 +697,12 @@ namespace MSSQLTool.Analysis
                     if (!context.IsWord(i, "DROP")) continue;
                     int next = context.Next(i);
                     if (next < 0 || !context.IsWord(next, "TABLE")) continue;
-                    int trueName = context.Next(next);
+                    int dropTarget = context.Next(next);
                     // DROP TABLE IF EXISTS name: skips IF and EXISTS to reach the table name.
-                    if (trueName >= 0 && context.IsWord(trueName, "IF")) trueName = context.Next(context.Next(trueName));
+                    if (dropTarget >= 0 && context.IsWord(dropTarget, "IF")) dropTarget = context.Next(context.Next(dropTarget));
                     // A temp table counts as dropped only if the DROP is inside the same scope
                     // range; a DROP in another scope is not seen.
-                    if (trueName >= 0 && string.Equals(SqlTokenizer.Unquote(context.Tokens[trueName]), name, StringComparison.OrdinalIgnoreCase))
+                    if (dropTarget >= 0 && string.Equals(SqlTokenizer.Unquote(context.Tokens[dropTarget]), name, StringComparison.OrdinalIgnoreCase))
                     {
                         dropped = true;
                         break;
@@ -823,9 +823,9 @@ namespace MSSQLTool.Analysis
                 // Only the exact token sequence EXISTS ( SELECT DISTINCT is reported; a comment or
                 // other token between them breaks the match.
                 if (previous < 0 || !context.IsWord(previous, "SELECT")) continue;
-                int previous2 = context.Previous(previous);
-                if (previous2 < 0 || !context.IsSymbol(previous2, "(")) continue;
-                int exists = context.Previous(previous2);
+                int openParen = context.Previous(previous);
+                if (openParen < 0 || !context.IsSymbol(openParen, "(")) continue;
+                int exists = context.Previous(openParen);
                 if (exists < 0 || !context.IsWord(exists, "EXISTS")) continue;
                 context.Add(rule, context.Tokens[i].Start, context.Tokens[i].Length);
             }
