@@ -19,7 +19,7 @@ namespace MSSQLTool.Rendering
         /// This holds the snapshot from the last Render. Positions of findings are offsets into
         /// currentText, not into the live editor buffer.
         /// </summary>
-        private System.Collections.Generic.List<AnalysisDiagnostic> current = new System.Collections.Generic.List<AnalysisDiagnostic>();
+        private List<AnalysisDiagnostic> current = new List<AnalysisDiagnostic>();
         private string currentText = string.Empty;
         private readonly ListView list;
         private readonly Label summary;
@@ -76,7 +76,7 @@ namespace MSSQLTool.Rendering
 
         private void Render()
         {
-            current = AnalysisResultsBroker.Results ?? new System.Collections.Generic.List<AnalysisDiagnostic>();
+            current = AnalysisResultsBroker.Results ?? new List<AnalysisDiagnostic>();
             currentText = AnalysisResultsBroker.DocumentText ?? string.Empty;
             AnalysisSettings settings = AnalysisResultsBroker.LastSettings ?? new AnalysisSettings();
             list.BeginUpdate();
