@@ -143,7 +143,7 @@ namespace MSSQLTool.Model
                     continue;
 
                 int aliasIndex = NextSignificant(tokens, end + 1, last);
-                string alias2 = null;
+                string explicitAlias = null;
                 int aliasStart = 0;
                 int aliasLength = 0;
                 int sourceEnd = end;
@@ -152,7 +152,7 @@ namespace MSSQLTool.Model
                 if (aliasIndex >= 0 && tokens[aliasIndex].Kind == SqlTokenKind.Plain &&
                     !ClauseTerminators.Contains(tokens[aliasIndex].Text))
                 {
-                    alias2 = SqlTokenizer.Unquote(tokens[aliasIndex]);
+                    explicitAlias = SqlTokenizer.Unquote(tokens[aliasIndex]);
                     aliasStart = tokens[aliasIndex].Start;
                     aliasLength = tokens[aliasIndex].Length;
                     sourceEnd = aliasIndex;
@@ -162,7 +162,7 @@ namespace MSSQLTool.Model
                     int real = NextSignificant(tokens, aliasIndex + 1, last);
                     if (real >= 0 && tokens[real].Kind == SqlTokenKind.Plain)
                     {
-                        alias2 = SqlTokenizer.Unquote(tokens[real]);
+                        explicitAlias = SqlTokenizer.Unquote(tokens[real]);
                         aliasStart = tokens[real].Start;
                         aliasLength = tokens[real].Length;
                         sourceEnd = real;
@@ -170,7 +170,7 @@ namespace MSSQLTool.Model
                 }
                 Add(tree, new SqlSource
                 {
-                    Alias = string.IsNullOrEmpty(alias2) ? LastPart(objectName) : alias2,
+                    Alias = string.IsNullOrEmpty(explicitAlias) ? LastPart(objectName) : explicitAlias,
                     ObjectName = objectName,
                     Depth = DepthAt(tokens, first, target),
                     Block = tree.BlockOf(tokens[target].Start),
@@ -262,10 +262,10 @@ namespace MSSQLTool.Model
         /// Parenthesis depth from the statement's first token up to the given token index, not a
         /// text offset.
         /// </summary>
-        public int DepthAt(IList<SqlToken> tokens, SqlStatementRange statement, int offset)
+        public int DepthAt(IList<SqlToken> tokens, SqlStatementRange statement, int index)
         {
             int first = Math.Max(0, statement.FirstToken);
-            return DepthAt(tokens, first, offset);
+            return DepthAt(tokens, first, index);
         }
 
         /// <summary>
