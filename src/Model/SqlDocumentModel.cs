@@ -63,7 +63,7 @@ namespace MSSQLTool.Model
         /// FNV-1a over UTF-16 chars, wrapping on overflow; null and empty both give 0. Equal hashes
         /// don't prove equal text, so lookups also compare the strings.
         /// </summary>
-        public static int Hash(string value) { unchecked { if (string.IsNullOrEmpty(value)) return 0; int hash = unchecked((int)2166136261); for (int i = 0; i < value.Length; i++) hash = unchecked((hash ^ value[i]) * 16777619); return hash; } }
+        public static int Hash(string value) { unchecked { if (string.IsNullOrEmpty(value)) return 0; int hash = (int)2166136261; for (int i = 0; i < value.Length; i++) hash = (hash ^ value[i]) * 16777619; return hash; } }
         private sealed class CacheEntry { public int Version; public SqlDocumentModel Model; }
     }
     internal static class TextPositions
