@@ -42,11 +42,10 @@ namespace MSSQLTool.Model
 
             // Token offsets refer to the masked text.
             var tokens = SqlTokenizer.Tokenize(maskedSql);
-            const string intoWord = "INTO";
             for (int i = 0; i < tokens.Count; i++)
             {
                 var token = tokens[i];
-                if (!token.IsWordLike || !token.Is(intoWord)) continue;
+                if (!token.IsWordLike || !token.Is("INTO")) continue;
 
                 int targetIndex = NextSignificant(tokens, i + 1);
                 if (targetIndex < 0) continue;
