@@ -259,15 +259,15 @@ namespace MSSQLTool.Completion
 
             if (count == 0) return position;
 
-            int last_ = count - 1;
+            int lastIndex = count - 1;
             // An opening parenthesis at the end belongs with the word before it.
-            if (tokens[last_].TokenType == TSqlTokenType.LeftParenthesis && last_ > 0) last_--;
-            int level_ = depth[last_];
+            if (tokens[lastIndex].TokenType == TSqlTokenType.LeftParenthesis && lastIndex > 0) lastIndex--;
+            int caretLevel = depth[lastIndex];
 
             int clause = -1;
-            for (int i = last_; i >= 0; i--)
+            for (int i = lastIndex; i >= 0; i--)
             {
-                if (depth[i] == level_ && ClauseWords.Contains(Word(tokens[i])))
+                if (depth[i] == caretLevel && ClauseWords.Contains(Word(tokens[i])))
                 {
                     clause = i;
                     break;
@@ -278,13 +278,13 @@ namespace MSSQLTool.Completion
             string keyword = Word(tokens[clause]);
             // AND and OR are reported under the WHERE, HAVING or ON that owns them. That result is
             // null when none precedes them at the same level.
-            position.EnclosingClause = keyword == "AND" || keyword == "OR" ? PredicateOwnerOf(tokens, depth, clause, level_) : keyword;
+            position.EnclosingClause = keyword == "AND" || keyword == "OR" ? PredicateOwnerOf(tokens, depth, clause, caretLevel) : keyword;
 
             if (keyword == "BY")
             {
                 // BY alone is ambiguous. Only GROUP or ORDER directly before it sets a kind;
                 // otherwise Kind stays Unknown.
-                string withBy = PreviousWord(tokens, depth, clause, level_);
+                string withBy = PreviousWord(tokens, depth, clause, caretLevel);
                 if (withBy == "GROUP") { position.Kind = SqlCaretKind.GroupBy; position.EnclosingClause = "GROUP BY"; }
                 else if (withBy == "ORDER") { position.Kind = SqlCaretKind.OrderBy; position.EnclosingClause = "ORDER BY"; }
                 return position;
@@ -295,8 +295,8 @@ namespace MSSQLTool.Completion
                 position.Kind = SqlCaretKind.Predicate;
                 position.InPredicateClause = true;
                 // AND and OR carry no name of their own, so what was written last is what says which side of the AND this is.
-                position.ActiveColumn = PredicateColumn(tokens, depth, last_, level_);
-                position.PredicateOwner = PredicateOwnerOf(tokens, depth, clause, level_);
+                position.ActiveColumn = PredicateColumn(tokens, depth, lastIndex, caretLevel);
+                position.PredicateOwner = PredicateOwnerOf(tokens, depth, clause, caretLevel);
                 return position;
             }
             if (keyword == "SELECT")
@@ -321,7 +321,7 @@ namespace MSSQLTool.Completion
             if (keyword != "FROM" && !isJoin) return position;
 
             // Right after the keyword, or after the keyword and an opening parenthesis, no object is written yet.
-            if (clause == last_)
+            if (clause == lastIndex)
             {
                 position.Kind = keyword == "JOIN" ? SqlCaretKind.Join : SqlCaretKind.DataSource;
                 return position;
@@ -346,11 +346,11 @@ namespace MSSQLTool.Completion
             int first = clause + 1;
             // Only the last comma-separated item at this level is described. For "FROM a x, b y"
             // the first index lands on b.
-            for (int i = clause + 1; i <= last_; i++)
+            for (int i = clause + 1; i <= lastIndex; i++)
             {
-                if (depth[i] == level_ && tokens[i].TokenType == TSqlTokenType.Comma) first = i + 1;
+                if (depth[i] == caretLevel && tokens[i].TokenType == TSqlTokenType.Comma) first = i + 1;
             }
-            if (first > last_)
+            if (first > lastIndex)
             {
                 position.Kind = SqlCaretKind.DataSource;
                 return position;
@@ -361,22 +361,22 @@ namespace MSSQLTool.Completion
             // A derived table or a table-valued call starts with `(...)`: it has no name of its own, so what
             // follows it can only be its alias.
             if (tokens[index].TokenType == TSqlTokenType.LeftParenthesis)
-                index = AfterParenthesis(tokens, depth, index, last_);
+                index = AfterParenthesis(tokens, depth, index, lastIndex);
             else
-                while (index <= last_ && depth[index] == level_ && IsNameToken(tokens[index]))
+                while (index <= lastIndex && depth[index] == caretLevel && IsNameToken(tokens[index]))
                 {
                     if (source.Length > 0) source += ".";
                     source += Unquote(tokens[index]);
                     index++;
-                    if (index <= last_ && depth[index] == level_ && tokens[index].TokenType == TSqlTokenType.Dot) index++;
+                    if (index <= lastIndex && depth[index] == caretLevel && tokens[index].TokenType == TSqlTokenType.Dot) index++;
                     else break;
                 }
 
             string alias = null;
-            if (index <= last_ && depth[index] == level_)
+            if (index <= lastIndex && depth[index] == caretLevel)
             {
                 if (IsWord(tokens[index], "AS")) index++;
-                if (index <= last_ && depth[index] == level_ && IsNameToken(tokens[index])
+                if (index <= lastIndex && depth[index] == caretLevel && IsNameToken(tokens[index])
                     && !NonAliasWords.Contains(Word(tokens[index]))) alias = Unquote(tokens[index]);
             }
 
@@ -391,7 +391,7 @@ namespace MSSQLTool.Completion
             position.SourceName = source.Length > 0 ? source : alias;
             position.AliasWritten = alias != null;
             // APPLY and CROSS JOIN take no condition.
-            if (isJoin) position.TakesOn = keyword != "APPLY" && PreviousWord(tokens, depth, clause, level_) != "CROSS";
+            if (isJoin) position.TakesOn = keyword != "APPLY" && PreviousWord(tokens, depth, clause, caretLevel) != "CROSS";
             return position;
         }
 
