@@ -70,7 +70,7 @@ namespace MSSQLTool.Completion
         /// Matches every ALTER TABLE, not only ADD COLUMN, so any table alteration marks that table
         /// for refresh.
         /// </summary>
-        private static readonly Regex AddColumn = new Regex(
+        private static readonly Regex AlterTable = new Regex(
             @"\bALTER\s+TABLE\s+(?<name>" + QualifiedName + @")",
             Options);
 
@@ -142,7 +142,7 @@ namespace MSSQLTool.Completion
             foreach (Match m in CreateOrAlterObject.Matches(code))
                 AddQualified(set, m.Groups["name"].Value);
 
-            foreach (Match m in AddColumn.Matches(code))
+            foreach (Match m in AlterTable.Matches(code))
                 AddQualified(set, m.Groups["name"].Value);
 
             foreach (Match m in CreateIndex.Matches(code))
