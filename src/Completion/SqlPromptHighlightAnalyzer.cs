@@ -737,19 +737,19 @@ namespace MSSQLTool.Completion
                 return result;
             }
 
-            for (int execIterator = executeIndex + 1;
-                 execIterator < tokens.Count &&
-                 tokens[execIterator].Start < end;
-                 execIterator++)
+            for (int variableIndex = executeIndex + 1;
+                 variableIndex < tokens.Count &&
+                 tokens[variableIndex].Start < end;
+                 variableIndex++)
             {
-                SqlToken variable = tokens[execIterator];
+                SqlToken variable = tokens[variableIndex];
                 if (variable.Kind != SqlTokenKind.Word ||
                     !variable.Text.StartsWith("@", StringComparison.Ordinal))
                 {
                     continue;
                 }
 
-                int equalsIndex = execIterator + 1;
+                int equalsIndex = variableIndex + 1;
                 while (equalsIndex < tokens.Count &&
                        tokens[equalsIndex].Kind == SqlTokenKind.Comment)
                 {
@@ -766,7 +766,7 @@ namespace MSSQLTool.Completion
                 // parameter.
                 bool hasProcedure = false;
                 for (int executePosition = executeIndex + 1;
-                     executePosition < execIterator;
+                     executePosition < variableIndex;
                      executePosition++)
                 {
                     SqlToken candidate = tokens[executePosition];
