@@ -50,7 +50,7 @@ namespace MSSQLTool.Completion
             return heap.ToSortedList();
         }
 
-        static CompletionFilter.TopNHeap Scan(IReadOnlyList<CompletionItem> candidates, string prefix,
+        static TopNHeap Scan(IReadOnlyList<CompletionItem> candidates, string prefix,
             uint prefixMask, int capacity, Dictionary<string, int> boosts, bool allowFuzzy,
             int minimumMatch, bool variablePrefix)
         {
