@@ -702,8 +702,7 @@ namespace MSSQLTool.Completion
                         if (!item.IsStar && item.Name != null) columns.Add(NewColumn(item.Name, string.Empty, true, columns.Count + 1));
                     }
                 }
-                DatabaseObjectMetadata cte = LocalTable(name, columns);
-                ctes.Add(cte);
+                ctes.Add(LocalTable(name, columns));
                 if (bodyEnd < 0 || bodyEnd + 1 >= tokens.Count || tokens[bodyEnd + 1].Text != ",") break;
                 i = bodyEnd + 2;
             }
