@@ -6,7 +6,6 @@ using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;
 using MSSQLTool.Editor;
 using MSSQLTool.Editor.Vs2022;
-using Windows = System.Windows;
 using WPF = System.Windows;
 using WinMedia = System.Windows.Media;
 using System.Windows.Interop;
