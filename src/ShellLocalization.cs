@@ -105,10 +105,10 @@ namespace MSSQLTool
 
             try
             {
-                var DteObject = Package.GetGlobalService(typeof(DTE)) as DTE2;
+                var dte = Package.GetGlobalService(typeof(DTE)) as DTE2;
                 // Without DTE or its command bars there is nothing to localize, so this returns
                 // quietly instead of throwing.
-                if (DteObject == null || !(DteObject.CommandBars is CommandBars commandBars))
+                if (dte == null || !(dte.CommandBars is CommandBars commandBars))
                 {
                     return;
                 }
@@ -135,14 +135,14 @@ namespace MSSQLTool
                 return;
             }
 
-            var tools = new List<CommandBarControl>();
+            var controls = new List<CommandBarControl>();
             // An enumeration failure midway keeps the controls gathered so far. Disambiguation
             // still runs on that partial list.
             try
             {
                 foreach (CommandBarControl control in commandBar.Controls)
                 {
-                    tools.Add(control);
+                    controls.Add(control);
                     ApplyControl(control);
                 }
             }
@@ -150,7 +150,7 @@ namespace MSSQLTool
             {
             }
 
-            DisambiguateHistoryCaptions(tools);
+            DisambiguateHistoryCaptions(controls);
         }
 
         /// <summary>
