@@ -4,6 +4,7 @@ using System;
 using System.ComponentModel.Composition;
 using System.Windows;
 using System.Windows.Controls;
+using MSSQLTool.Rendering;
 
 namespace MSSQLTool
 {
@@ -31,7 +32,7 @@ namespace MSSQLTool
 
         private static readonly int[] CommandIds = new[]
         {
-            4162, 4166, 4167
+            FixAtCaretCommand.ContextMenuCommandId, RefactoringCommands.RenameCommandId, RefactoringCommands.QualifyCommandId
         };
 
         // Sections found in the SQL editor menu, in the Chinese and the English shell; requiring

@@ -23,7 +23,7 @@ namespace MSSQLTool
         private const string French = "fr-FR";
         private const string Spanish = "es-ES";
         private const int ExecutionHistoryCommandId = 4144;
-        private const int QueryHistoryTextCommandId = 4165;
+        private const int QueryHistoryTextCommandId = QueryTextHistoryWindowCommand.CommandId;
 
         /// <summary>
         /// Keys are the Chinese source captions. Each row holds the other seven languages; Chinese
