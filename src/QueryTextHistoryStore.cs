@@ -240,22 +240,22 @@ namespace MSSQLTool
                 try { rooted = Path.IsPathRooted(path); }
                 catch (Exception) { rooted = false; }
             }
-            string t = (title ?? string.Empty).Trim();
+            string titlePart = (title ?? string.Empty).Trim();
             // An empty title falls back to the file name, and then to "SQL". So a path-only
             // capture still gets a title part for the "temp:" and "tab:" forms.
-            if (t.Length == 0) t = Path.GetFileNameWithoutExtension(path);
-            if (string.IsNullOrWhiteSpace(t)) t = "SQL";
+            if (titlePart.Length == 0) titlePart = Path.GetFileNameWithoutExtension(path);
+            if (string.IsNullOrWhiteSpace(titlePart)) titlePart = "SQL";
 
             // Untitled windows write to temp files whose names can be reused. The title is
             // appended so two windows sharing such a path still form separate groups.
             if (rooted && IsTemporaryQueryPath(path))
-                return "temp:" + path.ToLowerInvariant() + "|" + t.ToLowerInvariant();
+                return "temp:" + path.ToLowerInvariant() + "|" + titlePart.ToLowerInvariant();
 
             // A saved file groups by its path alone. Renaming the tab or changing the connection
             // stays in the same group.
             if (rooted) return "file:" + path.ToLowerInvariant();
 
-            return "tab:" + t.ToLowerInvariant() + "|" +
+            return "tab:" + titlePart.ToLowerInvariant() + "|" +
                 (server ?? string.Empty).Trim().ToLowerInvariant() + "|" +
                 (database ?? string.Empty).Trim().ToLowerInvariant();
         }
@@ -888,7 +888,7 @@ namespace MSSQLTool
                         var interesting = tables.Where(LooksLikeHistoryTable).ToList();
                         // When no table name looks like history, every table is scanned.
                         if (interesting.Count == 0) interesting = tables;
-                        var state2 = new QueryTextImportProgress { TablesTotal = interesting.Count };
+                        var importState = new QueryTextImportProgress { TablesTotal = interesting.Count };
 
                         destination.Execute("BEGIN;");
                         try
@@ -899,14 +899,14 @@ namespace MSSQLTool
                                 // shared transaction, and is reported as "cancelled" rather than
                                 // as a failure.
                                 cancellationToken.ThrowIfCancellationRequested();
-                                state2.Table = table;
-                                Report(progress, state2);
+                                importState.Table = table;
+                                Report(progress, importState);
                                 ImportTable(source, destination, table, ref imported, ref skipped,
-                                    state2, progress, cancellationToken);
-                                state2.TablesDone++;
-                                state2.Imported = imported;
-                                state2.Skipped = skipped;
-                                Report(progress, state2);
+                                    importState, progress, cancellationToken);
+                                importState.TablesDone++;
+                                importState.Imported = imported;
+                                importState.Skipped = skipped;
+                                Report(progress, importState);
                             }
                             destination.Execute("COMMIT;");
                         }
@@ -915,9 +915,9 @@ namespace MSSQLTool
                             try { destination.Execute("ROLLBACK;"); } catch (Exception) { }
                             throw;
                         }
-                        state2.Imported = imported;
-                        state2.Skipped = skipped;
-                        Report(progress, state2);
+                        importState.Imported = imported;
+                        importState.Skipped = skipped;
+                        Report(progress, importState);
                     }
                 }
                 return true;
