@@ -1070,10 +1070,9 @@ namespace MSSQLTool
                 Report(progress, state);
                 return;
             }
-            string sql = shape.Sql;
 
             Report(progress, state);
-            using (var statement = source.Prepare(sql))
+            using (var statement = source.Prepare(shape.Sql))
             {
                 while (statement.Step())
                 {
