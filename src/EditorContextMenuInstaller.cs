@@ -149,7 +149,7 @@ namespace MSSQLTool
 
                 timer.Tick += (_, __) =>
                 {
-                    reinforceTicks = reinforceTicks + 1;
+                    reinforceTicks++;
                     // Stops after 30 ticks of 10 seconds, so re-adding runs for about 5 minutes.
                     if (reinforceTicks > 30)
                     {
