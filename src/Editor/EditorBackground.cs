@@ -790,7 +790,7 @@ namespace MSSQLTool.Editor
 
             // Stops at the backdrop's parent, and after 8 levels at most, so the panel's own
             // background, which the layer covers anyway, is not touched.
-            for (int depth = 0; depth < 8 && node != null && node != (DependencyObject)parent; node = VisualTreeHelper.GetParent(node), depth++)
+            for (int depth = 0; depth < 8 && node != null && node != parent; node = VisualTreeHelper.GetParent(node), depth++)
             {
                 if (node is FrameworkElement fe)
                 {
@@ -837,7 +837,7 @@ namespace MSSQLTool.Editor
 
             // The backdrop layer's own subtree is skipped, because its root background is the base
             // colour.
-            if (state.BackdropRoot != null && node == (DependencyObject)state.BackdropRoot)
+            if (state.BackdropRoot != null && node == state.BackdropRoot)
             {
                 return;
             }
@@ -871,7 +871,7 @@ namespace MSSQLTool.Editor
         {
             for (int index = 0; index < state.ClearedBackgrounds.Count; index++)
             {
-                if (state.ClearedBackgrounds[index].Key == (FrameworkElement)surface)
+                if (state.ClearedBackgrounds[index].Key == surface)
                 {
                     return true;
                 }
@@ -1263,7 +1263,7 @@ namespace MSSQLTool.Editor
                 // introduced.
                 if (properties.Contains("Background"))
                 {
-                    properties["Background"] = IsPictureKey(key) && picture != null ? picture : (Brush)Brushes.Transparent;
+                    properties["Background"] = IsPictureKey(key) && picture != null ? picture : Brushes.Transparent;
                 }
 
                 state.FormatMap.SetProperties(key, properties);
@@ -1602,7 +1602,7 @@ namespace MSSQLTool.Editor
                     continue;
                 }
 
-                if (view.VisualElement == (object)element || state.Host == (object)element)
+                if (view.VisualElement == element || state.Host == element)
                 {
                     Apply(view);
                     return;
