@@ -1272,7 +1272,7 @@ namespace MSSQLTool.Editor
 
         private static bool IsPictureKey(string key)
         {
-            return string.Equals(key, "TextView Background", StringComparison.Ordinal);
+            return string.Equals(key, EditorBackgroundRules.TextViewBackgroundKey, StringComparison.Ordinal);
         }
 
         private static bool IsChromeExemption(string type)
