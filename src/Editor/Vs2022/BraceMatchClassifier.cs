@@ -365,11 +365,11 @@ namespace MSSQLTool.Editor.Vs2022
                 {
                     try
                     {
-                        TextFormattingRunProperties bracePair = formatMap.GetTextProperties(shellBraceType);
+                        TextFormattingRunProperties shellBrace = formatMap.GetTextProperties(shellBraceType);
                         // The shell's brace background is taken only if IsVisible accepts it;
                         // otherwise the palette brush is used.
-                        if (bracePair != null && IsVisible(bracePair.BackgroundBrush))
-                            brush = bracePair.BackgroundBrush;
+                        if (shellBrace != null && IsVisible(shellBrace.BackgroundBrush))
+                            brush = shellBrace.BackgroundBrush;
                     }
                     catch (Exception) { }
                 }
@@ -392,11 +392,11 @@ namespace MSSQLTool.Editor.Vs2022
             // differs by 30 and is rejected.
             if (solid == null || solid.Color.A < 32) return false;
             IWpfTextView wpfView = view as IWpfTextView;
-            SolidColorBrush textBrush = wpfView?.Background as SolidColorBrush;
+            SolidColorBrush viewBrush = wpfView?.Background as SolidColorBrush;
             // With no solid view background to compare, any opaque enough brush is accepted.
-            if (textBrush == null) return true;
-            Color bg = solid.Color, text = textBrush.Color;
-            return Math.Abs(bg.R - text.R) + Math.Abs(bg.G - text.G) + Math.Abs(bg.B - text.B) >= 48;
+            if (viewBrush == null) return true;
+            Color brace = solid.Color, background = viewBrush.Color;
+            return Math.Abs(brace.R - background.R) + Math.Abs(brace.G - background.G) + Math.Abs(brace.B - background.B) >= 48;
         }
 
         private void ClearSpansWhenDisabled()
