@@ -80,8 +80,8 @@ namespace MSSQLTool.Editor.Vs2022
                 // is built from the scope tree alone.
                 if (connection != null) SqlMetadataCache.TryGetCached(connection, out metadata);
 
-                string reference_text = SqlObjectPreviewService.BuildReferenceText(tree, reference, triggerPoint.Value.Position, metadata);
-                if (reference_text != null) return await CreateItemAsync(snapshot, reference, reference_text, cancellationToken);
+                string referenceText = SqlObjectPreviewService.BuildReferenceText(tree, reference, triggerPoint.Value.Position, metadata);
+                if (referenceText != null) return await CreateItemAsync(snapshot, reference, referenceText, cancellationToken);
                 // A local reference that produced no text is not resolved against the server.
                 if (SqlObjectNameFinder.IsLocalReference(text, clickStart, reference)) return null;
                 SqlObjectPreview preview = await SqlObjectPreviewService.ResolveAsync(reference, connection, cancellationToken).ConfigureAwait(false);
