@@ -85,8 +85,7 @@ namespace MSSQLTool.Editor.Vs2022
                 // A local reference that produced no text is not resolved against the server.
                 if (SqlObjectNameFinder.IsLocalReference(text, clickStart, reference)) return null;
                 SqlObjectPreview preview = await SqlObjectPreviewService.ResolveAsync(reference, connection, cancellationToken).ConfigureAwait(false);
-                QuickInfoItem item = await CreateItemAsync(snapshot, reference, SqlObjectPreviewService.BuildText(preview), cancellationToken);
-                return item;
+                return await CreateItemAsync(snapshot, reference, SqlObjectPreviewService.BuildText(preview), cancellationToken);
             }
             catch (Exception)
             {
