@@ -5,7 +5,6 @@ using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.TextManager.Interop;
 using MSSQLTool.Editor.TextManager;
 using MSSQLTool.Editor.Vs2022;
-using EditorText = Microsoft.VisualStudio.Text.ITextSnapshot;
 
 namespace MSSQLTool.Editor
 {

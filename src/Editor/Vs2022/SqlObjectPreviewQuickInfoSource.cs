@@ -12,8 +12,6 @@ using Microsoft.VisualStudio.Threading;
 using ITextBuffer = Microsoft.VisualStudio.Text.ITextBuffer;
 using SnapshotPoint = Microsoft.VisualStudio.Text.SnapshotPoint;
 using SpanTrackingMode = Microsoft.VisualStudio.Text.SpanTrackingMode;
-using TextExtent = Microsoft.VisualStudio.Text.Operations.TextExtent;
-using VsTextBuffer = Microsoft.VisualStudio.Text.ITextBuffer;
 
 namespace MSSQLTool.Editor.Vs2022
 {
