@@ -22,10 +22,6 @@ namespace MSSQLTool.Editor.Vs2022
     {
         private const int RefreshDelayMilliseconds = 400;
 
-        /// <summary>
-        /// A failed caret read comes back as -1, which every caller treats as "no suggestions"
-        /// rather than an error.
-        /// </summary>
         private readonly ITextView view;
         private readonly ITextBuffer buffer;
         private readonly DispatcherTimer refresh;
@@ -100,6 +96,10 @@ namespace MSSQLTool.Editor.Vs2022
             };
         }
 
+        /// <summary>
+        /// A failed caret read comes back as -1, which every caller treats as "no suggestions"
+        /// rather than an error.
+        /// </summary>
         private int CurrentCaretOffset()
         {
             try
