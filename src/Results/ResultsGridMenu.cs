@@ -171,7 +171,7 @@ namespace MSSQLTool.Results
                 if (sender is ContextMenuStrip strip)
                 {
                     // A shared strip is filled for the grid it opened on.
-                    Fill(strip.Items, (object)strip.SourceControl ?? CurrentGrid);
+                    Fill(strip.Items, strip.SourceControl ?? CurrentGrid);
                 }
             }
             catch (Exception ex)
@@ -186,7 +186,7 @@ namespace MSSQLTool.Results
             {
                 if (sender is ContextMenu menu)
                 {
-                    Fill(menu.MenuItems, (object)menu.SourceControl ?? CurrentGrid);
+                    Fill(menu.MenuItems, menu.SourceControl ?? CurrentGrid);
                 }
             }
             catch (Exception ex)

@@ -614,7 +614,7 @@ namespace MSSQLTool.Results
             {
                 // The grid click that opened this combo may have let focus fall to the document
                 // window, so fall back to the grid we saw earlier.
-                var grid = (object)cachedGrid ?? TryGetFocusGrid();
+                var grid = cachedGrid ?? TryGetFocusGrid();
                 if (grid == null || table == null) { foundText.Text = LocalizationManager.T("No result set is available."); return; }
                 var needle = (columnBox.Text ?? string.Empty).Trim();
                 if (needle.Length == 0) { foundText.Text = LocalizationManager.T("Type part of a column name."); return; }
@@ -660,7 +660,7 @@ namespace MSSQLTool.Results
             Microsoft.VisualStudio.Shell.ThreadHelper.ThrowIfNotOnUIThread(nameof(FindValue));
             try
             {
-                var grid = (object)cachedGrid ?? TryGetFocusGrid();
+                var grid = cachedGrid ?? TryGetFocusGrid();
                 if (grid == null || table == null) { foundText.Text = LocalizationManager.T("No result set is available."); return; }
                 var needle = (valueBox.Text ?? string.Empty).Trim();
                 if (needle.Length == 0) { foundText.Text = LocalizationManager.T("Type something to find."); return; }
@@ -827,7 +827,7 @@ namespace MSSQLTool.Results
             {
                 // A grid seen earlier comes first, since clicking Freeze may have taken focus away
                 // from the grid.
-                var grid = (object)cachedGrid ?? FindGrid(SafeResultsControl()) ?? TryGetFocusGrid();
+                var grid = cachedGrid ?? FindGrid(SafeResultsControl()) ?? TryGetFocusGrid();
                 if (grid == null) return;
                 int count = 0;
                 int.TryParse(freezeCount.Text, out count);
