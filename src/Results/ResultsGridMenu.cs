@@ -306,11 +306,11 @@ namespace MSSQLTool.Results
                             // The column index is passed 1-based first (columnIndex + 1), then
                             // 0-based. The first call that does not throw counts as success, so
                             // for the third column this tries 3 and then 2.
-                            foreach (int column1Based in new[] { columnIndex + 1, columnIndex })
+                            foreach (int column in new[] { columnIndex + 1, columnIndex })
                             {
                                 try
                                 {
-                                    ensure.Invoke(scrollMgr, new object[] { column1Based, true, true });
+                                    ensure.Invoke(scrollMgr, new object[] { column, true, true });
                                     byScrollMgr = true;
                                     break;
                                 }
