@@ -503,12 +503,12 @@ namespace MSSQLTool.Results
             if (column == null) return string.Empty;
             try
             {
-                var pair = column.ExtendedProperties["columnName"];
-                if (pair != null)
+                var stored = column.ExtendedProperties["columnName"];
+                if (stored != null)
                 {
                     // The extended property can hold the name even when ColumnName was changed to
                     // keep it unique.
-                    var text = Convert.ToString(pair, System.Globalization.CultureInfo.CurrentCulture);
+                    var text = Convert.ToString(stored, System.Globalization.CultureInfo.CurrentCulture);
                     if (!string.IsNullOrWhiteSpace(text)) return text;
                 }
             }
@@ -809,11 +809,11 @@ namespace MSSQLTool.Results
                     foreach (var item in selected)
                         if (item != null)
                         {
-                            int bitIndex = ToInt(GridAccess.GetProperty(item, "X"), -1);
+                            int x = ToInt(GridAccess.GetProperty(item, "X"), -1);
                             long rowIndex = ToLong(GridAccess.GetProperty(item, "Y"), -1);
                             // Only the first selected cell with non-negative coordinates is used;
                             // X is 1-based like GetCurrentCell, so X = 3 gives column 2.
-                            if (bitIndex >= 0 && rowIndex >= 0) { column = Math.Max(0, bitIndex - 1); row = (int)rowIndex; return true; }
+                            if (x >= 0 && rowIndex >= 0) { column = Math.Max(0, x - 1); row = (int)rowIndex; return true; }
                         }
             }
             catch (Exception) { }
