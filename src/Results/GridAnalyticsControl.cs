@@ -531,9 +531,9 @@ namespace MSSQLTool.Results
         {
             Color fg = (foreground as SolidColorBrush)?.Color ?? SystemColors.ControlTextColor;
             Color bg = (background as SolidColorBrush)?.Color ?? SystemColors.WindowColor;
-            double a = VsThemeBrushResolver.GetRelativeLuminance(fg);
-            double b = VsThemeBrushResolver.GetRelativeLuminance(bg);
-            double contrast = (Math.Max(a, b) + 0.05) / (Math.Min(a, b) + 0.05);
+            double foregroundLuminance = VsThemeBrushResolver.GetRelativeLuminance(fg);
+            double backgroundLuminance = VsThemeBrushResolver.GetRelativeLuminance(bg);
+            double contrast = (Math.Max(foregroundLuminance, backgroundLuminance) + 0.05) / (Math.Min(foregroundLuminance, backgroundLuminance) + 0.05);
             if (contrast >= 4.5)
             {
                 return foreground;
