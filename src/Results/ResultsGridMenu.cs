@@ -114,9 +114,9 @@ namespace MSSQLTool.Results
                     {
                         try
                         {
-                            SettingsManager.SqlCompletionSettings s = SettingsManager.GetSqlCompletionSettings();
+                            SettingsManager.SqlCompletionSettings settings = SettingsManager.GetSqlCompletionSettings();
                             // A missing settings object counts as auto-show enabled.
-                            if (s == null || s.resultsPanelAutoShow)
+                            if (settings == null || settings.resultsPanelAutoShow)
                             {
                                 ResultsStatsFloatingWindow.ShowOrFocus();
                             }
