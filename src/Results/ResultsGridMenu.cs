@@ -114,9 +114,9 @@ namespace MSSQLTool.Results
                     {
                         try
                         {
-                            SettingsManager.SqlCompletionSettings s = SettingsManager.GetSqlCompletionSettings();
+                            SettingsManager.SqlCompletionSettings settings = SettingsManager.GetSqlCompletionSettings();
                             // A missing settings object counts as auto-show enabled.
-                            if (s == null || s.resultsPanelAutoShow)
+                            if (settings == null || settings.resultsPanelAutoShow)
                             {
                                 ResultsStatsFloatingWindow.ShowOrFocus();
                             }
@@ -171,7 +171,7 @@ namespace MSSQLTool.Results
                 if (sender is ContextMenuStrip strip)
                 {
                     // A shared strip is filled for the grid it opened on.
-                    Fill(strip.Items, (object)strip.SourceControl ?? CurrentGrid);
+                    Fill(strip.Items, strip.SourceControl ?? CurrentGrid);
                 }
             }
             catch (Exception ex)
@@ -186,7 +186,7 @@ namespace MSSQLTool.Results
             {
                 if (sender is ContextMenu menu)
                 {
-                    Fill(menu.MenuItems, (object)menu.SourceControl ?? CurrentGrid);
+                    Fill(menu.MenuItems, menu.SourceControl ?? CurrentGrid);
                 }
             }
             catch (Exception ex)
@@ -306,11 +306,11 @@ namespace MSSQLTool.Results
                             // The column index is passed 1-based first (columnIndex + 1), then
                             // 0-based. The first call that does not throw counts as success, so
                             // for the third column this tries 3 and then 2.
-                            foreach (int column1Based in new[] { columnIndex + 1, columnIndex })
+                            foreach (int column in new[] { columnIndex + 1, columnIndex })
                             {
                                 try
                                 {
-                                    ensure.Invoke(scrollMgr, new object[] { column1Based, true, true });
+                                    ensure.Invoke(scrollMgr, new object[] { column, true, true });
                                     byScrollMgr = true;
                                     break;
                                 }

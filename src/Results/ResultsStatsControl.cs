@@ -503,12 +503,12 @@ namespace MSSQLTool.Results
             if (column == null) return string.Empty;
             try
             {
-                var pair = column.ExtendedProperties["columnName"];
-                if (pair != null)
+                var stored = column.ExtendedProperties["columnName"];
+                if (stored != null)
                 {
                     // The extended property can hold the name even when ColumnName was changed to
                     // keep it unique.
-                    var text = Convert.ToString(pair, System.Globalization.CultureInfo.CurrentCulture);
+                    var text = Convert.ToString(stored, System.Globalization.CultureInfo.CurrentCulture);
                     if (!string.IsNullOrWhiteSpace(text)) return text;
                 }
             }
@@ -614,7 +614,7 @@ namespace MSSQLTool.Results
             {
                 // The grid click that opened this combo may have let focus fall to the document
                 // window, so fall back to the grid we saw earlier.
-                var grid = (object)cachedGrid ?? TryGetFocusGrid();
+                var grid = cachedGrid ?? TryGetFocusGrid();
                 if (grid == null || table == null) { foundText.Text = LocalizationManager.T("No result set is available."); return; }
                 var needle = (columnBox.Text ?? string.Empty).Trim();
                 if (needle.Length == 0) { foundText.Text = LocalizationManager.T("Type part of a column name."); return; }
@@ -660,7 +660,7 @@ namespace MSSQLTool.Results
             Microsoft.VisualStudio.Shell.ThreadHelper.ThrowIfNotOnUIThread(nameof(FindValue));
             try
             {
-                var grid = (object)cachedGrid ?? TryGetFocusGrid();
+                var grid = cachedGrid ?? TryGetFocusGrid();
                 if (grid == null || table == null) { foundText.Text = LocalizationManager.T("No result set is available."); return; }
                 var needle = (valueBox.Text ?? string.Empty).Trim();
                 if (needle.Length == 0) { foundText.Text = LocalizationManager.T("Type something to find."); return; }
@@ -809,11 +809,11 @@ namespace MSSQLTool.Results
                     foreach (var item in selected)
                         if (item != null)
                         {
-                            int bitIndex = ToInt(GridAccess.GetProperty(item, "X"), -1);
+                            int x = ToInt(GridAccess.GetProperty(item, "X"), -1);
                             long rowIndex = ToLong(GridAccess.GetProperty(item, "Y"), -1);
                             // Only the first selected cell with non-negative coordinates is used;
                             // X is 1-based like GetCurrentCell, so X = 3 gives column 2.
-                            if (bitIndex >= 0 && rowIndex >= 0) { column = Math.Max(0, bitIndex - 1); row = (int)rowIndex; return true; }
+                            if (x >= 0 && rowIndex >= 0) { column = Math.Max(0, x - 1); row = (int)rowIndex; return true; }
                         }
             }
             catch (Exception) { }
@@ -827,7 +827,7 @@ namespace MSSQLTool.Results
             {
                 // A grid seen earlier comes first, since clicking Freeze may have taken focus away
                 // from the grid.
-                var grid = (object)cachedGrid ?? FindGrid(SafeResultsControl()) ?? TryGetFocusGrid();
+                var grid = cachedGrid ?? FindGrid(SafeResultsControl()) ?? TryGetFocusGrid();
                 if (grid == null) return;
                 int count = 0;
                 int.TryParse(freezeCount.Text, out count);
